@@ -1,0 +1,1 @@
+namespace RennovelSetup { static class Program { static void Main() { } } }
