@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
 
 namespace Rennovel
 {
@@ -44,5 +46,21 @@ namespace Rennovel
         public int Tembus;
         public double X, Y, Z, LvZ;
         public Lapor.Gambar G3, GD;
+    }
+
+    /// <summary>Hasil pencarian clash: ringkasan model, semua clash, dan untuk tiap clash
+    /// pasangan elemen, transformasi link-nya, level dan titik pusatnya (indeks sama).</summary>
+    public class ClashHasil
+    {
+        public string Model = "-";
+        public List<string> Link = new List<string>();
+        public bool AdaWorkset;
+        public Dictionary<string, int> PerDisiplin = new Dictionary<string, int>();
+        public int JmlElement, Calon, Diperiksa;
+        public List<ClashItem> Semua = new List<ClashItem>();
+        public List<Element> EA = new List<Element>(), EB = new List<Element>();
+        public List<Transform> TA = new List<Transform>(), TB = new List<Transform>();
+        public List<Level> Lv = new List<Level>();
+        public List<XYZ> Pusat = new List<XYZ>();
     }
 }

@@ -2,6 +2,9 @@ using System.Windows.Forms;
 
 namespace Rennovel
 {
+    // Jenis isian kotak dialog Ui.Ask.
+    internal enum FieldKind { Text, Combo, ComboEditable, Check, Note }
+
     internal class Field
     {
         public string Key;

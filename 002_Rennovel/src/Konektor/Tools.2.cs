@@ -119,8 +119,7 @@ namespace Rennovel.Konektor
             // as solids.
             List<GenericForm> padat = new List<GenericForm>(voids);
             padat.AddRange(new FilteredElementCollector(doc).OfClass(typeof(GenericForm)).Cast<GenericForm>().Where(f => f.IsSolid));
-            if (age == null) age = aif;
-            List<BoundingBoxXYZ> box = padat.Select(age).ToList();
+            List<BoundingBoxXYZ> box = padat.Select(f => f.get_BoundingBox(null)).ToList();
 
             // union: label dari join + pasangan yang bbox-nya beririsan (void vs solid lain)
             int[] parent = Enumerable.Range(0, padat.Count).ToArray();

@@ -392,9 +392,9 @@ namespace Rennovel.Konektor
                     }
                     case "walls":
                     {
-                        // A missing type_id leaves the type null, so walls need type_id as well as
-                        // level_id.
+                        // Walls need type_id as well as level_id.
                         var tipe = n.ContainsKey("type_id") ? Elemen<WallType>(doc, n["type_id"], "type_id") : null;
+                        if (tipe == null) throw new Oops("'type_id' wajib.");
                         var lv = n.ContainsKey("level_id") ? Elemen<Level>(doc, n["level_id"], "level_id") : null;
                         if (lv == null) throw new Oops("'level_id' wajib.");
                         Wall w = Wall.Create(doc, Line.CreateBound(Xy(n["from_mm"], 0, "from_mm"),
@@ -423,16 +423,13 @@ namespace Rennovel.Konektor
                     }
                     case "instances":
                     {
-                        // The cached symbol is reused only when both type_id and family_id match
-                        // the previous instance; otherwise it is looked up and activated again.
-                        if (sym == null || Id(sym.Id) != (long)Num(n, "type_id")
-                            || Id(sym.Family.Id) != (long)Num(n, "family_id"))
-                        {
+                        // The cached symbol is reused only when type_id matches the previous
+                        // instance; otherwise it is looked up again.
+                        if (sym == null || Id(sym.Id) != (long)Num(n, "type_id"))
                             sym = Elemen<FamilySymbol>(doc, n["type_id"], "type_id");
-                            // An inactive symbol must be activated before instances of it can be
-                            // placed.
-                            if (!sym.IsActive) sym.Activate();
-                        }
+                        // An inactive symbol must be activated before instances of it can be
+                        // placed; checked each time, because a failed item rolls its activation back.
+                        if (!sym.IsActive) sym.Activate();
                         var titik = Xy(n["location_mm"], n.ContainsKey("z_mm") ? Num(n, "z_mm") : 0,
                                        "location_mm");
                         Level lv; FamilyInstance fi;
