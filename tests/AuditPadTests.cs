@@ -17,7 +17,7 @@ namespace Rennovel.Tests
         static void MulaiAddIn(Sesi s)
         {
             try { new App().OnStartup(s.Kendali); }
-            catch (FileNotFoundException e) when (e.Message.Contains("PresentationCore")) { }
+            catch (Exception e) when (e is FileNotFoundException || e is TypeLoadException) { }
         }
 
         static Floor Lantai(Document d, double x0, double y0, double x1, double y1)

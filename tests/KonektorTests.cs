@@ -362,6 +362,312 @@ namespace Rennovel.Tests
             }
         }
 
+        // ---------------------------------------------------------------- alat di sesi
+
+        // Sesi Revit di proses uji dengan konektor dinyalakan lewat panel MCP; k berbicara
+        // dengannya lewat RennovelMcp.exe sambil memompa sesi.
+        static void DenganKonektor(Action<Sesi, Klien> kerja)
+        {
+            Langganan.Aktifkan();
+            string codex = Codex();
+            try
+            {
+                using (var s = new Sesi())
+                {
+                    Panel(s, true);
+                    Assert.NotNull(Konektor.App.Aktif);
+                    using (var k = new Klien("mono", Path.Combine(Folder, "RennovelMcp.exe"), () => s.Pompa()))
+                    {
+                        var info = k.Ok("revit_info", O("use", (double)Konektor.App.Aktif.Port));
+                        Assert.Equal(s.Doc.Title, Json.Get(Json.Get(info, "document"), "title"));
+                        kerja(s, k);
+                        k.Tutup();
+                    }
+                }
+            }
+            finally
+            {
+                Padamkan();
+                Environment.SetEnvironmentVariable("CODEX_HOME", null);
+                try { Directory.Delete(codex, true); } catch { }
+            }
+        }
+
+        static List<Dictionary<string, object>> Elemen(Dictionary<string, object> hasil)
+        {
+            return Daftar(Json.Get(hasil, "elements"));
+        }
+
+        static List<double> Id(Dictionary<string, object> hasil)
+        {
+            return Daftar(Json.Get(hasil, "results")).Select(x => (double)Json.Get(x, "id")).ToList();
+        }
+
+        [Fact]
+        public void Alat_ModelDibangunDibacaDiubahDihapus()
+        {
+            DenganKonektor((s, k) =>
+            {
+                var info = k.Ok("revit_info");
+                var lv = Daftar(Json.Get(Json.Get(info, "document"), "levels"));
+                Assert.NotEmpty(lv);
+                double level = (double)Json.Get(lv[0], "id");
+                double tipeDinding = (double)Json.Get(Elemen(k.Ok("revit_query_elements", O("category", "OST_Walls"))).First(x => Json.Get(x, "element_type") is bool b && b), "id");
+
+                var buat = k.Ok("revit_create_elements", O(
+                    "levels", L(O("elevation_mm", 3000.0, "name", "Lantai 2")),
+                    "grids", L(O("from_mm", L(0.0, -1000.0), "to_mm", L(0.0, 5000.0), "name", "A")),
+                    "walls", L(
+                        O("from_mm", L(0.0, 0.0), "to_mm", L(6000.0, 0.0), "level_id", level, "type_id", tipeDinding, "height_mm", 3000.0),
+                        O("from_mm", L(6000.0, 0.0), "to_mm", L(6000.0, 4000.0), "level_id", level, "type_id", tipeDinding, "height_mm", 3000.0),
+                        O("from_mm", L(6000.0, 4000.0), "to_mm", L(0.0, 4000.0), "level_id", level, "type_id", tipeDinding, "height_mm", 3000.0),
+                        O("from_mm", L(0.0, 4000.0), "to_mm", L(0.0, 0.0), "level_id", level, "type_id", tipeDinding, "height_mm", 3000.0),
+                        O("from_mm", L(0.0, 0.0), "to_mm", L(1000.0, 0.0), "level_id", level, "height_mm", 3000.0)),
+                    "floors", L(O("points_mm", L(L(0.0, 0.0), L(6000.0, 0.0), L(6000.0, 4000.0), L(0.0, 4000.0)), "level_id", level)),
+                    "rooms", L(O("level_id", level, "location_mm", L(3000.0, 2000.0), "name", "Ruang Uji"))));
+                var hasil = Daftar(Json.Get(buat, "results"));
+                Assert.Equal(true, Json.Get(buat, "committed"));
+                Assert.Equal(8.0, Json.Get(buat, "done"));
+                Assert.Equal(1.0, Json.Get(buat, "failed"));
+                Assert.Equal("'type_id' wajib.", Json.Get(hasil.Single(x => !(bool)Json.Get(x, "ok")), "error"));
+                var dinding = hasil.Where(x => (string)Json.Get(x, "type") == "walls" && (bool)Json.Get(x, "ok")).Select(x => (double)Json.Get(x, "id")).ToList();
+                Assert.Equal(4, dinding.Count);
+
+                // Dibaca kembali: letak dinding dalam mm.
+                var q = k.Ok("revit_query_elements", O("ids", dinding.Cast<object>().ToList(), "geometry", true));
+                Assert.Equal(4.0, Json.Get(q, "total"));
+                var d0 = Elemen(q).Single(x => (double)Json.Get(x, "id") == dinding[0]);
+                Assert.Equal(L(0.0, 0.0, 0.0), Json.Get(d0, "start_mm"));
+                Assert.Equal(L(6000.0, 0.0, 0.0), Json.Get(d0, "end_mm"));
+                Assert.Equal(Json.Get(lv[0], "name"), Json.Get(d0, "level"));
+                Assert.Contains("Ruang Uji 1", Elemen(k.Ok("revit_query_elements", O("category", "OST_Rooms"))).Select(x => (string)Json.Get(x, "name")));
+
+                // Parameter ditulis lalu dibaca; where menyaring dengan teks tampilannya.
+                var ubah = k.Ok("revit_set_element_parameters", O("changes", dinding.Select(id => (object)O("id", id, "parameter", "Comments", "value", "dari MCP")).ToList()));
+                Assert.Equal(4.0, Json.Get(ubah, "changed"));
+                var par = Daftar(Json.Parse(Teks(k.Alat("revit_get_element_parameters", O("ids", L(dinding[0], 99999999.0), "include_type", true)))));
+                Assert.Equal("dari MCP", Json.Get(Daftar(Json.Get(par[0], "parameters")).Single(x => (string)Json.Get(x, "name") == "Comments"), "value"));
+                Assert.Equal(tipeDinding, Json.Get(par[0], "type_id"));
+                Assert.Equal("Elemen tidak ditemukan di dokumen aktif.", Json.Get(par[1], "error"));
+                Assert.Equal(4.0, Json.Get(k.Ok("revit_query_elements", O("category", "OST_Walls", "where", O("Comments", "dari MCP"))), "total"));
+                Assert.Equal("Isi 'changes' dengan daftar {id, parameter, value}.", k.Galat("revit_set_element_parameters"));
+
+                // Kuantitas: panjang dinding per tipe, dalam m.
+                var qty = k.Ok("revit_quantity_takeoff", O("category", "OST_Walls", "sum", L("Length"), "group_by", "type"));
+                Assert.Equal(4.0, Json.Get(qty, "elements"));
+                var panjang = Json.Get(Json.Get(Daftar(Json.Get(qty, "groups")).Single(), "sums"), "Length");
+                Assert.Equal(20.0, Json.Get(panjang, "value"));
+                Assert.Equal("m", Json.Get(panjang, "unit"));
+
+                // Geser satu dinding 1 m ke utara, salin satu lagi, hapus salinannya.
+                var geser = k.Ok("revit_transform_elements", O("ids", L(dinding[2]), "action", "move", "vector_mm", L(0.0, 1000.0)));
+                Assert.Equal(1.0, Json.Get(geser, "done"));
+                var d2 = Elemen(k.Ok("revit_query_elements", O("ids", L(dinding[2]), "geometry", true))).Single();
+                Assert.Equal(L(6000.0, 5000.0, 0.0), Json.Get(d2, "start_mm"));
+                var salin = k.Ok("revit_transform_elements", O("ids", L(dinding[0]), "action", "copy", "vector_mm", L(0.0, -2000.0)));
+                var baru = (List<object>)Json.Get(Daftar(Json.Get(salin, "results"))[0], "new_ids");
+                Assert.Single(baru);
+                Assert.Equal(5.0, Json.Get(k.Ok("revit_query_elements", O("category", "OST_Walls", "where", O("Comments", "dari MCP"))), "total"));
+                Assert.StartsWith("'action' harus move, copy, atau rotate.", (string)Json.Get(Daftar(Json.Get(k.Ok("revit_transform_elements", O("ids", L(dinding[0]), "action", "scale")), "results"))[0], "error"));
+                var hapus = k.Ok("revit_delete_elements", O("ids", L(baru[0], 99999999.0)));
+                Assert.Equal(1.0, Json.Get(hapus, "done"));
+                Assert.Equal("Tidak ditemukan di dokumen aktif.", Json.Get(Daftar(Json.Get(hapus, "results"))[1], "error"));
+                Assert.Equal(L(baru[0]), Json.Get(k.Ok("revit_query_elements", O("ids", L(baru[0]))), "not_found"));
+
+                // Seleksi di layar.
+                var pilih = k.Ok("revit_select_elements", O("ids", L(dinding[0], dinding[1], 99999999.0)));
+                Assert.Equal(2.0, Json.Get(pilih, "selected"));
+                Assert.Equal(L(99999999.0), Json.Get(pilih, "not_found"));
+                Assert.Equal(2, s.Ui.Selection.GetElementIds().Count);
+                var terpilih = k.Ok("revit_get_selection");
+                Assert.Equal(2.0, Json.Get(terpilih, "count"));
+                Assert.Equal(dinding.Take(2).OrderBy(x => x), Elemen(terpilih).Select(x => (double)Json.Get(x, "id")).OrderBy(x => x));
+
+                // Kesehatan model.
+                var sehat = k.Ok("revit_model_health");
+                Assert.Equal(s.Doc.Title, Json.Get(sehat, "document"));
+                Assert.Equal(1.0, Json.Get(sehat, "rooms"));
+                Assert.Equal(0.0, Json.Get(sehat, "rooms_unplaced"));
+
+                // Kode C# dijalankan dalam satu transaksi; galat kompilasi dilaporkan.
+                var kode = k.Ok("revit_run_code", O("code", "var l = Level.Create(doc, 6000 / 304.8); l.Name = \"Dari Kode\"; return l;"));
+                Assert.Equal(true, Json.Get(kode, "committed"));
+                Assert.Equal("Dari Kode", Json.Get(Json.Get(kode, "result"), "name"));
+                Assert.Contains("Dari Kode", Elemen(k.Ok("revit_query_elements", O("category", "OST_Levels"))).Select(x => (string)Json.Get(x, "name")));
+                Assert.StartsWith("Compile failed (C# 5):\nline 1: ", k.Galat("revit_run_code", O("code", "return doc.TidakAda;")));
+            });
+        }
+
+        [Fact]
+        public void Alat_ViewSheetAnotasiScheduleEkspor()
+        {
+            DenganKonektor((s, k) =>
+            {
+                var info = k.Ok("revit_info");
+                double level = (double)Json.Get(Daftar(Json.Get(Json.Get(info, "document"), "levels"))[0], "id");
+                double tipeDinding = (double)Json.Get(Elemen(k.Ok("revit_query_elements", O("category", "OST_Walls"))).First(x => Json.Get(x, "element_type") is bool b && b), "id");
+                var dinding = Id(k.Ok("revit_create_elements", O("walls", L(
+                    O("from_mm", L(0.0, 0.0), "to_mm", L(5000.0, 0.0), "level_id", level, "type_id", tipeDinding, "height_mm", 3000.0),
+                    O("from_mm", L(5000.0, 0.0), "to_mm", L(5000.0, 3000.0), "level_id", level, "type_id", tipeDinding, "height_mm", 3000.0)))));
+                var ruang = Id(k.Ok("revit_create_elements", O("rooms", L(O("level_id", level, "location_mm", L(2500.0, 1500.0)), O("level_id", level, "location_mm", L(7000.0, 1500.0))))));
+
+                // View baru: denah, 3D, drafting; nama dan skala terbaca kembali.
+                var views = k.Ok("revit_create_views", O("views", L(
+                    O("kind", "floor_plan", "level", level, "name", "Denah Uji", "scale", 50.0),
+                    O("kind", "3d", "name", "3D Uji"),
+                    O("kind", "drafting", "name", "Detail Uji"),
+                    O("kind", "ruang"))));
+                var vh = Daftar(Json.Get(views, "results"));
+                Assert.Equal(3.0, Json.Get(views, "done"));
+                Assert.Equal(new object[] { "Denah Uji", "3D Uji", "Detail Uji" }, vh.Take(3).Select(x => Json.Get(x, "name")));
+                Assert.StartsWith("'kind' harus floor_plan", (string)Json.Get(vh[3], "error"));
+                double denah = (double)Json.Get(vh[0], "id"), drafting = (double)Json.Get(vh[2], "id");
+                var denahPar = Daftar(Json.Get(Daftar(Json.Parse(Teks(k.Alat("revit_get_element_parameters", O("ids", L(denah))))))[0], "parameters"));
+                Assert.Equal("Denah Uji", Json.Get(denahPar.Single(x => (string)Json.Get(x, "name") == "View Name"), "value"));
+
+                // Sheet, view ditaruh di sheet, revisi dilampirkan.
+                var sheet = k.Ok("revit_create_sheets", O("sheets", L(O("number", "A101", "name", "Denah"), O("number", "A102", "name", "Detail")), "titleblock", "none"));
+                var sh = Id(sheet);
+                Assert.Equal(2, sh.Count);
+                Assert.Equal("A101", Json.Get(Daftar(Json.Get(sheet, "results"))[0], "number"));
+                var taruh = k.Ok("revit_place_views_on_sheet", O("sheet_id", sh[0], "views", L(O("view_id", denah), O("view_id", 99999999.0))));
+                Assert.Equal(1.0, Json.Get(taruh, "done"));
+                Assert.Equal("'view_id' 99999999 tidak ditemukan di dokumen aktif.", Json.Get(Daftar(Json.Get(taruh, "results"))[1], "error"));
+                Assert.Equal("Denah Uji", Json.Get(Daftar(Json.Get(taruh, "results"))[0], "view"));
+                var sehat = k.Ok("revit_model_health");
+                Assert.Equal(2.0, Json.Get(sehat, "sheets"));
+                var rev = k.Ok("revit_add_revision", O("description", "Terbit uji", "date", "2025-01-01", "sheet_ids", sh.Cast<object>().ToList()));
+                var rh = Daftar(Json.Get(rev, "results"));
+                Assert.Equal(3.0, Json.Get(rev, "done"));
+                Assert.Equal(1.0, Json.Get(rh[0], "sequence"));
+                Assert.Equal("A102 - Detail", Json.Get(rh[2], "sheet"));
+
+                // Tag dan warna di denah baru; tag kedua kali dilewati.
+                var tag = k.Ok("revit_tag_elements", O("view_id", denah, "category", "OST_Rooms"));
+                Assert.Equal(2.0, Json.Get(tag, "done"));
+                Assert.Equal("Denah Uji", Json.Get(tag, "view"));
+                Assert.Equal(2.0, Json.Get(k.Ok("revit_tag_elements", O("view_id", denah, "ids", ruang.Cast<object>().ToList())), "skipped_already_tagged"));
+                Assert.Equal(2, new Autodesk.Revit.DB.FilteredElementCollector(s.Doc, Util.NewEid((long)denah)).OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_RoomTags).GetElementCount());
+                Assert.Equal("Isi 'ids' atau 'category' (mis. OST_Doors).", k.Galat("revit_tag_elements", O("view_id", denah)));
+                var warna = k.Ok("revit_override_graphics", O("view_id", denah, "ids", dinding.Cast<object>().ToList(), "color", "#FF0000", "halftone", true));
+                Assert.Equal(2.0, Json.Get(warna, "done"));
+                var atur = s.Doc.GetElement(Util.NewEid((long)denah)) as Autodesk.Revit.DB.View;
+                Assert.True(atur.GetElementOverrides(Util.NewEid((long)dinding[0])).Halftone);
+                Assert.StartsWith("'color' harus \"#RRGGBB\"", k.Galat("revit_override_graphics", O("view_id", denah, "ids", L(dinding[0]), "color", "merah")));
+
+                // Gambar 2D di view drafting: garis, teks, dimensi antar dua garis sejajar.
+                var gambar = k.Ok("revit_draw_detail", O("view_id", drafting, "items", L(
+                    O("type", "line", "start", L(0.0, 0.0), "end", L(0.0, 1000.0)),
+                    O("type", "line", "start", L(500.0, 0.0), "end", L(500.0, 1000.0)),
+                    O("type", "text", "text", "Catatan uji", "at", L(0.0, 1200.0)),
+                    O("type", "dimension", "refs", L(0.0, 1.0), "start", L(0.0, -200.0), "end", L(500.0, -200.0)),
+                    O("type", "region", "points", L(L(0.0, 0.0), L(100.0, 0.0))))));
+                var gh = Daftar(Json.Get(gambar, "results"));
+                Assert.Equal(4.0, Json.Get(gambar, "done"));
+                Assert.Equal("'points' harus daftar minimal 3 titik [u, v] mm.", Json.Get(gh[4], "error"));
+                var teks = Elemen(k.Ok("revit_query_elements", O("ids", L(Json.Get(gh[2], "id")))));
+                Assert.Equal("Text Notes", Json.Get(teks[0], "category"));
+
+                // Schedule dinding: baris badannya mengikuti dindingnya.
+                var jadwal = k.Ok("revit_run_code", O("code",
+                    "var v = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_Walls)); v.Name = \"Jadwal Dinding\";" +
+                    " v.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)); return v.Id;"));
+                Assert.Equal(true, Json.Get(jadwal, "committed"));
+                k.Ok("revit_set_element_parameters", O("changes", L(O("id", dinding[0], "parameter", "Comments", "value", "W1"), O("id", dinding[1], "parameter", "Comments", "value", "W2"))));
+                var baca = k.Ok("revit_get_schedule", O("name", "jadwal dinding"));
+                Assert.Equal("Jadwal Dinding", Json.Get(baca, "name"));
+                Assert.Equal(new[] { "W1", "W2" }, ((List<object>)Json.Get(baca, "rows")).SelectMany(r => ((List<object>)r).Cast<string>()).Where(x => x.StartsWith("W")).OrderBy(x => x));
+                var tanpa = k.Ok("revit_get_schedule", O("name", "Tidak Ada"));
+                Assert.Equal("Schedule 'Tidak Ada' tidak ditemukan. Pilih salah satu nama di bawah.", Json.Get(tanpa, "error"));
+                Assert.Contains("Jadwal Dinding", (List<object>)Json.Get(tanpa, "schedules"));
+
+                // Ekspor DWG sheet ke folder.
+                string folder = Path.Combine(Path.GetTempPath(), "konektor-ekspor-" + Guid.NewGuid().ToString("N"));
+                try
+                {
+                    var ekspor = k.Ok("revit_export", O("format", "dwg", "folder", folder, "name", "Uji", "view_ids", L(sh[0])));
+                    Assert.Equal(true, Json.Get(ekspor, "ok"));
+                    var berkas = ((List<object>)Json.Get(ekspor, "files")).Cast<string>().ToList();
+                    Assert.NotEmpty(berkas);
+                    Assert.All(berkas, f => Assert.True(File.Exists(f)));
+                    Assert.Equal("'format' harus dwg, ifc, atau pdf.", k.Galat("revit_export", O("format", "jpg", "folder", folder)));
+                }
+                finally { try { Directory.Delete(folder, true); } catch { } }
+            });
+        }
+
+        [Fact]
+        public void Alat_FamilyDibuatDiisiDimuatDitempatkan()
+        {
+            string kerja = Path.Combine(Path.GetTempPath(), "konektor-family-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(kerja);
+            try
+            {
+                DenganKonektor((s, k) =>
+                {
+                    string proyek = s.Doc.Title;
+                    Assert.Equal(proyek, Json.Get(k.Ok("revit_info", O("target", proyek)), "target_document"));
+
+                    // Family baru dari templat, tersimpan lalu dibuka; kunci pindah ke family itu.
+                    string templat = Path.Combine(kerja, "Metric Generic Model.rft");
+                    File.WriteAllText(templat, "");
+                    string rfa = Path.Combine(kerja, "Meja Uji.rfa");
+                    var fam = k.Ok("revit_new_family", O("template", templat, "save_as", rfa));
+                    Assert.Equal(true, Json.Get(fam, "opened"));
+                    Assert.Equal("Generic Models", Json.Get(fam, "category"));
+                    Assert.True(File.Exists(rfa));
+                    Assert.StartsWith("Berkas sudah ada: ", k.Galat("revit_new_family", O("template", templat, "save_as", rfa)));
+                    var info = k.Ok("revit_info");
+                    Assert.Equal(Json.Get(fam, "title"), Json.Get(info, "target_document"));
+                    Assert.Equal("family", Json.Get(Json.Get(info, "document"), "kind"));
+
+                    // Daun meja dan satu kaki digabung (join), satu bentuk terlalu tipis ditolak; disimpan.
+                    var geo = k.Ok("revit_family_add_geometry", O("save", true, "forms", L(
+                        O("name", "daun", "join", "meja", "start", 720.0, "end", 750.0,
+                          "profile", L(L(-500.0, -300.0), L(500.0, -300.0), L(500.0, 300.0), L(-500.0, 300.0))),
+                        O("name", "kaki", "join", "meja", "start", 0.0, "end", 730.0,
+                          "profile", L(L(-480.0, -280.0), L(-430.0, -280.0), L(-430.0, -230.0), L(-480.0, -230.0))),
+                        O("name", "tipis", "start", 0.0, "end", 0.2, "profile", L(L(0.0, 0.0), L(10.0, 0.0), L(10.0, 10.0))),
+                        O("name", "laci", "start", 500.0, "end", 700.0,
+                          "profile", L(L(-200.0, -250.0), L(200.0, -250.0), L(200.0, 250.0), L(-200.0, 250.0))))));
+                    Assert.Equal(true, Json.Get(geo, "committed"));
+                    Assert.Equal(3.0, Json.Get(geo, "created"));
+                    Assert.Equal(1.0, Json.Get(geo, "failed"));
+                    Assert.Equal(rfa, Json.Get(geo, "saved"));
+                    var gh = Daftar(Json.Get(geo, "results"));
+                    Assert.Equal(L(-200.0, -250.0, 500.0, 200.0, 250.0, 700.0), Json.Get(gh[3], "bbox_mm"));
+                    Assert.Equal(0.04, (double)Json.Get(gh[3], "volume_m3"), 6);
+                    Assert.Equal("Tebal extrusion (end - start) minimal 0.5 mm.", Json.Get(gh[2], "error"));
+                    var gabung = Daftar(Json.Get(geo, "combinations")).Single();
+                    Assert.Equal(L(Json.Get(gh[0], "id"), Json.Get(gh[1], "id")), Json.Get(gabung, "solids"));
+                    Assert.Equal(0.019825, (double)Json.Get(gabung, "volume_before_m3"), 6);
+                    Assert.Equal(0.0198, (double)Json.Get(gabung, "volume_after_m3"), 6);
+
+                    // Kembali ke proyek: family dimuat dan dua contohnya ditempatkan (tipe sama, tanpa family_id).
+                    Assert.Equal(proyek, Json.Get(k.Ok("revit_info", O("target", proyek)), "target_document"));
+                    Assert.Equal("Dokumen aktif bukan family. Buka family dulu, atau buat lewat revit_new_family.",
+                        k.Galat("revit_family_add_geometry", O("forms", L(O("start", 0.0, "end", 10.0)))));
+                    var muat = k.Ok("revit_load_families", O("paths", L(rfa, Path.Combine(kerja, "Tidak Ada.rfa"))));
+                    var mh = Daftar(Json.Get(muat, "results"));
+                    Assert.Equal(1.0, Json.Get(muat, "done"));
+                    Assert.Equal("Meja Uji", Json.Get(mh[0], "family"));
+                    Assert.StartsWith("Bukan berkas .rfa yang ada: ", (string)Json.Get(mh[1], "error"));
+                    var tipe = Elemen(k.Ok("revit_query_elements", O("category", "OST_GenericModel", "where", O("family", "Meja Uji")))).Single();
+                    Assert.Equal(true, Json.Get(tipe, "element_type"));
+                    double level = (double)Json.Get(Daftar(Json.Get(Json.Get(k.Ok("revit_info"), "document"), "levels"))[0], "id");
+                    var tempat = k.Ok("revit_create_elements", O("instances", L(
+                        O("type_id", Json.Get(tipe, "id"), "location_mm", L(0.0, 0.0), "level_id", level),
+                        O("type_id", Json.Get(tipe, "id"), "location_mm", L(2000.0, 0.0), "level_id", level, "rotation_deg", 90.0))));
+                    Assert.Equal(2.0, Json.Get(tempat, "done"));
+                    var contoh = Elemen(k.Ok("revit_query_elements", O("ids", Id(tempat).Cast<object>().ToList(), "geometry", true)));
+                    Assert.Equal(L(2000.0, 0.0, 0.0), Json.Get(contoh[1], "location_mm"));
+                    Assert.Equal(90.0, Json.Get(contoh[1], "rotation_deg"));
+                    Assert.All(contoh, x => Assert.Equal("Meja Uji", Json.Get(x, "family")));
+                });
+            }
+            finally { try { Directory.Delete(kerja, true); } catch { } }
+        }
+
         // Revit.exe 2024 dengan stdin terbuka; baris keluarannya terkumpul.
         static KeyValuePair<Process, BlockingCollection<string>> MulaiRevit()
         {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -168,8 +167,13 @@ namespace Rennovel.Tests
 
                 // Tanpa Revit yang mendengar di 48970-48979 setiap alat Revit gagal dengan pesan
                 // "Revit tidak tersambung", bukan galat RPC dan bukan menunggu.
-                var sibuk = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
-                    .Where(ep => ep.Port >= 48970 && ep.Port <= 48979).ToList();
+                // Mono's GetActiveTcpListeners also lists closed connections, so a port counts as
+                // busy only when a connection to it is accepted.
+                var sibuk = Enumerable.Range(48970, 10).Where(port =>
+                {
+                    using (var c = new System.Net.Sockets.TcpClient())
+                        try { return c.ConnectAsync("127.0.0.1", port).Wait(300) && c.Connected; } catch { return false; }
+                }).ToList();
                 Assert.True(sibuk.Count == 0, "Port MCP sedang dipakai proses lain: " + string.Join(", ", sibuk));
                 foreach (var nama in new[] { "revit_info", "revit_query_elements", "revit_delete_elements" })
                 {

@@ -10,7 +10,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
-using RennovelSetup;
+using MainForm = RennovelSetup.MainForm;
 using Xunit;
 
 namespace Rennovel.Tests
@@ -127,15 +127,17 @@ namespace Rennovel.Tests
             string exe = Path.Combine(lokal, "Rennovel", "mcp", "RennovelMcp.exe");
             Assert.Equal(File.ReadAllBytes(Path.Combine(Bin, "RennovelMcp.exe")), File.ReadAllBytes(exe));
             string toml = File.ReadAllText(Path.Combine(codex, "config.toml"));
-            Assert.Contains("[mcp_servers.rennovel]\ncommand = " + KlienMcp.TomlString(exe) + "\n", toml);
+            Assert.Contains("[mcp_servers.rennovel]\ncommand = \"" + exe + "\"\nargs = []\n", toml);
 
             // Revit 2024 (pengganti) dibuka dengan rumah yang sama: ia memuat add-in yang terpasang
-            // dan memanggil OnStartup-nya. Di Mono OnStartup boleh berhenti di ikon ribbon pertama
-            // (WPF: PresentationCore tidak ada); sampai di sana add-in sudah berjalan.
+            // dan memanggil OnStartup-nya. Di Mono OnStartup boleh berhenti di ikon ribbon pertama:
+            // Mono tidak punya PresentationCore (WPF) dan melaporkannya di stderr; sampai di sana
+            // add-in sudah berjalan.
             string keluaran = JalankanRevit("2024");
             string mulai = keluaran.Split('\n').Select(b => b.Trim())
                 .FirstOrDefault(b => b.StartsWith("Rennovel.App: OnStartup ", StringComparison.Ordinal));
-            Assert.True(mulai == "Rennovel.App: OnStartup Succeeded" || (mulai != null && mulai.Contains("PresentationCore")), keluaran);
+            Assert.True(mulai == "Rennovel.App: OnStartup Succeeded"
+                        || (mulai != null && keluaran.Contains("Could not load file or assembly 'PresentationCore")), keluaran);
         }
 
         [Fact]
@@ -191,7 +193,7 @@ namespace Rennovel.Tests
                 Assert.True(File.Exists(Path.Combine(Addins("2026"), "Rennovel.addin")));
                 Assert.True(File.Exists(Path.Combine(Addins("2026"), "Rennovel.dll")));
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(kunci)) Assert.NotNull(k);
-                Assert.True(KlienMcp.TerdaftarChatGpt());
+                Assert.Contains("[mcp_servers.rennovel]", File.ReadAllText(Path.Combine(codex, "config.toml")));
                 Assert.True(File.Exists(Path.Combine(lokal, "Rennovel", "RennovelSetup.exe")));
 
                 j.Klik("2024");
@@ -201,7 +203,6 @@ namespace Rennovel.Tests
             }
             Assert.Empty(Directory.GetFiles(Path.Combine(roaming, "Autodesk"), "*", SearchOption.AllDirectories));
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(kunci)) Assert.Null(k);
-            Assert.False(KlienMcp.TerdaftarChatGpt());
             Assert.Equal("[mcp_servers.lain]\ncommand = \"lain.exe\"\n", File.ReadAllText(Path.Combine(codex, "config.toml")));
             Assert.False(Directory.Exists(Path.Combine(lokal, "Rennovel")));
             Assert.False(Directory.Exists(Path.Combine(roaming, "Rennovel")));

@@ -79,32 +79,40 @@ namespace Rennovel
         }
 
         // Awal running: dicatat sebelum izin akun diperiksa, jadi running yang ditolak ikut tercatat.
+        // Auditor yang gagal dicatat sebagai cacatnya sendiri dan tidak menghalangi fiturnya.
         public static void Konteks(Document doc, string fitur)
         {
-            if (_jalan != null) Tutup(null);
-            _jalan = new AuditJalan
+            try
             {
-                Mulai = DateTime.Now,
-                Kode = Guid.NewGuid().ToString("N").Substring(0, 12),
-                Fitur = fitur ?? "",
-                Pc = Environment.MachineName,
-                Pengguna = Environment.UserName,
-                Versi = Util.VERSION
-            };
-            _doc = doc;
-            _berkas = doc == null ? null : Berkas(doc);
-            _elemen.Clear();
-            _nilai.Clear();
-            _transaksi = new HashSet<string>(StringComparer.Ordinal);
-            _wLama = new HashSet<string>(StringComparer.Ordinal);
-            _tunggu.Reset();
-            if (_modal > 0) _tunggu.Start();
-            if (doc == null) return;
-            try { _jalan.Pengguna = doc.Application.Username; } catch { }
-            var w = doc.GetWarnings();
-            _jalan.WSebelum = w.Count;
-            foreach (var f in w) _wLama.Add(KunciPeringatan(f));
-            _jalan.SisSebelum = Sistem(doc);
+                if (_jalan != null) Tutup(null);
+                _jalan = new AuditJalan
+                {
+                    Mulai = DateTime.Now,
+                    Kode = Guid.NewGuid().ToString("N").Substring(0, 12),
+                    Fitur = fitur ?? "",
+                    Pc = Environment.MachineName,
+                    Pengguna = Environment.UserName,
+                    Versi = Util.VERSION
+                };
+                _doc = doc;
+                _berkas = doc == null ? null : Berkas(doc);
+                _elemen.Clear();
+                _nilai.Clear();
+                _transaksi = new HashSet<string>(StringComparer.Ordinal);
+                _wLama = new HashSet<string>(StringComparer.Ordinal);
+                _tunggu.Reset();
+                if (_modal > 0) _tunggu.Start();
+                if (doc == null) return;
+                try { _jalan.Pengguna = doc.Application.Username; } catch { }
+                var w = doc.GetWarnings();
+                _jalan.WSebelum = w.Count;
+                foreach (var f in w) _wLama.Add(KunciPeringatan(f));
+                _jalan.SisSebelum = Sistem(doc);
+            }
+            catch (Exception ex)
+            {
+                Bug.Galat(JUDUL, ex);
+            }
         }
 
         // Dipanggil tiap Revit menganggur: running ditutup begitu fiturnya selesai.

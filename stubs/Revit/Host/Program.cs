@@ -241,6 +241,7 @@ namespace Autodesk.Revit.Host
             try { Inang.Pompa(); }
             catch (Exception e)
             {
+                if (e is AggregateException && e.InnerException != null) e = e.InnerException;
                 Console.WriteLine("Idling: " + e.GetType().Name + ": " + e.Message);
                 Console.Out.Flush();
             }

@@ -300,20 +300,18 @@ namespace Autodesk.Revit.DB
             internal Dictionary<long, byte[]> Elemen;
         }
 
-        private static readonly BinaryFormatter Format = new BinaryFormatter();
-
         internal static byte[] Serialisasi(object o)
         {
             using (var ms = new MemoryStream())
             {
-                Format.Serialize(ms, o);
+                new BinaryFormatter().Serialize(ms, o);
                 return ms.ToArray();
             }
         }
 
         internal static object Deserialisasi(byte[] b)
         {
-            using (var ms = new MemoryStream(b)) return Format.Deserialize(ms);
+            using (var ms = new MemoryStream(b)) return new BinaryFormatter().Deserialize(ms);
         }
 
         internal Cuplikan Potret()
@@ -436,7 +434,7 @@ namespace Autodesk.Revit.DB
             try
             {
                 using (var fs = File.OpenRead(path))
-                    return (Format.Deserialize(fs) as BerkasDokumen)?.Penanda == BerkasDokumen.PENANDA;
+                    return (new BinaryFormatter().Deserialize(fs) as BerkasDokumen)?.Penanda == BerkasDokumen.PENANDA;
             }
             catch { return false; }
         }

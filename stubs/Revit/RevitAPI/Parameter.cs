@@ -524,7 +524,7 @@ namespace Autodesk.Revit.DB
             return i.Instance ? (Binding)new InstanceBinding(cs) : new TypeBinding(cs);
         }
 
-        public bool Insert(Definition key, Binding item) { return Pasang(key, item, GroupTypeId.Data, false); }
+        public bool Insert(Definition key, Binding item) { return Pasang(key, item, GroupTypeId.Data); }
 
         public bool Remove(Definition key)
         {
@@ -535,34 +535,31 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        internal bool Pasang(Definition key, Binding item, ForgeTypeId grup, bool ganti)
+        internal bool Pasang(Definition key, Binding item, ForgeTypeId grup)
         {
             if (key == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("key");
             ElementBinding b = item as ElementBinding;
             if (b == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("item");
             _dok.PastikanBisaUbah();
-            IkatanParameter ada = Cari(key);
-            if (ada != null && !ganti) return false;
-            if (ada == null && ganti) return false;
-            if (ada == null)
+            if (Cari(key) != null) return false;
+            DefParam d = new DefParam
             {
-                DefParam d = new DefParam
-                {
-                    Nama = key.Name, Spec = key._d.Spec, Simpan = key._d.Simpan, Guid = key._d.Guid,
-                    HanyaBaca = key._d.HanyaBaca, IdElemen = _dok.IdBaru(), Grup = grup
-                };
-                ada = new IkatanParameter { Def = d };
-                _dok._isi.Ikatan.Add(ada);
-            }
-            ada.Def.Grup = grup;
-            ada.Instance = b is InstanceBinding;
-            ada.Kategori = b.Categories.Cast<Category>().Where(c => c.AllowsBoundParameters).Select(c => c.Id.Value).ToList();
+                Nama = key.Name, Spec = key._d.Spec, Simpan = key._d.Simpan, Guid = key._d.Guid,
+                HanyaBaca = key._d.HanyaBaca, IdElemen = _dok.IdBaru(), Grup = grup
+            };
+            _dok._isi.Ikatan.Add(new IkatanParameter
+            {
+                Def = d,
+                Instance = b is InstanceBinding,
+                Kategori = b.Categories.Cast<Category>().Where(c => c.AllowsBoundParameters).Select(c => c.Id.Value).ToList(),
+            });
             return true;
         }
 
+        /// <summary>Seperti Revit: menghitung ikatannya (kuncinya lewat ForwardIterator).</summary>
         public IEnumerator GetEnumerator()
         {
-            return _dok._isi.Ikatan.Select(i => (object)Definition.Dari(i.Def, _dok)).ToList().GetEnumerator();
+            return _dok._isi.Ikatan.Select(i => (object)get_Item(Definition.Dari(i.Def, _dok))).ToList().GetEnumerator();
         }
     }
 
@@ -570,7 +567,7 @@ namespace Autodesk.Revit.DB
     {
         internal BindingMap(Document dok) : base(dok) { }
 
-        public bool Insert(Definition key, Binding item, ForgeTypeId groupId) { return Pasang(key, item, groupId, false); }
+        public bool Insert(Definition key, Binding item, ForgeTypeId groupId) { return Pasang(key, item, groupId); }
     }
 
     public partial class Document

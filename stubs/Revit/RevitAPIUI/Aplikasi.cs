@@ -96,7 +96,7 @@ namespace Autodesk.Revit.UI
 
         public List<RibbonPanel> GetRibbonPanels(string tabName)
         {
-            if (!Inang.Tab.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("Tab '" + tabName + "' tidak ada.");
+            if (!Inang.Tab.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab '" + tabName + "' does not exist.");
             return Inang.Panel(tabName);
         }
     }
@@ -113,7 +113,7 @@ namespace Autodesk.Revit.UI
         }
 
         public Document Document { get { return _doc; } }
-        public Application Application { get { return _doc.Application; } }
+        public UIApplication Application { get { return new UIApplication(_doc.Application); } }
 
         public Autodesk.Revit.UI.Selection.Selection Selection
         {
@@ -121,8 +121,8 @@ namespace Autodesk.Revit.UI
         }
 
         /// <summary>
-        /// View aktif dokumen ini. Mengganti view aktif hanya boleh untuk dokumen yang aktif, seperti
-        /// di Revit; ViewActivated dinaikkan sesudahnya.
+        /// View aktif dokumen ini. Mengganti view aktif hanya boleh untuk dokumen yang aktif dan di luar
+        /// transaksi, seperti di Revit; ViewActivated dinaikkan sesudahnya.
         /// </summary>
         public View ActiveView
         {
@@ -131,7 +131,9 @@ namespace Autodesk.Revit.UI
             {
                 if (value == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("ActiveView");
                 if (!ReferenceEquals(Inang.DokumenAktif, _doc))
-                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("Hanya view dokumen aktif yang bisa diaktifkan.");
+                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a view of the active document can be activated.");
+                if (_doc.IsModifiable)
+                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view cannot be changed while a transaction is open.");
                 Inang.AktifkanView(_doc, value);
             }
         }
@@ -167,10 +169,10 @@ namespace Autodesk.Revit.UI
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             if (elementIds == null || elementIds.Count == 0)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Tidak ada elemen untuk ditunjukkan.");
+                throw new Autodesk.Revit.Exceptions.ArgumentException("There are no elements to show.");
             foreach (ElementId id in elementIds)
                 if (_doc.GetElement(id) == null)
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("Elemen " + id + " tidak ada di dokumen ini.");
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " does not exist in the document.");
             Inang.Tunjukkan(_doc, elementIds);
         }
 
@@ -198,7 +200,7 @@ namespace Autodesk.Revit.UI
         public void Close()
         {
             if (Inang.ViewTerbuka(_doc).Count <= 1)
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("View terakhir yang terbuka tidak bisa ditutup.");
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The last open view cannot be closed.");
             Inang.TutupView(_doc, _id);
         }
     }

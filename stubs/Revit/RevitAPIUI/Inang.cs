@@ -1,7 +1,6 @@
 // Stand-in for the Revit host's session (used by Revit.exe and the tests); see stubs/Revit.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
@@ -130,10 +129,8 @@ namespace Autodesk.Revit.UI
         public static UIDocument Buka(string path)
         {
             Perlu();
-            Document doc = null;
-            foreach (Document d in _app.Documents)
-                if (!string.IsNullOrEmpty(d.PathName) && string.Equals(d.PathName, path, StringComparison.OrdinalIgnoreCase)) doc = d;
-            return Aktifkan(doc ?? _app.OpenDocumentFile(path));
+            // Berkas yang sudah terbuka tidak dibuka dua kali: dokumennya yang diaktifkan.
+            return Aktifkan(_app.OpenDocumentFile(path));
         }
 
         /// <summary>Jadikan dokumen ini aktif; view aktifnya dibuka dan ViewActivated dinaikkan.</summary>
@@ -271,7 +268,7 @@ namespace Autodesk.Revit.UI
                 if (terbuka)
                 {
                     hasil = Result.Failed;
-                    if (string.IsNullOrEmpty(message)) message = "Perintah meninggalkan transaksi terbuka.";
+                    if (string.IsNullOrEmpty(message)) message = "The external command left a transaction open; all its changes were discarded.";
                 }
                 if (hasil != Result.Succeeded) Batalkan(doc, awal, perintah.GetType().Name);
             }
@@ -327,7 +324,7 @@ namespace Autodesk.Revit.UI
             foreach (ElementId id in ids)
             {
                 Element e = doc.GetElement(id);
-                if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Elemen " + id + " tidak ada.");
+                if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " does not exist in the document.");
                 r.Add(new Reference(e));
             }
             TitipPilih(r.ToArray());
@@ -395,11 +392,11 @@ namespace Autodesk.Revit.UI
 
         internal static void BuatTab(string nama)
         {
-            if (string.IsNullOrEmpty(nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("Nama tab kosong.");
+            if (string.IsNullOrEmpty(nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab name cannot be empty.");
             lock (_kunci)
             {
-                if (_panel.ContainsKey(nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("Tab '" + nama + "' sudah ada.");
-                if (_tab.Count >= 20) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Tab buatan add-in sudah 20.");
+                if (_panel.ContainsKey(nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab '" + nama + "' already exists.");
+                if (_tab.Count >= 20) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The maximum number of custom tabs (20) has been reached.");
                 _tab.Add(nama);
                 _panel[nama] = new List<RibbonPanel>();
             }
@@ -407,12 +404,12 @@ namespace Autodesk.Revit.UI
 
         internal static RibbonPanel BuatPanel(string tab, string nama)
         {
-            if (string.IsNullOrEmpty(nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("Nama panel kosong.");
+            if (string.IsNullOrEmpty(nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("The panel name cannot be empty.");
             lock (_kunci)
             {
                 List<RibbonPanel> daftar;
-                if (!_panel.TryGetValue(tab, out daftar)) throw new Autodesk.Revit.Exceptions.ArgumentException("Tab '" + tab + "' tidak ada.");
-                if (daftar.Exists(p => p.Name == nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("Panel '" + nama + "' sudah ada di tab '" + tab + "'.");
+                if (!_panel.TryGetValue(tab, out daftar)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab '" + tab + "' does not exist.");
+                if (daftar.Exists(p => p.Name == nama)) throw new Autodesk.Revit.Exceptions.ArgumentException("The panel '" + nama + "' already exists in the tab '" + tab + "'.");
                 var panel = new RibbonPanel(tab, nama);
                 daftar.Add(panel);
                 return panel;
@@ -485,8 +482,8 @@ namespace Autodesk.Revit.UI
 
         internal static void AktifkanView(Document doc, View v)
         {
-            if (v.IsTemplate) throw new Autodesk.Revit.Exceptions.ArgumentException("View templat tidak bisa diaktifkan.");
-            if (!ReferenceEquals(v.Document, doc)) throw new Autodesk.Revit.Exceptions.ArgumentException("View itu milik dokumen lain.");
+            if (v.IsTemplate) throw new Autodesk.Revit.Exceptions.ArgumentException("A view template cannot be activated.");
+            if (!ReferenceEquals(v.Document, doc)) throw new Autodesk.Revit.Exceptions.ArgumentException("The view belongs to another document.");
             View sebelum = doc.ActiveView;
             doc.ActiveView = v;
             Buka(doc, v.Id);

@@ -23,10 +23,9 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>Data yang diterima perintah eksternal dari Revit.</summary>
-    [Serializable]
     public partial class ExternalCommandData
     {
-        [NonSerialized] private readonly UIApplication _app;
+        private readonly UIApplication _app;
         private readonly IDictionary<string, string> _jurnal = new Dictionary<string, string>();
 
         internal ExternalCommandData(UIApplication app) { _app = app; }

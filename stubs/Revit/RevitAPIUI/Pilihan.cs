@@ -41,7 +41,7 @@ namespace Autodesk.Revit.UI.Selection
             foreach (ElementId id in elementIds)
             {
                 if (id == null || _doc.GetElement(id) == null)
-                    throw new ArgumentException("Elemen " + id + " tidak ada di dokumen ini.");
+                    throw new ArgumentException("The element " + id + " does not exist in the document.");
                 if (!baru.Contains(id)) baru.Add(id);
             }
             Inang.Pilih(_doc, baru);
@@ -99,7 +99,7 @@ namespace Autodesk.Revit.UI.Selection
         {
             object t = Inang.AmbilTitipan(statusPrompt);
             XYZ p = t as XYZ;
-            if (p == null) throw new OperationCanceledException("Penunjukan titik dibatalkan.");
+            if (p == null) throw new OperationCanceledException("The user aborted the pick operation.");
             return p;
         }
 
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.UI.Selection
                 hasil.Add(r);
                 if (!banyak) break;
             }
-            if (hasil.Count == 0) throw new OperationCanceledException("Penunjukan dibatalkan.");
+            if (hasil.Count == 0) throw new OperationCanceledException("The user aborted the pick operation.");
             return hasil;
         }
 

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
         {
-            if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("Nama tombol kosong.");
+            if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The button name cannot be empty.");
             AssemblyName = assemblyName;
             ClassName = className;
         }
@@ -160,7 +160,7 @@ namespace Autodesk.Revit.UI
 
         public void AddSlideOut()
         {
-            if (_laci) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Panel ini sudah punya slide-out.");
+            if (_laci) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The panel already has a slide-out.");
             _laci = true;
         }
 
@@ -173,7 +173,7 @@ namespace Autodesk.Revit.UI
             foreach (RibbonItemData d in data)
             {
                 if (d == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("itemData");
-                if (!nama.Add(d.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("Nama item ganda: " + d.Name);
+                if (!nama.Add(d.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("Duplicate item name: " + d.Name);
             }
             var hasil = new List<RibbonItem>();
             foreach (RibbonItemData d in data) hasil.Add(Buat(d));
@@ -191,9 +191,9 @@ namespace Autodesk.Revit.UI
         {
             if (d == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("itemData");
             if (_item.Exists(x => x.Name == d.Name))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Item bernama '" + d.Name + "' sudah ada.");
+                throw new Autodesk.Revit.Exceptions.ArgumentException("An item named '" + d.Name + "' already exists in the panel.");
             var p = d as PushButtonData;
-            if (p == null) throw new Autodesk.Revit.Exceptions.ArgumentException("Jenis item ribbon ini tidak didukung.");
+            if (p == null) throw new Autodesk.Revit.Exceptions.ArgumentException("This kind of ribbon item is not supported.");
             return new PushButton(p, this);
         }
 

@@ -319,7 +319,6 @@ namespace Autodesk.Revit.Creation
             fi._lokasi = new LocationPoint(titik, putar);
             fi._indukId = host == null ? ElementId.InvalidElementId : host.Id;
             fi._levelId = level == null ? ElementId.InvalidElementId : level.Id;
-            if (level != null) fi.SetNilaiParam(BuiltInParameter.INSTANCE_ELEVATION_PARAM, titik.Z - level.ProjectElevation);
             return dok.Tambah(fi);
         }
     }

@@ -54,7 +54,7 @@ namespace Autodesk.Revit.DB
         {
             fi.Deklarasi(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, SpecTypeId.String.Text, "");
             fi.Deklarasi(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, SpecTypeId.String.Text, "");
-            fi.Deklarasi(BuiltInParameter.INSTANCE_ELEVATION_PARAM, StorageType.Double, SpecTypeId.Length, 0.0);
+            fi.DeklarasiTurunan(BuiltInParameter.INSTANCE_ELEVATION_PARAM, StorageType.Double, SpecTypeId.Length, false);
             fi.DeklarasiTurunan(BuiltInParameter.FAMILY_LEVEL_PARAM, StorageType.ElementId, null);
             foreach (DefParam d in f._paramInstance)
             {
