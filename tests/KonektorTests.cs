@@ -126,13 +126,34 @@ namespace Rennovel.Tests
             while (true)
             {
                 var r = k.Alat("revit_info", null);
-                var sesi = new List<Dictionary<string, object>>();
-                if (!(Json.Get(r, "isError") is bool b && b))
-                    sesi = Daftar(Json.Get(Json.Parse(Teks(r)), "sessions")).Where(x => pid.Contains((int)(double)Json.Get(x, "pid"))).ToList();
+                var semua = new List<Dictionary<string, object>>();
+                if (!(Json.Get(r, "isError") is bool b && b)) semua = Daftar(Json.Get(Json.Parse(Teks(r)), "sessions"));
                 else Assert.StartsWith(TAK_TERSAMBUNG, Teks(r));
+                var sesi = semua.Where(x => pid.Contains((int)(double)Json.Get(x, "pid"))).ToList();
                 if (sesi.Count == banyak) return sesi;
-                Assert.True(DateTime.UtcNow < batas, "Sesi yang ditemukan: " + sesi.Count + ", diharapkan " + banyak + ".");
+                Assert.True(DateTime.UtcNow < batas, "Sesi yang ditemukan: " + sesi.Count + ", diharapkan " + banyak + " (pid " + string.Join(", ", pid) + "); semua: " + Json.Write(semua));
                 Thread.Sleep(300);
+            }
+        }
+
+        // Tunggu sampai sekian port 48970-48979 bisa dipasang konektor: di Linux port yang baru
+        // melayani sambungan tertahan TIME_WAIT sekitar semenit (juga oleh uji sebelumnya).
+        static void TungguPort(int banyak)
+        {
+            var batas = DateTime.UtcNow.AddSeconds(90);
+            while (true)
+            {
+                int bebas = 0;
+                for (int p = 48970; p < 48980; p++)
+                {
+                    var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p) { ExclusiveAddressUse = true };
+                    try { l.Start(); bebas++; }
+                    catch (System.Net.Sockets.SocketException) { }
+                    finally { l.Stop(); }
+                }
+                if (bebas >= banyak) return;
+                Assert.True(DateTime.UtcNow < batas, "Port 48970-48979 tidak bebas.");
+                Thread.Sleep(1000);
             }
         }
 
@@ -169,6 +190,7 @@ namespace Rennovel.Tests
             File.Copy(Path.Combine(Folder, "RennovelMcp.exe"), Path.Combine(kerja, "RennovelMcpDesktop.exe"));
             Process.Start(new ProcessStartInfo("chmod", "+x \"" + runtime + "\"") { UseShellExecute = false }).WaitForExit();
 
+            TungguPort(2);
             var revit = new[] { MulaiRevit(), MulaiRevit() };
             try
             {
@@ -274,6 +296,7 @@ namespace Rennovel.Tests
         // panel sebelum saklar diklik.
         static Pengemudi Panel(Sesi s, bool klik)
         {
+            if (klik && Konektor.App.Aktif == null) TungguPort(1);
             var p = new Pengemudi();
             var l = p.Dialog(Lang.T(CmdMcp.JUDUL));
             if (klik)
@@ -333,7 +356,7 @@ namespace Rennovel.Tests
                     // Server yang ditulis panel menemukan sesi ini dan membaca dokumennya.
                     using (var k = new Klien("mono", exe, () => s.Pompa()))
                     {
-                        var info = k.Ok("revit_info");
+                        var info = k.Ok("revit_info", O("use", (double)Konektor.App.Aktif.Port));
                         Assert.Equal((double)Process.GetCurrentProcess().Id, Json.Get(Daftar(Json.Get(info, "sessions")).Single(x => (bool)Json.Get(x, "selected")), "pid"));
                         Assert.Equal(s.Doc.Title, Json.Get(info, "active_document"));
                         Assert.Equal(s.Doc.Title, Json.Get(Json.Get(info, "document"), "title"));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
@@ -22,10 +21,10 @@ namespace RennovelSetup
     const string ADDIN_ID = "B1B86F71-5445-4E87-B85F-03FAC790BF1B";
     const int TAHUN_AWAL = 2018, TAHUN_AKHIR = 2027;
 
-    // Muatan: Rennovel.dll tertanam di installer ini (RennovelSetup.csproj). Server MCP
-    // ikut di dalam Rennovel.dll dengan nama sumber yang dibaca CmdMcp.Server.
+    // Muatan yang tertanam di installer ini (RennovelSetup.csproj): Rennovel.dll dan server MCP
+    // yang sama dengan yang tertanam di Rennovel.dll.
     const string MUATAN = "RennovelSetup.Rennovel.dll";
-    const string MUATAN_MCP = "Rennovel.RennovelMcp.exe";
+    const string MUATAN_MCP = "RennovelSetup.RennovelMcp.exe";
 
     // Tanda Revit terpasang: HKLM\SOFTWARE\Autodesk\Revit\<tahun>\REVIT-05:0409 dengan
     // InstallationLocation = folder Revit.exe. Registri membandingkan nama kunci tanpa
@@ -129,41 +128,23 @@ namespace RennovelSetup
 
     // ── Muatan ───────────────────────────────────────────────────────────
     static byte[] _muatan;
-    static Assembly _plugin;
 
+    // Rennovel.dll dibaca sekali: Supported menanyakannya untuk tiap baris setiap kali digambar.
     static byte[] Muatan()
     {
-      if (_muatan == null)
-        using (Stream s = typeof(Program).Assembly.GetManifestResourceStream(MUATAN))
-          if (s != null)
-          {
-            var ms = new MemoryStream();
-            s.CopyTo(ms);
-            _muatan = ms.ToArray();
-          }
+      if (_muatan == null) _muatan = Sumber(MUATAN);
       return _muatan;
     }
 
-    // Rennovel.dll dimuat hanya untuk dibaca (versi dan server MCP-nya); tidak ada kodenya
-    // yang dijalankan, jadi RevitAPI tidak dibutuhkan di sini.
-    static Assembly Plugin()
+    static byte[] Sumber(string nama)
     {
-      if (_plugin == null)
+      using (Stream s = typeof(Program).Assembly.GetManifestResourceStream(nama))
       {
-        byte[] b = Muatan();
-        if (b == null) throw new InvalidOperationException("Rennovel.dll tidak ikut di installer ini");
-        _plugin = Assembly.Load(b);
+        if (s == null) return null;
+        var ms = new MemoryStream();
+        s.CopyTo(ms);
+        return ms.ToArray();
       }
-      return _plugin;
-    }
-
-    // Versi yang dicatat di Installed apps harus sama persis dengan Util.VERSION milik DLL yang
-    // dipasang, karena add-in membandingkannya (Util.Basi).
-    static string Versi()
-    {
-      FieldInfo f = Plugin().GetType("Rennovel.Util", true)
-        .GetField("VERSION", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-      return (string)f.GetRawConstantValue();
     }
 
     // ── Pasang / copot per versi ─────────────────────────────────────────
@@ -271,7 +252,9 @@ namespace RennovelSetup
     {
       try
       {
-        string versi = Versi();
+        // Harus sama persis dengan Util.VERSION add-in, karena add-in membandingkannya
+        // (Util.Basi). VersiPlugin dibuat saat build dari Util.cs (RennovelSetup.csproj).
+        string versi = VersiPlugin.VERSION;
         string folder = FolderLokal();
         string salinan = Salinan();
         string ini = typeof(Program).Assembly.Location;
@@ -302,14 +285,8 @@ namespace RennovelSetup
     {
       try
       {
-        byte[] isi;
-        using (Stream s = Plugin().GetManifestResourceStream(MUATAN_MCP))
-        {
-          if (s == null) return "Server MCP: tidak ikut di plugin ini, dilewati";
-          var ms = new MemoryStream();
-          s.CopyTo(ms);
-          isi = ms.ToArray();
-        }
+        byte[] isi = Sumber(MUATAN_MCP);
+        if (isi == null) return "Server MCP: tidak ikut di installer ini, dilewati";
         string folder = Path.Combine(FolderLokal(), "mcp");
         string exe = Path.Combine(folder, "RennovelMcp.exe");
         // Dua salinan sama seperti CmdMcp.Server: RennovelMcpDesktop.exe khusus Claude Desktop,
