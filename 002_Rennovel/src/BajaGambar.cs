@@ -484,7 +484,7 @@ namespace Rennovel
                 var pt = new List<double>(); var lb = new List<double>();
                 var nm = new List<string>();
                 foreach (BajaMark mk in gruplbr) foreach (BajaItem it in mk.Anggota) { pt.Add(it.Panjang); lb.Add(it.Lebar); nm.Add(mk.Mark); }
-                HasilLembaran lp = BajaHitung.PilihLembaran(pt, lb, stokLbr, kerf);
+                RencanaPotong lp = BajaHitung.PilihLembaran(pt, lb, stokLbr, kerf);
                 // Each sheet is drawn 120 mm long; its height follows the same scale. Example:
                 // 2438 × 1219 gives a height of about 60 mm.
                 double skala = 120.0 / lp.Stok, bl2 = lp.StokLebar * skala;

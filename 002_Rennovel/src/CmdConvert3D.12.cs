@@ -7,7 +7,6 @@ using Autodesk.Revit.Attributes;
 
 namespace Rennovel
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdConvert3D : IExternalCommand
     {
         /// <summary>

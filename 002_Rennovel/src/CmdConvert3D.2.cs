@@ -732,7 +732,7 @@ namespace Rennovel
             // Garis luar benda di denah: garis acuan yang dibuat per item dibandingkan
             // dengan yang terbaca Revit dari elemennya.
             int iGl = GarisTerbaca(doc);
-            int iGlKe = _garisInst.Values.Sum();
+            int iGlKe = _garisInst.Sum(x => x.Value);
             if (_garisInst.Count > 0 && iGl == _garisInst.Count)
                 catatan.Add("[INFO] " + Lang.F("Garis luar dari atas: {0} garis acuan di {1} item, mengikuti siluet model dilihat dari atas. {2} dari {3} titik sudutnya ditempelkan ke titik atau tepi model terdekat, jadi tepi yang lurus tepat di tepi aslinya; di lengkungan garisnya meleset paling jauh sekitar {4} mm. Align dan Move di denah bisa menempel ke tepi itu; garisnya tidak tampil di view. Tepi yang dari atas tertutup benda lain - misalnya ujung bak di bawah mobil - tidak ikut.", iGlKe, _garisInst.Count, _garisTempel, _garisTitik, (_garisSel + _garisTol).ToString("0", CultureInfo.InvariantCulture)));
             if (_garisInst.Count > 0 && iGl < _garisInst.Count)

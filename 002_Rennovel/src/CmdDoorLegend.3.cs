@@ -6,7 +6,6 @@ using System.Collections.Generic;
 namespace Rennovel
 {
     /// <summary>Legenda HAN dari jenis pintu yang memakai tanda, yang benar‑benar terpasang di gambar.</summary>
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdDoorLegend : IExternalCommand
     {
         /// <summary>Salin elemen tanpa dialog "Duplicate Types" yang menggantung perintah (nilai templat dipertahankan).</summary>

@@ -316,7 +316,7 @@ namespace Rennovel
 
                         // For a linked room the level shown is the plan's level, because the
                         // room's own level lives in the linked model.
-                        string lvl = _tf.ContainsKey(rm) ? planPick.GenLevel.Name : Util.LevelName(rm.Id, doc);
+                        string lvl = _tf.ContainsKey(rm) ? planPick.GenLevel.Name : Util.LevelName(rm, doc);
                         for (int i = 0; i < made.Count; i++)
                         {
                             ownerRoom.Add(RoomName(rm));

@@ -539,11 +539,11 @@ public class CmdSheetOrder : IExternalCommand {
         };
 
         var bawah=new Panel(); bawah.Dock=DockStyle.Bottom; bawah.Height=70; bawah.BackColor=Ui.BG;
-        var nAtas=Ui.MakeButton("Naik",false), nBawah=Ui.MakeButton("Turun",false), nSisip=Ui.MakeButton("Sisipkan",false);
+        Button nAtas=Ui.MakeButton("Naik",false), nBawah=Ui.MakeButton("Turun",false), nSisip=Ui.MakeButton("Sisipkan",false);
         Ui.LeftBar(bawah,nAtas,nBawah,nSisip);
         var kanan=new FlowLayoutPanel(); kanan.Dock=DockStyle.Right; kanan.FlowDirection=FlowDirection.RightToLeft;
         kanan.WrapContents=false; kanan.AutoSize=true; kanan.AutoSizeMode=AutoSizeMode.GrowAndShrink; kanan.BackColor=Ui.BG; kanan.Padding=new Padding(0,12,22,0);
-        var bTerapkan=Ui.MakeButton("Terapkan",true), bTutup=Ui.MakeButton("Tutup",false);
+        Button bTerapkan=Ui.MakeButton("Terapkan",true), bTutup=Ui.MakeButton("Tutup",false);
         var bKembali=Ui.MakeButton("Kembali",false);
         Ui.SizePill(bTerapkan); Ui.SizePill(bTutup); Ui.SizePill(bKembali);
         bTerapkan.Margin=new Padding(10,0,0,0);

@@ -517,8 +517,8 @@ namespace Rennovel
             ForeColor = Theme.Fg;
             DoubleBuffered = true;
             Size = new System.Drawing.Size(260, 60);
-            _teks = Theme.Teks;
-            _tebal = Theme.Tebal;
+            _teks = (System.Drawing.Font)Theme.Teks.Clone();
+            _tebal = (System.Drawing.Font)Theme.Tebal.Clone();
             _ikut = new System.Windows.Forms.Timer();
             // Every 30 ms the tip follows the cursor and also ends the click flash. The position
             // is only reassigned when it actually changed.

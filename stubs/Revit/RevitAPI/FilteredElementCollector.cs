@@ -31,6 +31,8 @@ namespace Autodesk.Revit.DB
             if (v == null) throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
             _dok = document;
             _sumber = document.Semua.Where(e => v.Menampilkan(e));
+            // Seperti Revit: kolektor tampilan sudah tersaring oleh visibilitas view, jadi boleh diiterasi langsung.
+            _gabungan = true;
         }
 
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)

@@ -64,7 +64,7 @@ namespace Autodesk.Revit.DB
         {
             byte[] isi = File.ReadAllBytes(path);
             using (var ms = new MemoryStream(isi)) using (new Bitmap(ms)) { }
-            return doc.Tambah(new ImageType { _gambar = isi, _nama = Path.GetFileName(path) });
+            return doc.Tambah(new ImageType { _gambar = isi, _nama = System.IO.Path.GetFileName(path) });
         }
     }
 }

@@ -265,6 +265,7 @@ namespace Autodesk.Revit.DB
                     return v is double ? SatuanProyek.Tulis((double)v, _d.Spec) : null;
                 case StorageType.Integer:
                     if (!(v is int)) return null;
+                    { string label = _el.LabelBilangan(_d, (int)v); if (label != null) return label; }
                     if (_d.Spec == SpecTypeId.Boolean.YesNo) return (int)v != 0 ? "Yes" : "No";
                     return ((int)v).ToString(CultureInfo.InvariantCulture);
                 case StorageType.String:

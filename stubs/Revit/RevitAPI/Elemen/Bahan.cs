@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
             if (IsFamilyDocument)
             {
                 SetPemilikKeluarga(Tambah(new Family { _nama = "" }));
+                PastikanParamPotong();
                 return;
             }
             Material beton = Material.Buat(this, "Concrete", new Color(192, 192, 192), "Concrete");
@@ -137,6 +138,7 @@ namespace Autodesk.Revit.DB
             _isi.TipeBaku[(int)ElementTypeGroup.RoofType] = atap.Id;
 
             Tambah(new ToposolidType { _nama = "Toposolid - 1000mm", _susunan = CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 1000 * MM, tanah.Id) });
+            IsiAwalMep();
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
     {
         internal XYZ _gelembung, _bebas, _potong;
 
-        internal ReferencePlane() { }
+        internal ReferencePlane() { Deklarasi(BuiltInParameter.ELEM_REFERENCE_NAME, StorageType.Integer, SpecTypeId.Int.Integer, (int)FamilyInstanceReferenceType.WeakReference); }
 
         public XYZ BubbleEnd { get { return _gelembung; } }
         public XYZ FreeEnd { get { return _bebas; } }
@@ -79,7 +79,7 @@ namespace Autodesk.Revit.DB
         internal bool _padat = true;
         internal bool _tampak = true;
 
-        internal GenericForm() { }
+        internal GenericForm() { Deklarasi(BuiltInParameter.MATERIAL_ID_PARAM, StorageType.ElementId, SpecTypeId.Reference.Material, ElementId.InvalidElementId); }
 
         public bool IsSolid
         {

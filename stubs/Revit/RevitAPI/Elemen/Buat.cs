@@ -219,7 +219,7 @@ namespace Autodesk.Revit.Creation
                 Bangun.Pindah(atas, Bangun.Bingkai(d1.Origin, d1.BasisX, n))[0]
             };
             Solid s = GeometryCreationUtilities.CreateSweptBlendGeometry(path, new List<double> { path.GetEndParameter(0), path.GetEndParameter(1) }, profil, null);
-            return GenericForm.Buat(_dok, new SweptBlend(), isSolid, s);
+            return GenericForm.Buat(_dok, new SweptBlend { _profilBawah = profil[0], _profilAtas = profil[1] }, isSolid, s);
         }
 
         /// <summary>Loft bentuk konseptual: tiap ReferenceArray = satu penampang (rujukan kurva model).</summary>
@@ -319,6 +319,7 @@ namespace Autodesk.Revit.Creation
             fi._lokasi = new LocationPoint(titik, putar);
             fi._indukId = host == null ? ElementId.InvalidElementId : host.Id;
             fi._levelId = level == null ? ElementId.InvalidElementId : level.Id;
+            if (f != null && f.FamilyPlacementType == FamilyPlacementType.TwoLevelsBased) fi.DeklarasiKolom(dok, level);
             return dok.Tambah(fi);
         }
     }

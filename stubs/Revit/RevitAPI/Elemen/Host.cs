@@ -450,6 +450,7 @@ namespace Autodesk.Revit.DB
             var hasil = new List<Solid>();
             double w = Tebal;
             if (w <= 0 || _lokasi == null) return hasil;
+            if (_profil != null) { Solid sp = SolidProfil(); if (sp != null) hasil.Add(sp); return hasil; }
             Curve c = Kurva;
             List<Curve> loop = Pita(c, w / 2);
             Solid s = Tegak(new List<List<Curve>> { loop }, Dasar, Tinggi);

@@ -69,6 +69,7 @@ namespace Autodesk.Revit.DB
             s.Deklarasi(BuiltInParameter.ALL_MODEL_TYPE_MARK, StorageType.String, SpecTypeId.String.Text, "");
             s.Deklarasi(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, StorageType.String, SpecTypeId.String.Text, "");
             s.Deklarasi(BuiltInParameter.ALL_MODEL_DESCRIPTION, StorageType.String, SpecTypeId.String.Text, "");
+            s.Deklarasi(BuiltInParameter.KEYNOTE_PARAM, StorageType.String, SpecTypeId.String.Text, "");
         }
 
         /// <summary>Isi dokumen family sebagai berkas stand-in (untuk disimpan di Family proyek).</summary>
@@ -124,6 +125,7 @@ namespace Autodesk.Revit.DB
             f._berkas = Berkas(sumber);
             f._padat = padat;
             f._rongga = rongga;
+            target.MuatSubkategori(sumber);
             f._paramInstance = data.Param.Where(d => data.Instance.Contains(d.Nama)).ToList();
             f._nilaiInstance = new Dictionary<string, object>();
             TipeKeluarga kini = data.Kini >= 0 && data.Kini < data.Tipe.Count ? data.Tipe[data.Kini] : data.Tipe.FirstOrDefault();

@@ -569,7 +569,7 @@ namespace Autodesk.Revit.DB
                     if (o == TessellatedShapeBuilderOutcome.Nothing) o = TessellatedShapeBuilderOutcome.Mesh;
                 }
             }
-            hasil = new TessellatedShapeBuilderResult(o, isi);
+            hasil = new TessellatedShapeBuilderResult(o, isi) { _himpunan = himpunan.Select(h => h.Value.ToList()).ToList() };
         }
 
         public TessellatedShapeBuilderResult GetBuildResult()

@@ -391,7 +391,7 @@ namespace Autodesk.Revit.DB
         internal override GeometryObject GeoUbah(Transform t)
         {
             bool balik = t.Determinant < 0;
-            return new Mesh(Segi().Select(s => balik ? new[] { t.OfPoint(s[0]), t.OfPoint(s[2]), t.OfPoint(s[1]) } : s.Select(t.OfPoint).ToArray())) { MaterialElementId = MaterialElementId };
+            return new Mesh(Segi().Select(s => balik ? new[] { t.OfPoint(s[0]), t.OfPoint(s[2]), t.OfPoint(s[1]) } : s.Select(t.OfPoint).ToArray())) { MaterialElementId = MaterialElementId, GraphicsStyleId = GraphicsStyleId };
         }
     }
 

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
         public bool IsHidden { get { return _sembunyi; } set { Ubah(); _sembunyi = value; } }
     }
 
-    /// <summary>Filter schedule (dibuat add-in lewat refleksi; baris badan tidak disaring di stand-in ini).</summary>
+    /// <summary>Filter schedule: baris badan hanya elemen yang lolos semua filter (nilai dan pembanding, Isu8Jadwal.cs).</summary>
     [Serializable]
     public partial class ScheduleFilter : APIObject
     {
@@ -254,6 +254,7 @@ namespace Autodesk.Revit.DB
             List<ScheduleField> kolom = d._field.Where(f => !f._sembunyi).ToList();
             IEnumerable<Element> el = ElemenKategori();
             if (d.IsFilteredBySheet) el = el.Where(PadaSheet);
+            el = el.Where(LolosFilter);
             List<Element> lolos = el.ToList();
             // urutan: field urut, lalu id
             IOrderedEnumerable<Element> urut = lolos.OrderBy(e => 0);
@@ -277,9 +278,9 @@ namespace Autodesk.Revit.DB
                 for (int k = 0; k < kolom.Count; k++)
                     if (kolom[k]._jenis == ScheduleFieldType.Count) isi[i][k] = jumlah[i].ToString(CultureInfo.InvariantCulture);
             List<List<string>> badan = new List<List<string>>();
-            badan.Add(kolom.Select(f => { f._pemilik = this; return f.ColumnHeading; }).ToList());
+            if (d.ShowHeaders) badan.Add(kolom.Select(f => { f._pemilik = this; return f.ColumnHeading; }).ToList());
             badan.AddRange(isi);
-            List<List<string>> kepala = new List<List<string>> { new List<string> { Name } };
+            List<List<string>> kepala = d.ShowTitle ? new List<List<string>> { new List<string> { Name } } : new List<List<string>>();
             return new[] { kepala, badan };
         }
 

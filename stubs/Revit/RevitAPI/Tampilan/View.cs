@@ -207,12 +207,12 @@ namespace Autodesk.Revit.DB
             return new BoundingBoxXYZ { Min = b.Min, Max = b.Max, Transform = b.Transform, Enabled = b.Enabled };
         }
 
-        /// <summary>Batas view di kertas (kaki kertas): crop box dibagi skala.</summary>
+        /// <summary>Batas view di kertas (kaki kertas): crop box dibagi skala; tanpa crop box, luas isi miliknya.</summary>
         public BoundingBoxUV Outline
         {
             get
             {
-                if (_crop == null) return new BoundingBoxUV(0, 0, 0, 0);
+                if (_crop == null) return BatasIsi();
                 double s = _skala;
                 return new BoundingBoxUV(_crop.Min.X / s, _crop.Min.Y / s, _crop.Max.X / s, _crop.Max.Y / s);
             }
@@ -303,6 +303,7 @@ namespace Autodesk.Revit.DB
         internal bool Menampilkan(Element e)
         {
             if (e == null || e is View || e is ElementType || e == this) return false;
+            if (this is ViewSchedule) return ((ViewSchedule)this).Memuat(e);
             if (_sembunyi.Contains(e.Id.Value) || !LolosSementara(e.Id.Value) || _kategoriSembunyi.Contains(e._kategoriId.Value)) return false;
             if (e.OwnerViewId != ElementId.InvalidElementId) return e.OwnerViewId == Id;
             if (!TampilkanModel || !KategoriModel(e)) return false;
@@ -703,6 +704,7 @@ namespace Autodesk.Revit.DB
             if (kop != null)
             {
                 // kop ditaruh di sudut kiri bawah sheet; ukuran kertas dari parameter kopnya bila ada
+                kop.Activate();   // seperti Revit: tipe kop yang belum aktif diaktifkan oleh ViewSheet.Create
                 document.Create.NewFamilyInstance(XYZ.Zero, kop, s);
                 Parameter lebar = kop.get_Parameter(BuiltInParameter.SHEET_WIDTH), tinggi = kop.get_Parameter(BuiltInParameter.SHEET_HEIGHT);
                 if (lebar != null && lebar.AsDouble() > 0) s._lebar = lebar.AsDouble();
