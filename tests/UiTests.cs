@@ -39,10 +39,11 @@ namespace Rennovel.Tests
                 byte[] tersimpan = File.ReadAllBytes(Theme.Berkas);
 
                 // Dialog berikutnya membuka pilihan yang tersimpan; dikembalikan ke gelap + Indonesia.
+                string terang = Lang.Coba(TERANG);
                 p = new Pengemudi();
                 p.Dialog(Lang.T("Tampilan Jendela")).Isi("mode", Lang.Coba(GELAP)).Isi("lang", "Bahasa Indonesia").Klik(Lang.T("Lanjut"));
                 Assert.Equal(Result.Succeeded, Jalan(p, s, new CmdTheme()));
-                Assert.Equal(Lang.Coba(TERANG), p.Terlihat[0].Isian["mode"]);
+                Assert.Equal(terang, p.Terlihat[0].Isian["mode"]);
                 Assert.Equal("English", p.Terlihat[0].Isian["lang"]);
                 Assert.True(Theme.Dark);
                 Assert.Equal(0, Theme.Bahasa);
