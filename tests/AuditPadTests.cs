@@ -119,13 +119,9 @@ namespace Rennovel.Tests
         public void CmdPadMaker_GalianMengikutiPenggali()
         {
             Langganan.Aktifkan();
-            string templat = Path.Combine(Path.GetTempPath(), "rennovel-templat-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(templat);
-            File.WriteAllText(Path.Combine(templat, "Metric Generic Model.rft"), "");
             using (var s = new Sesi())
             {
                 MulaiAddIn(s);
-                s.App.Application.FamilyTemplatePath = templat;
                 Floor lantai = null, penggali = null;
                 s.Ubah(d =>
                 {

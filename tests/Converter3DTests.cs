@@ -48,27 +48,6 @@ namespace Rennovel.Tests
             return berkas;
         }
 
-        // Templat Generic Model seperti bawaan Revit: level acuan dengan denahnya (berkas stand-in).
-        static string TulisTemplat(Autodesk.Revit.ApplicationServices.Application app, string folder)
-        {
-            string kosong = Path.Combine(folder, "kosong.rft"), templat = Path.Combine(folder, "templat");
-            File.WriteAllText(kosong, "");
-            Directory.CreateDirectory(templat);
-            Document fd = app.NewFamilyDocument(kosong);
-            using (var t = new Transaction(fd, "templat"))
-            {
-                t.Start();
-                // Level.Create menolak dokumen family; level templat dibuat lewat pembuat stand-in.
-                Level lv = Level.Buat(fd, 0, "Ref. Level");
-                var denah = new FilteredElementCollector(fd).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.FloorPlan);
-                ViewPlan.Create(fd, denah.Id, lv.Id).Name = "Ref. Level";
-                t.Commit();
-            }
-            fd.SaveAs(Path.Combine(templat, "Metric Generic Model.rft"));
-            fd.Close(false);
-            return templat;
-        }
-
         [Fact]
         public void CmdConvert3D_ImportJadiFamilyPerBenda()
         {
@@ -83,7 +62,6 @@ namespace Rennovel.Tests
             {
                 using (var s = new Sesi())
                 {
-                    s.App.Application.FamilyTemplatePath = TulisTemplat(s.App.Application, folder);
                     ElementId impor = s.Ubah(d =>
                     {
                         var tipe3D = new FilteredElementCollector(d).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()

@@ -103,6 +103,8 @@ namespace Rennovel.Tests
                 Assert.All(baris.Where(b => b[1] == "Regular"), b => Assert.Equal(new[] { "900", "1600", "1440000" }, new[] { b[2], b[4], b[5] }));
                 Assert.Equal(new[] { "1500", "500", "500", "500", "500", "500", "500" }, baris.Where(b => b[1] == "Regular").Select(b => b[7]).OrderBy(x => x));
                 Assert.All(baris.Where(b => b[1] != "Regular"), b => Assert.Equal(new[] { "1000", "10000", "0" }, new[] { b[2], b[4], b[7] }));
+                // Kolom profil: "<nama family> : <nama tipe>" dari tipe baluster dan post.
+                Assert.All(baris, b => Assert.Equal(b[1] == "Regular" ? baluster.Family.Name + " : " + baluster.Name : post.Family.Name + " : " + post.Name, b[3]));
 
                 // Ringkasan ditulis ke tiap railing; schedule-nya dibuat.
                 Assert.Equal(8, r[0].LookupParameter("Baluster Count").AsInteger());

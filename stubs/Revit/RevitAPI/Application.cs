@@ -48,7 +48,10 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionName { get { return "Autodesk Revit " + _tahun; } }
         public string Username { get { return Environment.UserName; } }
         public string DefaultProjectTemplate { get; internal set; } = "";
-        public string FamilyTemplatePath { get; internal set; } = "";
+        // templat family stand-in dikirim bersama RevitAPI.dll, seperti "Family Templates\English" di folder data Revit
+        // (CodeBase, bukan Location: salinan bayangan runner uji tidak membawa foldernya)
+        public string FamilyTemplatePath { get; } =
+            Path.Combine(Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath), "Family Templates", "English");
         public string SharedParametersFilename { get; set; } = "";
 
         public DocumentSet Documents

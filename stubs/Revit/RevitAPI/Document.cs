@@ -25,7 +25,8 @@
 //   partial void IsiAwalElemen() / IsiAwalTampilan()   Dipanggil (dalam Bebas) saat dokumen baru dibuat tanpa
 //                                 templat stand-in: stubelem mengisi tipe-tipe bawaan, stubgeo mengisi tampilan.
 //                                 Lebih dulu dibuat di sini: subkategori garis (Thin/Medium/Wide/Hidden Lines) dan,
-//                                 untuk proyek, "Level 1" (0), "Level 2" (4000 mm) dan ProjectInfo.
+//                                 untuk proyek, "Level 1" (0), "Level 2" (4000 mm) dan ProjectInfo; untuk family
+//                                 berkategori model, level "Ref. Level" (0).
 //   static Document Baca(string path, Application app)   Membuka berkas stand-in (dipakai LoadFamily, link, dsb.).
 //   KategoriKeluarga / SetPemilikKeluarga(Family)   Dokumen family: kategori dari templat; stubelem membuat Family
 //                                 pemilik di IsiAwalElemen dan mendaftarkannya (OwnerFamily membacanya).
@@ -489,6 +490,9 @@ namespace Autodesk.Revit.DB
                     Tambah(new ProjectInfo());
                     BuatFasa();
                 }
+                // templat family model (mis. Generic Model) memuat level acuan "Ref. Level"
+                else if (_isi.Kategori[KategoriKeluarga.Value].CategoryType == CategoryType.Model)
+                    Level.Buat(this, 0.0, "Ref. Level");
                 Category garis = _isi.Kategori[(long)BuiltInCategory.OST_Lines];
                 foreach (string n in new[] { "Thin Lines", "Medium Lines", "Wide Lines", "Hidden Lines" })
                     SubkategoriBaru(garis, n);

@@ -14,7 +14,8 @@
 //   e.SetNilaiParam(BuiltInParameter, object) / (string, object)   menulis nilai simpanan langsung (tanpa
 //        pemeriksaan; untuk pembuat elemen dan metode stand-in sesudah doc.Ubah(e)).
 // Parameter yang ada pada setiap elemen tanpa deklarasi: ELEM_TYPE_PARAM dan ELEM_FAMILY_AND_TYPE_PARAM (elemen
-// bertipe), SYMBOL_NAME_PARAM dan ALL_MODEL_TYPE_NAME (ElementType: namanya).
+// bertipe), SYMBOL_NAME_PARAM dan ALL_MODEL_TYPE_NAME (ElementType: namanya), ALL_MODEL_FAMILY_NAME (ElementType:
+// nama family-nya).
 // Parameter proyek/bersama yang diikat lewat doc.ParameterBindings muncul pada elemen sekategori (InstanceBinding:
 // bukan tipe, TypeBinding: tipe) dan nilainya juga disimpan di elemen.
 // Parameter.Set memanggil doc.Ubah(elemen) (transaksi wajib) dan menolak parameter hanya-baca.
@@ -65,6 +66,7 @@ namespace Autodesk.Revit.DB
         private static readonly DefParam PKeluargaTipe = new DefParam { Bawaan = BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, Nama = "Family and Type", Simpan = StorageType.ElementId, Turunan = true };
         private static readonly DefParam PNamaTipe = new DefParam { Bawaan = BuiltInParameter.SYMBOL_NAME_PARAM, Nama = "Type Name", Simpan = StorageType.String, Spec = SpecTypeId.String.Text, Turunan = true };
         private static readonly DefParam PNamaTipe2 = new DefParam { Bawaan = BuiltInParameter.ALL_MODEL_TYPE_NAME, Nama = "Type Name", Simpan = StorageType.String, Spec = SpecTypeId.String.Text, Turunan = true, HanyaBaca = true };
+        private static readonly DefParam PNamaKeluarga = new DefParam { Bawaan = BuiltInParameter.ALL_MODEL_FAMILY_NAME, Nama = "Family Name", Simpan = StorageType.String, Spec = SpecTypeId.String.Text, Turunan = true, HanyaBaca = true };
 
         internal DefParam Deklarasi(BuiltInParameter bip, StorageType st, ForgeTypeId spec, object awal = null, bool hanyaBaca = false)
         {
@@ -115,6 +117,8 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.SYMBOL_NAME_PARAM:
                 case BuiltInParameter.ALL_MODEL_TYPE_NAME:
                     return Name;
+                case BuiltInParameter.ALL_MODEL_FAMILY_NAME:
+                    return (this as ElementType)?.FamilyName;
             }
             return null;
         }
@@ -137,7 +141,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Semua definisi parameter elemen: bawaan umum, yang dideklarasikan, lalu yang diikat ke kategorinya.</summary>
         internal IEnumerable<DefParam> SemuaDef()
         {
-            if (this is ElementType) { yield return PNamaTipe; yield return PNamaTipe2; }
+            if (this is ElementType) { yield return PNamaTipe; yield return PNamaTipe2; yield return PNamaKeluarga; }
             else if (GetTypeId() != ElementId.InvalidElementId) { yield return PTipe; yield return PKeluargaTipe; }
             foreach (DefParam d in _defParam) yield return d;
             if (_dok == null || _kategoriId == ElementId.InvalidElementId) yield break;

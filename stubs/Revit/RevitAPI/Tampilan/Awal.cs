@@ -37,7 +37,6 @@ namespace Autodesk.Revit.DB
             SetDefaultElementTypeId(ElementTypeGroup.DimensionType, Tambah(new DimensionType("Linear - 2.5mm Arial")).Id);
             SetDefaultElementTypeId(ElementTypeGroup.FilledRegionType, Tambah(new FilledRegionType("Solid Black", padat.Id)).Id);
 
-            if (IsFamilyDocument) return;
             View pertama = null;
             foreach (Level lv in Semua.OfType<Level>().OrderBy(x => x.ProjectElevation).ToList())
             {
