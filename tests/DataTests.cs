@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Rennovel.Tests
 {
-    // Penomoran dan data (isu 7): perintah lewat Gerbang dengan akun uji berlangganan, dialognya
+    // Penomoran dan data: perintah lewat Gerbang dengan akun uji berlangganan, dialognya
     // dijawab Pengemudi, hasilnya dibaca kembali dari model atau dari berkas yang ditulis.
     public class DataTests
     {

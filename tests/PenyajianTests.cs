@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Rennovel.Tests
 {
-    // Perintah penyajian (isu 8): lewat Gerbang dengan akun uji berlangganan, dialog dijawab Pengemudi, hasilnya
+    // Perintah penyajian: lewat Gerbang dengan akun uji berlangganan, dialog dijawab Pengemudi, hasilnya
     // (view, sheet, schedule, tag, teks, mark) dibaca kembali dari model stand-in yang dibuat uji sendiri.
     public class PenyajianTests
     {

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
         public bool IsHidden { get { return _sembunyi; } set { Ubah(); _sembunyi = value; } }
     }
 
-    /// <summary>Filter schedule: baris badan hanya elemen yang lolos semua filter (nilai dan pembanding, Isu8Jadwal.cs).</summary>
+    /// <summary>Filter schedule: baris badan hanya elemen yang lolos semua filter (nilai dan pembanding, JadwalFilter.cs).</summary>
     [Serializable]
     public partial class ScheduleFilter : APIObject
     {
