@@ -67,6 +67,9 @@ namespace Rennovel.Tests
                 FamilySymbol post = Kotak(s, BuiltInCategory.OST_StairsRailingBaluster, 100, 1000);
                 List<Railing> r = s.Ubah(d =>
                 {
+                    // nama tipe berbeda dari nama family, supaya kolom profil membedakan keduanya
+                    baluster.Name = "40 x 40";
+                    post.Name = "100 x 100";
                     RailingType rt = RailingType.Buat(d, "900mm");
                     BalusterPattern pola = rt.BalusterPlacement.BalusterPattern;
                     pola.PatternLength = 1000 * MM;
