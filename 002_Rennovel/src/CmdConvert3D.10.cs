@@ -30,7 +30,7 @@ namespace Rennovel
                         b.AddFace(new TessellatedFace(GelangXyz(raut), mat ?? ElementId.InvalidElementId));
                         masuk++;
                     }
-                    catch { return null; }
+                    catch { }
                 }
                 // Nothing was added, so there is no face set worth closing or building.
                 if (masuk == 0) return null;
