@@ -286,7 +286,7 @@ namespace Rennovel
             // y are the component's own centre.
             if (i == 0) { x = hjLeft + c.Lm[0] + c.Rw[0]/2;                 y = hjTop - c.Tm[0] - c.Rh[0]/2; }
             else if (i == 1) { x = hjLeft + w0 + gap + c.Lm[1] + c.Rw[1]/2; y = hjTop - c.Tm[1] - c.Rh[1]/2; }
-            else { x = hjLeft + c.Lm[0] + c.Rw[0]/2;                        y = hjTop - hRow - gap - c.Tm[2] - c.Rh[2]/2; }
+            else { x = hjLeft + w0/2 - c.Ws[2]/2 + c.Lm[2] + c.Rw[2]/2;     y = hjTop - hRow - gap - c.Tm[2] - c.Rh[2]/2; }
             w = c.Rw[i]; h = c.Rh[i];
             // False for a component with no real size. The caller still uses the returned centre.
             return w > 0 && h > 0;
