@@ -1292,7 +1292,7 @@ namespace Rennovel
                 {
                     double[] s = box[members[k]];
                     // For the bottom and top sides the U and V pairs are swapped, so every group
-                    // is spaced along its first pair. alongU records which axis to apply the shift
+                    // is spaced along its second pair. alongU records which axis to apply the shift
                     // to afterwards.
                     r[k] = horiz ? new double[] { s[2], s[3], s[0], s[1] } : new double[] { s[0], s[1], s[2], s[3] };
                 }
