@@ -237,6 +237,15 @@ namespace Rennovel.Tests
                     Assert.Equal(CmdKolomPraktis.TANDA, x.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
                 });
                 Assert.Contains(p.Terlihat.Last().Baris, b => b[2] == "3" && b[1] == "4000");
+
+                // Jalan ulang hanya di dinding 4 m yang terpilih: yang ditimpa hanya kolom di dinding itu.
+                s.Pilih(w[1].Id);
+                p = new Pengemudi();
+                p.Dialog("Kolom Praktis").Klik("Lanjut");
+                p.Dialog("Kolom Praktis").Klik("Tutup");
+                Assert.Equal(Result.Succeeded, p.Jalankan(() => s.Klik(new CmdKolomPraktis())));
+                Assert.Equal(8, new FilteredElementCollector(s.Doc).OfClass(typeof(FamilyInstance)).GetElementCount());
+                Assert.Contains("3 kolom jalan sebelumnya ditimpa", p.Terlihat.Last().SemuaTeks);
             }
         }
 

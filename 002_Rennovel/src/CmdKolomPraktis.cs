@@ -177,7 +177,7 @@ namespace Rennovel
 
                     // Old marked columns are swept before any new ones are placed. Otherwise the
                     // new columns, which carry the same marker, would be deleted in the same run.
-                    if (timpa) ditimpa = Sapu(doc, log);
+                    if (timpa) ditimpa = Sapu(doc, (pilihLevel == null && !hanyaTerpilih) ? null : dinding, tol, log);
 
                     // The type must be active before NewFamilyInstance can use it, and the
                     // regenerate is needed for that. Any failure here is ignored, and placement
@@ -604,7 +604,8 @@ namespace Rennovel
 
         // ------------------------------------------------------- pembedaan & sapu
 
-        private static int Sapu(Document doc, List<string> log)
+        // With walls given, only marked columns standing on those walls are deleted.
+        private static int Sapu(Document doc, List<Wall> dinding, double tol, List<string> log)
         {
             List<ElementId> ids = new List<ElementId>();
             try
@@ -618,7 +619,7 @@ namespace Rennovel
                     try { s = pc.AsString() ?? ""; } catch { }
                     // Only an exact marker match, ignoring surrounding spaces, is deleted. A
                     // column whose comment the user edited is kept.
-                    if (s.Trim() == TANDA) ids.Add(ex.Id);
+                    if (s.Trim() == TANDA && (dinding == null || DiDinding(doc, ex, dinding, tol))) ids.Add(ex.Id);
                 }
             }
             catch (Exception e)
@@ -644,6 +645,30 @@ namespace Rennovel
             }
             if (hapus > 0) log.Add("[INFO] " + hapus + " kolom praktis jalan sebelumnya ditimpa.");
             return hapus;
+        }
+
+        private static bool DiDinding(Document doc, Element ex, List<Wall> dinding, double tol)
+        {
+            try
+            {
+                LocationPoint lp = ex.Location as LocationPoint;
+                if (lp == null) return false;
+                XYZ p = lp.Point;
+                long lvId = Util.Eid(Id(ex, BuiltInParameter.FAMILY_BASE_LEVEL_PARAM));
+                foreach (Wall w in dinding)
+                {
+                    Level lw = Level0(doc, w);
+                    Curve cv = Kurva(w);
+                    if (lw == null || cv == null || Util.Eid(lw.Id) != lvId) continue;
+                    IntersectionResult ir = null;
+                    try { ir = cv.Project(new XYZ(p.X, p.Y, cv.GetEndPoint(0).Z)); } catch { }
+                    if (ir == null || ir.XYZPoint == null) continue;
+                    double dx = ir.XYZPoint.X - p.X, dy = ir.XYZPoint.Y - p.Y;
+                    if (Math.Sqrt(dx * dx + dy * dy) <= tol) return true;
+                }
+            }
+            catch { }
+            return false;
         }
 
         // ---------------------------------------------------------------- nama
