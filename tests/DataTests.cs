@@ -246,9 +246,9 @@ namespace Rennovel.Tests
                     pintu[0].Symbol.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK).Set("T1");
                     return JadwalPintu(d);
                 });
-                string berkas = LembarImpor("Jadwal Pintu.xlsx", new[] { "__ElementId", "Mark", "Comments", "RO:Type Mark", "Lantai Finish" },
-                    new object[] { pintu[0].Id.Value.ToString(), "P-1", null, "X9", "Granit" },
-                    new object[] { pintu[1].Id.Value.ToString(), "P-2", "baru", "X9", "Kayu" });
+                string berkas = LembarImpor("Jadwal Pintu.xlsx", new[] { "__ElementId", "Mark", "Comments", "RO:Type Mark", "Lantai Finish", "Elevation from Level" },
+                    new object[] { pintu[0].Id.Value.ToString(), "P-1", null, "X9", "Granit", "1,5" },
+                    new object[] { pintu[1].Id.Value.ToString(), "P-2", "baru", "X9", "Kayu", null });
                 var p = new Pengemudi();
                 Berkas(p, "Open", "Open", berkas);
                 p.Dialog("Import Schedule").Klik("Lanjut");
@@ -260,6 +260,8 @@ namespace Rennovel.Tests
                 Assert.Equal(new[] { "", "baru", "" }, pintu.Select(x => Nilai(x, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)));
                 Assert.Equal("T1", Nilai(pintu[0].Symbol, BuiltInParameter.ALL_MODEL_TYPE_MARK));
                 Assert.Equal(new[] { "Granit", "Kayu" }, pintu.Take(2).Select(x => x.LookupParameter("Lantai Finish").AsString()));
+                // koma tunggal adalah pemisah desimal: "1,5" mm, bukan 15 mm
+                Assert.Equal(1.5 / 304.8, pintu[0].get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM).AsDouble(), 9);
             }
         }
 

@@ -25,7 +25,7 @@ namespace Rennovel
             string s = Xlsx.Txt(v).Trim().Replace(" ", "");
             if (s.Length == 0) return null;
             long hasil;
-            if (long.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out hasil)) return hasil;
+            if (long.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out hasil)) return hasil;
             double bltan = ToNum(s) ?? (double)0;
             // Returns null when the text is not a number at all, so it is not mistaken for 0.
             if (ToNum(s) == null) return null;
@@ -42,10 +42,10 @@ namespace Rennovel
             string s = Xlsx.Txt(v).Trim();
             if (s.Length == 0) return null;
             double hasil;
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out hasil)) return hasil;
-            // Invariant culture is tried first, so "1,5" is read as 15 there before the current
-            // culture gets a turn.
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out hasil)) return hasil;
+            if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out hasil)) return hasil;
+            // Invariant culture is tried first; neither attempt accepts thousands separators, so
+            // "1,5" reaches the comma handling below.
+            if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out hasil)) return hasil;
             string t = s.Replace("\u00A0", "").Replace(" ", "");
             if (t.Contains(".") && t.Contains(","))
             {
