@@ -995,10 +995,11 @@ namespace Rennovel
             bool single = r1 < 0 || (r0 == r1 && c0 == c1);
             if (single) { r0 = g.CurrentCell.RowIndex; c0 = g.CurrentCell.ColumnIndex; r1 = r0 + h - 1; c1 = c0 + w - 1; }
 
+            int k = 0;                                  // urutan baris tampil, penunjuk baris tempelan
             for (int r = r0; r <= r1 && r < g.Rows.Count; r++)
             {
-                if (!g.Rows[r].Visible) continue;       // baris yang difilter tidak disentuh
-                string[] src = cells[(r - r0) % h];
+                if (!g.Rows[r].Visible) { if (single) r1++; continue; } // baris yang difilter tidak disentuh
+                string[] src = cells[k++ % h];
                 for (int c = c0; c <= c1 && c < g.Columns.Count; c++)
                 {
                     if (c <= 0 || c > cols.Count) continue;
