@@ -203,7 +203,7 @@ namespace RennovelSetup
     // ── Langkah bersama saat memasang ────────────────────────────────────
     // Converter 3D versi sebelumnya menyimpan berkas diagnosa di %LOCALAPPDATA%\Rennovel\jala
     // (nasib-benda-*.tsv, jala-N/hilang-N/berisik-N.txt: koordinat model pengguna dalam mm dan
-    // nama materialnya; CmdConvert3D.10.cs). Plugin ini menjanjikan log teknis tidak disimpan
+    // nama materialnya; CmdConvert3D.Jala.cs). Plugin ini menjanjikan log teknis tidak disimpan
     // di komputer pengguna (tooltip Cek Bug), jadi folder itu dihapus setiap kali memasang.
     public static string HapusLogRahasia()
     {
@@ -218,7 +218,7 @@ namespace RennovelSetup
     }
 
     // Jejak AI dari versi sebelumnya di %LOCALAPPDATA%\Rennovel\mcp: kode.log (kode C# yang
-    // dijalankan AI lewat MCP, dengan judul dokumen dan hasilnya; Konektor/Tools.3.cs) dan
+    // dijalankan AI lewat MCP, dengan judul dokumen dan hasilnya; Konektor/Tools.GeometriKode.cs) dan
     // *.old (server MCP lama yang disingkirkan CmdMcp.Tulis karena masih dipakai klien AI).
     // Pendaftaran di klien AI tidak disentuh: PasangMcp memperbaruinya, dan entri Claude yang
     // dibuat saklar add-in tetap berlaku.
