@@ -163,7 +163,7 @@ namespace Rennovel
             double jarakFeet = jarakMm / 304.8;
             // This is a distance in feet. It is used as the end and junction tolerance, as the
             // merge distance for nearby points, and as the minimum reach in Pecah.
-            double tol = 0.26246719160104987;
+            double tol = KolomName.TOL_MM / Util.FT_TO_MM;
             List<string[]> rekap = new List<string[]>();
             int dipasang = 0, ditimpa = 0, ditolak = 0;
 
