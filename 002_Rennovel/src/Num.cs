@@ -26,10 +26,10 @@ namespace Rennovel
             if (s.Length == 0) return null;
             long hasil;
             if (long.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out hasil)) return hasil;
-            double bltan = ToNum(s) ?? (double)0;
+            double angka = ToNum(s) ?? 0;
             // Returns null when the text is not a number at all, so it is not mistaken for 0.
             if (ToNum(s) == null) return null;
-            return (long)Math.Round(bltan);
+            return (long)Math.Round(angka);
         }
 
         public static double? ToNum(object v)
