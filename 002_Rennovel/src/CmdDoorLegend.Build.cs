@@ -377,9 +377,8 @@ namespace Rennovel
                         x += c.W;
                     }
                     // garis mendatar baris tabel selebar seluruh kartu baris ini
-                    double yy = y;
-                    List<double> batas = new List<double> { yy, yy - lo.TypeH, yy - lo.TypeH - tinggiGambar };
-                    for (int r = 1; r <= job.RowField.Length; r++) batas.Add(yy - lo.TypeH - tinggiGambar - r * lo.DataH);
+                    List<double> batas = new List<double> { y, y - lo.TypeH, y - lo.TypeH - tinggiGambar };
+                    for (int r = 1; r <= job.RowField.Length; r++) batas.Add(y - lo.TypeH - tinggiGambar - r * lo.DataH);
                     foreach (double gy in batas) Line(d, lg, job.Gs, S, 0, gy, x, gy);
                     y -= tinggiBand + GAP;
                 }

@@ -382,15 +382,15 @@ namespace Rennovel
             else if (j.DirCache.Count > 0)
             {
                 List<DirOpt> namedDirs = new List<DirOpt>();
-                int dirupek=0;
+                int lewat3D=0;
                 foreach (DirOpt o in j.DirCache)
                     if (o.Label.IndexOf("3d",StringComparison.OrdinalIgnoreCase)>=0)
-                           dirupek++;
+                           lewat3D++;
                     else namedDirs.Add(o);
                 // Options whose label contains "3d" are dropped before the named or kind-based
                 // choice below.
-                if (dirupek>0)
-                    log.Add("[INFO] "+dirupek+" arah pandang isometrik 3D dilewati - gambar"+
+                if (lewat3D>0)
+                    log.Add("[INFO] "+lewat3D+" arah pandang isometrik 3D dilewati - gambar"+
                             " kerja memakai tampak dan denah, bukan isometrik.");
                 bool hasName=false;
                 foreach (DirOpt o in namedDirs) if (o.Label.Length>0) { hasName=true; break; }
@@ -432,18 +432,18 @@ namespace Rennovel
             // every seed is copied as-is and sorted by its own shape.
             if (stopList.Count>=2)
             {
-                string arakt = "";
-                foreach (DirOpt o in stopList) arakt += (arakt.Length>0 ? ", " : "")+o.Name;
-                log.Add("[INFO] Tiap kartu memuat " + stopList.Count + " gambar dari SATU komponen contoh: " + arakt + ".");
+                string daftarArah = "";
+                foreach (DirOpt o in stopList) daftarArah += (daftarArah.Length>0 ? ", " : "")+o.Name;
+                log.Add("[INFO] Tiap kartu memuat " + stopList.Count + " gambar dari SATU komponen contoh: " + daftarArah + ".");
             }
             else
             {
-                // Clearing stopList makes pilihKhasis false below, so the later loop indexes picks
+                // Clearing stopList makes pakaiArah false below, so the later loop indexes picks
                 // and kinds instead.
                 stopList.Clear();
-                List<Element> sedangs = new List<Element>();
+                List<Element> sedang = new List<Element>();
                 List<Element> ramping = new List<Element>();
-                List<Element> coba = new List<Element>();
+                List<Element> persegi = new List<Element>();
                 foreach (Element se in seeds)
                 {
                     BoundingBoxXYZ bb=null;
@@ -455,16 +455,16 @@ namespace Rennovel
                     // 900 x 900 plan gives 1.0, so "denah". A missing box or a zero height counts
                     // as 1, so "denah".
                     double ar=bbH>1e-9 ? bbW/bbH : 1;
-                    if (ar>=0.8) coba.Add(se);
+                    if (ar>=0.8) persegi.Add(se);
                     else if (ar<=0.25) ramping.Add(se);
-                    else sedangs.Add(se);
+                    else sedang.Add(se);
                 }
-                picks.AddRange(sedangs);
+                picks.AddRange(sedang);
                 picks.AddRange(ramping);
-                picks.AddRange(coba);
-                foreach (Element _ in sedangs) kinds.Add("tampak");
+                picks.AddRange(persegi);
+                foreach (Element _ in sedang) kinds.Add("tampak");
                 foreach (Element _ in ramping) kinds.Add("samping");
-                foreach (Element _ in coba) kinds.Add("denah");
+                foreach (Element _ in persegi) kinds.Add("denah");
                 // At most three components are kept, because Bounds and CompBox lay out only slots
                 // 0, 1 and 2.
                 if (picks.Count>3) { picks=picks.GetRange(0,3); kinds=kinds.GetRange(0,3); }
@@ -474,38 +474,38 @@ namespace Rennovel
             // With directions, the first seed is the only original kept. Without them, every
             // picked seed is kept. All other seeds are deleted, walking backwards so removals do
             // not disturb the indices still to visit.
-            bool pilihKhasis=stopList.Count>=2;
-            int bandWayHis=pilihKhasis ? stopList.Count : picks.Count;
-            List<Element> asliHis=new List<Element>();
-            if (pilihKhasis) asliHis.Add(seeds[0]); else asliHis.AddRange(picks);
+            bool pakaiArah=stopList.Count>=2;
+            int jumlahSlot=pakaiArah ? stopList.Count : picks.Count;
+            List<Element> dipertahankan=new List<Element>();
+            if (pakaiArah) dipertahankan.Add(seeds[0]); else dipertahankan.AddRange(picks);
             for (int s=seeds.Count-1;s>=0;s--)
             {
                 bool simpan=false;
-                foreach (Element o in asliHis) if (o.Id==seeds[s].Id) { simpan=true; break; }
+                foreach (Element o in dipertahankan) if (o.Id==seeds[s].Id) { simpan=true; break; }
                 if (!simpan) { try { doc.Delete(seeds[s].Id); } catch { } }
             }
             doc.Regenerate();
             // Math.Max keeps the array non-empty when there are no picks, so the flag array is
             // always valid.
-            bool[] pakai = new bool[Math.Max(1,bandWayHis)];
+            bool[] pakai = new bool[Math.Max(1,jumlahSlot)];
             int nv = 0; // anak yang benar-benar jatuh ke sebuah kartu
             foreach (List<Card> band in bands)
                 foreach (Card c in band)
                 {
                     ElementType want = c.G.Type;
-                    double textW = DoorWmm(want);
-                    for (int kti=0;kti<bandWayHis;kti++)
+                    double lebarPintuMm = DoorWmm(want);
+                    for (int slot=0;slot<jumlahSlot;slot++)
                     {
-                        Element pick=pilihKhasis ? seeds[0] : picks[kti];
+                        Element pick=pakaiArah ? seeds[0] : picks[slot];
                         Element live;
                         // Each original seed is used once, for the first card that needs it. In
                         // direction mode only slot 0 may take the original, so the other
                         // directions of that card are always copies.
-                        if (!pakai[kti] && (!pilihKhasis || kti==0))
+                        if (!pakai[slot] && (!pakaiArah || slot==0))
                         {
                             // komponen contoh sendiri dipakai satu kali
                             live=pick;
-                            pakai[kti]=true;
+                            pakai[slot]=true;
                         }
                         else
                         {
@@ -535,19 +535,19 @@ namespace Rennovel
                         }
                         // A failed direction write is only recorded. The component stays on the
                         // card, showing whatever direction it already had.
-                        if (pilihKhasis && !DirSet(live, stopList[kti]) && firstWhy == null)
-                            firstWhy="arah pandang '"+stopList[kti].Name+"' tidak dapat ditulis";
+                        if (pakaiArah && !DirSet(live, stopList[slot]) && firstWhy == null)
+                            firstWhy="arah pandang '"+stopList[slot].Name+"' tidak dapat ditulis";
                         // Panjang host = lebar pintu + HOST_EXTRA
-                        if (textW > 0)
+                        if (lebarPintuMm > 0)
                         {
                             Parameter pw = live.get_Parameter(BuiltInParameter.LEGEND_COMPONENT_LENGTH);
                             // The length is written in internal units. A 900 mm door gives (900 +
                             // HOST_EXTRA) * MM. A failed write is ignored.
-                            if (pw != null && !pw.IsReadOnly) { try { pw.Set((textW + HOST_EXTRA) * MM); } catch {} }
+                            if (pw != null && !pw.IsReadOnly) { try { pw.Set((lebarPintuMm + HOST_EXTRA) * MM); } catch {} }
                         }
                         // Comps and Kinds are appended together, so index i in one always matches
                         // index i in the other.
-                        c.Comps.Add(live); c.Kinds.Add(pilihKhasis ? KindOf(stopList[kti]) : kinds[kti]);
+                        c.Comps.Add(live); c.Kinds.Add(pakaiArah ? KindOf(stopList[slot]) : kinds[slot]);
                         nv++;
                     }
                 }
