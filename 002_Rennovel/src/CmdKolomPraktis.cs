@@ -194,10 +194,10 @@ namespace Rennovel
                     List<Wall> sDinding = new List<Wall>();
                     List<Curve> sKurv = new List<Curve>();
                     List<double> sPanjang = new List<double>();
-                    int dcek = 0;
+                    int urut = 0;
                     foreach (Wall w in dinding)
                     {
-                        Kemajuan.Langkah(dcek++, dinding.Count);
+                        Kemajuan.Langkah(urut++, dinding.Count);
                         Curve cv = Kurva(w);
                         if (cv == null) { rekap.Add(new string[] { Label(w), "-", "-", Lang.T("Garis dindingnya tidak terbaca") }); continue; }
                         double panjangF = 0;
@@ -217,21 +217,21 @@ namespace Rennovel
                         sDinding.Add(w); sKurv.Add(cv); sPanjang.Add(panjangF);
                     }
 
-                    object olahO = Akun.Hitung("kolom-dinding", new Dictionary<string, object> {
+                    object jawabDindingO = Akun.Hitung("kolom-dinding", new Dictionary<string, object> {
                         { "maks", tempatAntara ? jarakFeet : 0.0 }, { "walls", sedia }
                     }, 60000);
-                    List<object> olah = olahO as List<object>;
+                    List<object> jawabDinding = jawabDindingO as List<object>;
                     // The first server reply must hold exactly one list per entry in sedia, in the
                     // same order. Index i is used to pair each list with sDinding, sKurv and
                     // sPanjang, so any count mismatch aborts the whole transaction.
-                    if (olah == null || olah.Count != sDinding.Count) throw JawabanKolom();
+                    if (jawabDinding == null || jawabDinding.Count != sDinding.Count) throw JawabanKolom();
 
                     for (int i = 0; i < sDinding.Count; i++)
                     {
                         Wall w = sDinding[i];
                         Curve cv = sKurv[i];
                         double panjangF = sPanjang[i];
-                        List<object> jar = olah[i] as List<object>;
+                        List<object> jar = jawabDinding[i] as List<object>;
                         // Every distance must already be a double, because the foreach below
                         // unboxes each entry as double. One stray value rejects the entire reply
                         // rather than a single wall.
@@ -279,14 +279,14 @@ namespace Rennovel
                     }
 
                     // ----------------------------------------- pasangan yang akan ditempati
-                    object tuangO = Akun.Hitung("kolom-wakil", new Dictionary<string, object> {
+                    object wakilO = Akun.Hitung("kolom-wakil", new Dictionary<string, object> {
                         { "xy", ptXy }, { "tol", tol }
                     }, 60000);
-                    List<object> tuang = tuangO as List<object>;
-                    // tuang must line up one to one with ptXy, and every entry must be a double,
+                    List<object> wakil = wakilO as List<object>;
+                    // wakil must line up one to one with ptXy, and every entry must be a double,
                     // because of the cast to double and the index comparison in the placing loop.
-                    if (tuang == null || tuang.Count != ptXy.Count
-                        || tuang.Any(delegate (object v) { return !(v is double); })) throw JawabanKolom();
+                    if (wakil == null || wakil.Count != ptXy.Count
+                        || wakil.Any(delegate (object v) { return !(v is double); })) throw JawabanKolom();
 
                     Kemajuan.Tahap("Memasang kolom", 0.40, 0.97);
                     for (int i = 0; i < ptXy.Count; i++)
@@ -296,7 +296,7 @@ namespace Rennovel
                         // that stands for it as a double. Only a point that stands for itself gets
                         // a column, so points from different walls that meet at one junction
                         // within tol produce a single column instead of a stack.
-                        if ((double)tuang[i] != i) continue;
+                        if ((double)wakil[i] != i) continue;
                         if (Pasang(doc, sym, ptDinding[i], ptXy[i], ptDir[i], log)) dipasang++; else ditolak++;
                     }
 
