@@ -157,6 +157,15 @@ namespace Rennovel.Tests
             }
         }
 
+        static bool Tersambung(int port)
+        {
+            using (var c = new System.Net.Sockets.TcpClient())
+            {
+                try { c.Connect(System.Net.IPAddress.Loopback, port); return true; }
+                catch (System.Net.Sockets.SocketException) { return false; }
+            }
+        }
+
         // Tak ada konektor dari uji lain yang tertinggal di port 48970-48979.
         static void Padamkan()
         {
@@ -206,6 +215,7 @@ namespace Rennovel.Tests
                 }
 
                 var pid = revit.Select(r => r.Key.Id).ToList();
+                int portSisa = 0;
 
                 // Tanpa server Desktop konektornya tetap mati.
                 using (var biasa = new Klien("mono", Path.Combine(Folder, "RennovelMcp.exe"), null))
@@ -268,9 +278,18 @@ namespace Rennovel.Tests
                     Assert.True(revit[1].Key.WaitForExit(TUNGGU), "Revit.exe tidak berhenti.");
                     Assert.StartsWith("Revit yang dipilih sudah ditutup.", desk.Galat("revit_query_elements", O("category", "OST_Levels")));
                     TungguSesi(desk, pid, 1);
+                    portSisa = (int)port(0);
 
                     // Claude Desktop berhenti: konektor Revit yang tersisa ikut padam.
                     desk.Tutup();
+                }
+                // Permintaan yang tiba tepat saat konektor padam menunggu ExternalEvent yang sudah
+                // dilepas (90 s); uji menunggu portnya lepas dulu, lalu revit_info tidak menemukan sesi.
+                var batasPadam = DateTime.UtcNow.AddMilliseconds(TUNGGU);
+                while (Tersambung(portSisa))
+                {
+                    Assert.True(DateTime.UtcNow < batasPadam, "Konektor di port " + portSisa + " tidak padam.");
+                    Thread.Sleep(300);
                 }
                 using (var biasa = new Klien("mono", Path.Combine(Folder, "RennovelMcp.exe"), null))
                 {
