@@ -33,86 +33,86 @@ namespace Rennovel
         {
             // Only the lengths are needed, to normalise n and e. A zero or NaN length fails the `>
             // 1e-12` test, so the result is NaN.
-            double cosari = Math.Sqrt(
+            double panjangN = Math.Sqrt(
                 n[0] * n[0] + n[1] * n[1] + n[2] * n[2]);
-            double cosb = Math.Sqrt(
+            double panjangE = Math.Sqrt(
                 e[0] * e[0] + e[1] * e[1] + e[2] * e[2]);
-            if (!(cosari > 1e-12) || !(cosb > 1e-12))
+            if (!(panjangN > 1e-12) || !(panjangE > 1e-12))
             {
                 return double.NaN;
             }
 
-            double psayat = n[0] / cosari;
-            double osayat = n[1] / cosari;
-            double esayat = n[2] / cosari;
+            double nx = n[0] / panjangN;
+            double ny = n[1] / panjangN;
+            double nz = n[2] / panjangN;
             // Flip n so its largest component is positive. Then n and -n give the same angle and
             // sign.
-            double mayor = Math.Abs(psayat) >= Math.Abs(osayat)
-                && Math.Abs(psayat) >= Math.Abs(esayat)
-                ? psayat
-                : Math.Abs(osayat) >= Math.Abs(esayat)
-                    ? osayat
-                    : esayat;
+            double mayor = Math.Abs(nx) >= Math.Abs(ny)
+                && Math.Abs(nx) >= Math.Abs(nz)
+                ? nx
+                : Math.Abs(ny) >= Math.Abs(nz)
+                    ? ny
+                    : nz;
             if (mayor < 0.0)
             {
-                psayat = -psayat;
-                osayat = -osayat;
-                esayat = -esayat;
+                nx = -nx;
+                ny = -ny;
+                nz = -nz;
             }
 
-            double ovptsayat = e[0] / cosb;
-            double oimelsayat = e[1] / cosb;
-            double oimegsayat = e[2] / cosb;
+            double ex = e[0] / panjangE;
+            double ey = e[1] / panjangE;
+            double ez = e[2] / panjangE;
             // The reference direction is n × e. It lies in the plane of n and is perpendicular to
             // e.
-            double vttsayat = osayat * oimegsayat - esayat * oimelsayat;
-            double ytusayat = esayat * ovptsayat - psayat * oimegsayat;
-            double vttusayat = psayat * oimelsayat - osayat * ovptsayat;
-            double tengemedsayat = Math.Sqrt(
-                vttsayat * vttsayat
-                + ytusayat * ytusayat
-                + vttusayat * vttusayat);
+            double rx = ny * ez - nz * ey;
+            double ry = nz * ex - nx * ez;
+            double rz = nx * ey - ny * ex;
+            double panjangRef = Math.Sqrt(
+                rx * rx
+                + ry * ry
+                + rz * rz);
             // A cross length below 0.1 means e is within about 5.7° of n. The reference direction
             // would then be unstable, so the result is NaN.
-            if (tengemedsayat < 0.1)
+            if (panjangRef < 0.1)
             {
                 return double.NaN;
             }
 
             // This removes the n component of d, leaving its projection onto the plane.
-            double ontang = d[0] * psayat + d[1] * osayat + d[2] * esayat;
-            double sai = d[0] - ontang * psayat;
-            double oimel = d[1] - ontang * osayat;
-            double oimeg = d[2] - ontang * esayat;
-            double tengemed = Math.Sqrt(sai * sai + oimel * oimel + oimeg * oimeg);
+            double dotDN = d[0] * nx + d[1] * ny + d[2] * nz;
+            double px = d[0] - dotDN * nx;
+            double py = d[1] - dotDN * ny;
+            double pz = d[2] - dotDN * nz;
+            double panjangProj = Math.Sqrt(px * px + py * py + pz * pz);
             // If d is parallel to n, the projection is empty and no angle exists.
-            if (!(tengemed > 1e-12))
+            if (!(panjangProj > 1e-12))
             {
                 return double.NaN;
             }
 
             // This is the triple product (ref × proj) · n. Its sign gives the turn direction
             // around the flipped n.
-            double mariat = (ytusayat * oimeg - vttusayat * oimel) * psayat
-                + (vttusayat * sai - vttsayat * oimeg) * osayat
-                + (vttsayat * oimel - ytusayat * sai) * esayat;
-            double pat = (vttsayat * sai + ytusayat * oimel + vttusayat * oimeg)
-                / (tengemedsayat * tengemed);
-            double bat = Math.Atan2(mariat / (tengemedsayat * tengemed), pat)
+            double sinBagian = (ry * pz - rz * py) * nx
+                + (rz * px - rx * pz) * ny
+                + (rx * py - ry * px) * nz;
+            double cosBagian = (rx * px + ry * py + rz * pz)
+                / (panjangRef * panjangProj);
+            double sudut = Math.Atan2(sinBagian / (panjangRef * panjangProj), cosBagian)
                 * 180.0 / Math.PI;
             // A line has no sense, so d and -d must agree. Fold the angle into (-90, 90]; for
             // example, 135 becomes -45 and -90 becomes 90.
-            if (bat > 90.0)
+            if (sudut > 90.0)
             {
-                bat -= 180.0;
+                sudut -= 180.0;
             }
 
-            if (bat <= -90.0)
+            if (sudut <= -90.0)
             {
-                bat += 180.0;
+                sudut += 180.0;
             }
 
-            return bat;
+            return sudut;
         }
 
         /// <summary>
@@ -210,25 +210,25 @@ namespace Rennovel
         /// </summary>
         public static double[] Newell(IList<double[]> p)
         {
-            double vtt = 0.0;
-            double ytu = 0.0;
-            double vvt = 0.0;
+            double nx = 0.0;
+            double ny = 0.0;
+            double nz = 0.0;
             // The last vertex wraps to the first. An empty list gives (0, 0, 0), and one point
             // also gives zero.
             for (int i = 0; i < p.Count; i++)
             {
                 double[] s = p[i];
                 double[] t = p[(i + 1) % p.Count];
-                double sai = s[2] - t[2];
-                double oimel = s[2] + t[2];
-                vtt += (s[1] - t[1]) * (oimel);
-                ytu += sai * (s[0] + t[0]);
+                double dz = s[2] - t[2];
+                double sz = s[2] + t[2];
+                nx += (s[1] - t[1]) * (sz);
+                ny += dz * (s[0] + t[0]);
                 // For the square (0,0), (1,0), (1,1), (0,1) in the XY plane, counter-clockwise,
                 // this sums to (0, 0, 2). The length is twice the area, and clockwise order flips
                 // the sign.
-                vvt += (s[0] - t[0]) * (s[1] + t[1]);
+                nz += (s[0] - t[0]) * (s[1] + t[1]);
             }
-            return new[] { vtt, ytu, vvt };
+            return new[] { nx, ny, nz };
         }
     }
 }
