@@ -78,7 +78,7 @@ namespace Rennovel
             try { foreach (ElementId did in uid.Selection.GetElementIds()) dipilih.Add(Util.Eid(did)); } catch { }
 
             // ------------------------------------------------- kumpulkan elemen yang layak ditag
-            SortedDictionary<string, List<Element>> kepada = new SortedDictionary<string, List<Element>>(StringComparer.OrdinalIgnoreCase);
+            SortedDictionary<string, List<Element>> perKategori = new SortedDictionary<string, List<Element>>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, FamilySymbol> tagnya = new Dictionary<string, FamilySymbol>(StringComparer.OrdinalIgnoreCase);
             SortedSet<string> tanpaTag = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
             List<Element> ruangan = new List<Element>();
@@ -115,30 +115,30 @@ namespace Rennovel
                     if (tg == null) { tanpaTag.Add(nm); continue; }
                     tagnya[nm] = tg;
                 }
-                List<Element> subur;
-                if (!kepada.TryGetValue(nm, out subur))
+                List<Element> daftar;
+                if (!perKategori.TryGetValue(nm, out daftar))
                 {
-                    subur = new List<Element>();
-                    kepada[nm] = subur;
+                    daftar = new List<Element>();
+                    perKategori[nm] = daftar;
                 }
-                subur.Add(e);
+                daftar.Add(e);
             }
 
             // Tag ruangan hanya dipasang di view denah.
-            FamilySymbol tet = null;
-            string tk = null;
+            FamilySymbol tipeRoomTag = null;
+            string katRuang = null;
             // Room tags are offered only in plan views. Rooms seen in other views are ignored.
             if (ruangan.Count > 0 && view is ViewPlan)
             {
-                tet = TipeRoomTag(doc);
-                try { tk = ruangan[0].Category.Name; } catch { }
+                tipeRoomTag = TipeRoomTag(doc);
+                try { katRuang = ruangan[0].Category.Name; } catch { }
                 // When no room tag type can be found, the room category is listed among the
                 // categories without a tag family.
-                if (tet == null && tk != null) tanpaTag.Add(tk);
+                if (tipeRoomTag == null && katRuang != null) tanpaTag.Add(katRuang);
             }
 
-            List<string> ada = new List<string>(kepada.Keys);
-            if (tet != null && tk != null) ada.Add(tk);
+            List<string> ada = new List<string>(perKategori.Keys);
+            if (tipeRoomTag != null && katRuang != null) ada.Add(katRuang);
             ada.Sort(StringComparer.OrdinalIgnoreCase);
 
             if (disisih > 0) laporan.Add("[INFO] " + Lang.F("{0} elemen di luar kotak pandang view ini tidak ditag.", disisih));
@@ -151,42 +151,42 @@ namespace Rennovel
             }
 
             // ---------------------------------------------------------- isian dialognya sendiri
-            Field[] ladang = new Field[7];
-            ladang[0] = Field.Note(dipilih.Count > 0 ? Lang.F("Yang ditag cuma {0} elemen yang sedang dipilih.", dipilih.Count) : Lang.T("Semua elemen yang tampak di view ini ditag. Pilih elemennya dulu kalau cuma sebagian."));
-            ladang[1] = Field.Combo("ada", "Tag yang sudah ada", new string[] { ADA_BIAR, ADA_ULANG }, ADA_BIAR);
-            ladang[2] = Field.Combo("pandu", "Garis pandu (leader)",
+            Field[] isian = new Field[7];
+            isian[0] = Field.Note(dipilih.Count > 0 ? Lang.F("Yang ditag cuma {0} elemen yang sedang dipilih.", dipilih.Count) : Lang.T("Semua elemen yang tampak di view ini ditag. Pilih elemennya dulu kalau cuma sebagian."));
+            isian[1] = Field.Combo("ada", "Tag yang sudah ada", new string[] { ADA_BIAR, ADA_ULANG }, ADA_BIAR);
+            isian[2] = Field.Combo("pandu", "Garis pandu (leader)",
                 new string[] { PANDU_OTO, PANDU_SELALU, PANDU_TIDAK }, PANDU_OTO);
-            ladang[3] = Field.ComboEditable("sela", "Jarak tag dari elemen dan tag lain (mm di kertas)", new string[] { "1", "2", "3", "4" }, "2");
-            ladang[4] = Field.Check("kosong", "Lewati tag yang isinya kosong", false);
-            ladang[5] = Field.Check("buang", "Hapus tag yang tetap menimpa tag atau teks lain", false);
-            ladang[6] = Field.Note("Tag ditaruh sedekat mungkin dengan elemennya tanpa menimpa tag, teks, dan dimensi yang sudah ada. View yang padat tetap perlu dirapikan sedikit dengan tangan.");
+            isian[3] = Field.ComboEditable("sela", "Jarak tag dari elemen dan tag lain (mm di kertas)", new string[] { "1", "2", "3", "4" }, "2");
+            isian[4] = Field.Check("kosong", "Lewati tag yang isinya kosong", false);
+            isian[5] = Field.Check("buang", "Hapus tag yang tetap menimpa tag atau teks lain", false);
+            isian[6] = Field.Note("Tag ditaruh sedekat mungkin dengan elemennya tanpa menimpa tag, teks, dan dimensi yang sudah ada. View yang padat tetap perlu dirapikan sedikit dengan tangan.");
 
-            Dictionary<string, string> kerja = Ui.Ask(JUDUL, ladang);
-            if (kerja == null) return Result.Cancelled;
+            Dictionary<string, string> jawab = Ui.Ask(JUDUL, isian);
+            if (jawab == null) return Result.Cancelled;
 
             List<string> pilih = Ui.PickMany(JUDUL, "Kategori yang ditag", ada);
             if (pilih == null || pilih.Count == 0) return Result.Cancelled;
             HashSet<string> punya = new HashSet<string>(pilih, StringComparer.OrdinalIgnoreCase);
 
-            bool ulang = kerja["ada"] == ADA_ULANG;
-            bool kosong = kerja["kosong"] == "1";
-            bool buang = kerja["buang"] == "1";
-            string pandu = kerja["pandu"];
-            double sela = TagAtur.Angka(kerja["sela"], 2);
+            bool ulang = jawab["ada"] == ADA_ULANG;
+            bool kosong = jawab["kosong"] == "1";
+            bool buang = jawab["buang"] == "1";
+            string pandu = jawab["pandu"];
+            double sela = TagAtur.Angka(jawab["sela"], 2);
             // A value that is not a number fails both comparisons, so it falls back to 2, just
             // like a value outside 0 to 50.
             if (!(sela >= 0 && sela <= 50)) sela = 2;
             // Rooms are tagged only when a room tag type exists and the user picked the room
             // category.
-            bool plan = tk != null && tet != null && punya.Contains(tk);
+            bool plan = katRuang != null && tipeRoomTag != null && punya.Contains(katRuang);
 
             // ------------------------------------------------ elemen dari kategori yang dipilih
             HashSet<long> sudah = new HashSet<long>();
             foreach (string k in pilih)
             {
-                List<Element> subur;
-                if (!kepada.TryGetValue(k, out subur)) continue;
-                foreach (Element e in subur) sudah.Add(Util.Eid(e.Id));
+                List<Element> daftar;
+                if (!perKategori.TryGetValue(k, out daftar)) continue;
+                foreach (Element e in daftar) sudah.Add(Util.Eid(e.Id));
             }
             if (plan) foreach (Element e in ruangan) sudah.Add(Util.Eid(e.Id));
 
@@ -200,12 +200,12 @@ namespace Rennovel
                 if (tagnya.TryGetValue(k, out s))
                 {
                     r.Family = Penuh(s);
-                    List<Element> subur;
-                    if (kepada.TryGetValue(k, out subur)) r.Elemen = subur.Count;
+                    List<Element> daftar;
+                    if (perKategori.TryGetValue(k, out daftar)) r.Elemen = daftar.Count;
                 }
-                else if (plan && k == tk)
+                else if (plan && k == katRuang)
                 {
-                    r.Family = Penuh(tet);
+                    r.Family = Penuh(tipeRoomTag);
                     r.Elemen = ruangan.Count;
                 }
                 hitung[k] = r;
@@ -223,9 +223,9 @@ namespace Rennovel
             CmdDoorLegend.Hush(t, kuping);
 
             Kemajuan.Tahap("Membaca tag yang sudah ada", 0.0, 0.1);
-            HashSet<long> teruj = new HashSet<long>();
+            HashSet<long> hostBertag = new HashSet<long>();
             List<Element> sisih = new List<Element>();
-            List<ElementId> diang = new List<ElementId>();
+            List<ElementId> tagHapus = new List<ElementId>();
 
             foreach (Element e in new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType().ToElements())
             {
@@ -238,8 +238,8 @@ namespace Rennovel
                     foreach (ElementId ti in tuju) if (sudah.Contains(Util.Eid(ti))) ikut = true;
                     // In replace mode, a tag is deleted as soon as any one of its hosts is among
                     // the chosen elements.
-                    if (ulang && ikut != false) { diang.Add(e.Id); continue; }
-                    foreach (ElementId x in tuju) teruj.Add(Util.Eid(x));
+                    if (ulang && ikut != false) { tagHapus.Add(e.Id); continue; }
+                    foreach (ElementId x in tuju) hostBertag.Add(Util.Eid(x));
                     sisih.Add(e);
                     continue;
                 }
@@ -247,8 +247,8 @@ namespace Rennovel
                 {
                     long host = -1;
                     try { if (tr.Room != null) host = Util.Eid(tr.Room.Id); } catch { }
-                    if (ulang && sudah.Contains(host)) { diang.Add(e.Id); continue; }
-                    if (host >= 0) teruj.Add(host);
+                    if (ulang && sudah.Contains(host)) { tagHapus.Add(e.Id); continue; }
+                    if (host >= 0) hostBertag.Add(host);
                     sisih.Add(e);
                     continue;
                 }
@@ -258,17 +258,17 @@ namespace Rennovel
             }
             // If the deletion fails, nothing is removed and dihapus stays 0. Tagging then goes on
             // with the old tags left in place.
-            if (diang.Count > 0) { try { doc.Delete(diang); dihapus = diang.Count; } catch { } }
+            if (tagHapus.Count > 0) { try { doc.Delete(tagHapus); dihapus = tagHapus.Count; } catch { } }
 
             Kemajuan.Tahap("Memasang tag", 0.1, 0.5);
             List<KeyValuePair<Element, string>> tuju2 = new List<KeyValuePair<Element, string>>();
             foreach (string k in pilih)
             {
-                List<Element> subur;
-                if (kepada.TryGetValue(k, out subur))
-                    foreach (Element e in subur) tuju2.Add(new KeyValuePair<Element, string>(e, k));
+                List<Element> daftar;
+                if (perKategori.TryGetValue(k, out daftar))
+                    foreach (Element e in daftar) tuju2.Add(new KeyValuePair<Element, string>(e, k));
             }
-            if (plan) foreach (Element e in ruangan) tuju2.Add(new KeyValuePair<Element, string>(e, tk));
+            if (plan) foreach (Element e in ruangan) tuju2.Add(new KeyValuePair<Element, string>(e, katRuang));
             List<string> urutan = new List<string>(pilih);
 
             int ke = 0;
@@ -280,7 +280,7 @@ namespace Rennovel
                 // Hosts that already have a tag which was kept are skipped and counted as already
                 // tagged. Tags deleted for replacement never add their hosts to this set, so those
                 // hosts get new tags.
-                if (teruj.Contains(Util.Eid(host.Id))) { h.Sudah++; continue; }
+                if (hostBertag.Contains(Util.Eid(host.Id))) { h.Sudah++; continue; }
                 Calon r = new Calon();
                 r.Host = host;
                 r.Kat = p.Value;
@@ -300,7 +300,7 @@ namespace Rennovel
                         if (rt == null) continue;
                         // The new room tag is switched to the chosen room tag type. If the switch
                         // fails, the tag keeps whatever type Revit gave it.
-                        try { if (rt.GetTypeId() != tet.Id) rt.ChangeTypeId(tet.Id); } catch { }
+                        try { if (rt.GetTypeId() != tipeRoomTag.Id) rt.ChangeTypeId(tipeRoomTag.Id); } catch { }
                         r.Tag = rt;
                     }
                     else
@@ -369,57 +369,57 @@ namespace Rennovel
             }
 
             int n = terpasang.Count;
-            double[][] ayah = new double[n][], bayi = new double[n][];
-            int[] hist = new int[n], grur = new int[n];
+            double[][] kotakHost = new double[n][], ukuranTag = new double[n][];
+            int[] jenis = new int[n], grup = new int[n];
             {
                 for (int i = 0; i < n; i++)
                 {
-                    ayah[i] = terpasang[i].HostMm;
+                    kotakHost[i] = terpasang[i].HostMm;
                     // Every box array is ordered minX, maxX, minY, maxY. This takes the tag's
                     // width and height on paper from that order.
-                    bayi[i] = new double[] { terpasang[i].TagMm[1] - terpasang[i].TagMm[0], terpasang[i].TagMm[3] - terpasang[i].TagMm[2] };
-                    hist[i] = terpasang[i].Jenis;
-                    grur[i] = terpasang[i].Grup;
+                    ukuranTag[i] = new double[] { terpasang[i].TagMm[1] - terpasang[i].TagMm[0], terpasang[i].TagMm[3] - terpasang[i].TagMm[2] };
+                    jenis[i] = terpasang[i].Jenis;
+                    grup[i] = terpasang[i].Grup;
                 }
-                Dictionary<string, object> tabung = new Dictionary<string, object>
+                Dictionary<string, object> masukan = new Dictionary<string, object>
                 {
-                    { "host", ayah }, { "ukuran", bayi }, { "jenis", hist }, { "grup", grur },
+                    { "host", kotakHost }, { "ukuran", ukuranTag }, { "jenis", jenis }, { "grup", grup },
                     { "halangan", halang }, { "sela", sela }, { "kisi", KISI_MM }
                 };
-                List<object> hits = Akun.Hitung("tag-atur", tabung, 120000) as List<object>;
+                List<object> jawaban = Akun.Hitung("tag-atur", masukan, 120000) as List<object>;
                 // The reply must hold exactly one entry per placed tag, in the same order. If it
                 // does not, HitungGagal rolls back the whole transaction and the command ends as
                 // Cancelled.
-                if (hits == null || hits.Count != ayah.Length) throw JawabanTag();
-                double[][] hake = new double[hits.Count][];
-                for (int i = 0; i < hits.Count; i++)
+                if (jawaban == null || jawaban.Count != kotakHost.Length) throw JawabanTag();
+                double[][] pusatBaru = new double[jawaban.Count][];
+                for (int i = 0; i < jawaban.Count; i++)
                 {
-                    List<object> bij = hits[i] as List<object>;
+                    List<object> entri = jawaban[i] as List<object>;
                     // Each entry must have exactly four doubles. Indexes 0 and 1 are the target
                     // centre, index 2 turns a leader on in automatic mode, and index 3 marks a tag
                     // that still overlaps something.
-                    if (bij == null || bij.Count != 4 || bij.Any(x => !(x is double))) throw JawabanTag();
-                    hake[i] = bij.Cast<double>().ToArray();
+                    if (entri == null || entri.Count != 4 || entri.Any(x => !(x is double))) throw JawabanTag();
+                    pusatBaru[i] = entri.Cast<double>().ToArray();
                 }
 
                 Kemajuan.Tahap("Memindahkan tag", 0.8, 0.98);
                 // The leader shoulder length is given in paper millimetres and is converted to
                 // model feet for this view's scale. For example, 4 mm at 1:100 is about 1.31 ft.
                 double bahu = BAHU_MM / 304.8 * skala;
-                List<ElementId> kehindi = new List<ElementId>();
+                List<ElementId> tagBuang = new List<ElementId>();
                 int gagalTag = 0, gagalPandu = 0;
-                for (int gian = 0; gian < n; gian++)
+                for (int i = 0; i < n; i++)
                 {
-                    Kemajuan.Langkah(gian, n);
-                    Calon c = terpasang[gian];
+                    Kemajuan.Langkah(i, n);
+                    Calon c = terpasang[i];
                     Hitung h = hitung[c.Kat];
-                    double[] pusat = hake[gian];
+                    double[] pusat = pusatBaru[i];
                     // A positive index 3 means the tag still overlaps. The tag is either queued
                     // for deletion, when that option is set, or counted as overlapping, and it is
                     // still counted as new.
                     if (pusat[3] > 0)
                     {
-                        if (buang) { kehindi.Add(c.Tag.Id); h.Dibuang++; continue; }
+                        if (buang) { tagBuang.Add(c.Tag.Id); h.Dibuang++; continue; }
                         h.Menimpa++;
                     }
                     h.Baru++;
@@ -446,18 +446,18 @@ namespace Rennovel
 
                             // The && binds tighter than ||. So the line means "always", or
                             // "automatic and the layout asked for a leader".
-                            bool leaS = pandu == PANDU_SELALU || pandu == PANDU_OTO && pusat[2] > 0;
-                            if (leaS)
+                            bool pakaiPandu = pandu == PANDU_SELALU || pandu == PANDU_OTO && pusat[2] > 0;
+                            if (pakaiPandu)
                             {
                                 double k = skala / FT;
                                 // This is the tag's final box, rebuilt in feet around the new
                                 // centre. It uses the paper size measured before the move.
-                                double[] tiga = new double[]
+                                double[] kotakAkhir = new double[]
                                 {
-                                    (pusat[0] - bayi[gian][0] / 2) * k, (pusat[0] + bayi[gian][0] / 2) * k,
-                                    (pusat[1] - bayi[gian][1] / 2) * k, (pusat[1] + bayi[gian][1] / 2) * k
+                                    (pusat[0] - ukuranTag[i][0] / 2) * k, (pusat[0] + ukuranTag[i][0] / 2) * k,
+                                    (pusat[1] - ukuranTag[i][1] / 2) * k, (pusat[1] + ukuranTag[i][1] / 2) * k
                                 };
-                                if (CmdEnlarge.Pandu(td, c.Ref, c.At, tiga, kepala, right, up, bahu)) h.Pandu++;
+                                if (CmdEnlarge.Pandu(td, c.Ref, c.At, kotakAkhir, kepala, right, up, bahu)) h.Pandu++;
                                 else gagalPandu++;
                             }
                         }
@@ -465,7 +465,7 @@ namespace Rennovel
                     }
                     catch { gagalTag++; }
                 }
-                if (kehindi.Count > 0) { try { doc.Delete(kehindi); } catch { } }
+                if (tagBuang.Count > 0) { try { doc.Delete(tagBuang); } catch { } }
                 if (gagalTag > 0) laporan.Add("[PERIKSA] " + Lang.F("{0} tag menolak dipindahkan, jadi masih di titik pusat elemennya.", gagalTag));
                 if (gagalPandu > 0) laporan.Add("[PERIKSA] " + Lang.F("{0} garis pandu tidak dapat dibengkokkan atau dipasang di versi Revit ini.", gagalPandu));
                 if (kuping.Count > 0) laporan.Add("[INFO] " + Lang.F("{0} peringatan Revit dijawab sendiri supaya tidak menyela: {1}", kuping.Count, string.Join(" ", kuping.ToArray())));
