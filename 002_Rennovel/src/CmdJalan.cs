@@ -230,20 +230,18 @@ namespace Rennovel
             trans.Add("[INFO] " + Lang.F("Rennovel versi {0} - Revit {1}.", "1.17", Api.Year(cd.Application.Application)));
             // Revit works internally in feet, so millimetre inputs are divided by 304.8. A 5000 mm
             // width gives 16.404 ft.
-            double faktor = lebar / 304.8;
-            double suat = urug / 304.8;
+            double lebarFt = lebar / 304.8;
+            double urugFt = urug / 304.8;
             double zd = lv.ProjectElevation;
-            double w2 = faktor / 2;
-            double u2 = suat;
-            double lift = zd;
+            double w2 = lebarFt / 2;
             // Start and end heights are absolute: the level's project elevation plus the entered
             // offset.
-            double a0 = lift + z0 / 304.8;
-            double a1 = lift + z1 / 304.8;
+            double a0 = zd + z0 / 304.8;
+            double a1 = zd + z1 / 304.8;
 
             object hasil;
             double[] arc, offs;
-            List<XYZ> anc, normal, kiri, kanan;
+            List<XYZ> sampel, normal, kiri, kanan;
             try
             {
                 hasil = Akun.Hitung("jalur-jalan", new Dictionary<string, object>
@@ -253,15 +251,15 @@ namespace Rennovel
                     { "lebar", w2 * 2 }}, 60000);
                 arc = AngkaJalur(hasil, "s");
                 offs = AngkaJalur(hasil, "ss");
-                anc = TitikJalur(hasil, "sampel");
+                sampel = TitikJalur(hasil, "sampel");
                 normal = TitikJalur(hasil, "normal");
                 kiri = TitikJalur(hasil, "kiri");
                 kanan = TitikJalur(hasil, "kanan");
                 // The server reply must line up with the local data. s and the edge lists must
                 // have one entry per path vertex, and ss and normal must have one entry per
                 // sample, with at least two samples.
-                if (arc.Length != jalur.Count || offs.Length != anc.Count || normal.Count != anc.Count
-                    || kiri.Count != jalur.Count || kanan.Count != jalur.Count || anc.Count < 2)
+                if (arc.Length != jalur.Count || offs.Length != sampel.Count || normal.Count != sampel.Count
+                    || kiri.Count != jalur.Count || kanan.Count != jalur.Count || sampel.Count < 2)
                     throw JawabanJalan();
             }
             catch (HitungGagal e) { Ui.Error(e); return Result.Cancelled; }
@@ -297,10 +295,10 @@ namespace Rennovel
                     }
                     // bentuk sama seperti jalur, datar di level lalu dibentuk ulang
                     lantai = BuatLantai(doc, cl, tipeId, lv, topo);
-                    Parameter woff = lantai.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
+                    Parameter pOffset = lantai.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
                     // The height offset is cleared, so shape-editing heights are measured from the
                     // level alone.
-                    if (woff != null && !woff.IsReadOnly) woff.Set(0.0);
+                    if (pOffset != null && !pOffset.IsReadOnly) pOffset.Set(0.0);
                     doc.Regenerate();
 
                     SlabShapeEditor ed = Editor(lantai);
@@ -331,21 +329,21 @@ namespace Rennovel
                     SlabShapeEditor ds = Editor(site);
                     Aktifkan(ds);
                     doc.Regenerate();
-                    double baseS = Dasar(doc, ds, null, anc[0]);
+                    double baseS = Dasar(doc, ds, null, sampel[0]);
                     // mode per titik tepi jalan - +1 urug, -1 gali, 0 terapkan asli
-                    int[,] modes = new int[anc.Count, 2];
-                    double[,] rujukan = new double[anc.Count, 2];
-                    var lgr = new List<KeyValuePair<XYZ, double>>();
-                    for (int j = 0; j < anc.Count; j++)
+                    int[,] modes = new int[sampel.Count, 2];
+                    double[,] rujukan = new double[sampel.Count, 2];
+                    var titikMedan = new List<KeyValuePair<XYZ, double>>();
+                    for (int j = 0; j < sampel.Count; j++)
                     {
-                        Kemajuan.Langkah(j, anc.Count);
+                        Kemajuan.Langkah(j, sampel.Count);
                         double tZ = Jalan.Z(offs[j], panjang, a0, a1);
-                        lgr.Add(new KeyValuePair<XYZ, double>(anc[j], tZ));
+                        titikMedan.Add(new KeyValuePair<XYZ, double>(sampel[j], tZ));
                         for (int sis = 0; sis < 2; sis++)
                         {
                             double sgn = sis == 0 ? 1 : -1;
                             XYZ ujung = normal[j] * sgn;
-                            XYZ tv = anc[j] + ujung * w2;
+                            XYZ tv = sampel[j] + ujung * w2;
                             // The mode compares the road height with the ground under the road
                             // edge: +1 means fill, -1 means cut, 0 means no change. This happens
                             // before any site vertex is moved, because Medan reads faces taken
@@ -358,16 +356,16 @@ namespace Rennovel
                             if (mode > 0)
                             {
                                 nTurun++;
-                                XYZ dalam = anc[j] + ujung * (w2 + u2);
+                                XYZ dalam = sampel[j] + ujung * (w2 + urugFt);
                                 // The probe sits 50 mm beyond the fill edge, so it reads untouched
                                 // ground. That point is pinned at the ground height, which lets
                                 // the fill fall off over a short span instead of spreading across
                                 // the site.
-                                XYZ dalam2 = anc[j] + ujung * (w2 + u2 + 0.16404199475065617);
+                                XYZ dalam2 = sampel[j] + ujung * (w2 + urugFt + 0.16404199475065617);
                                 double? dalamZ = medan.Z(dalam2);
-                                lgr.Add(new KeyValuePair<XYZ, double>(tv, tZ));
-                                if (u2 > 1e-6) lgr.Add(new KeyValuePair<XYZ, double>(dalam, tZ));
-                                if (dalamZ != null) lgr.Add(new KeyValuePair<XYZ, double>(dalam2, dalamZ.Value));
+                                titikMedan.Add(new KeyValuePair<XYZ, double>(tv, tZ));
+                                if (urugFt > 1e-6) titikMedan.Add(new KeyValuePair<XYZ, double>(dalam, tZ));
+                                if (dalamZ != null) titikMedan.Add(new KeyValuePair<XYZ, double>(dalam2, dalamZ.Value));
                                 // When the probe misses the site, the reference falls back to the
                                 // road height. A wall piece there then only passes the 50 mm test
                                 // through its other end.
@@ -378,16 +376,16 @@ namespace Rennovel
                                 nNaik++;
                                 // In a cut, the ground is probed 50 mm outside the road edge, so
                                 // the wall retains the original ground height.
-                                XYZ luar = anc[j] + ujung * (w2 + 0.16404199475065617);
+                                XYZ luar = sampel[j] + ujung * (w2 + 0.16404199475065617);
                                 double? luarZ = medan.Z(luar);
-                                lgr.Add(new KeyValuePair<XYZ, double>(tv, tZ));
-                                if (luarZ != null) lgr.Add(new KeyValuePair<XYZ, double>(luar, luarZ.Value));
+                                titikMedan.Add(new KeyValuePair<XYZ, double>(tv, tZ));
+                                if (luarZ != null) titikMedan.Add(new KeyValuePair<XYZ, double>(luar, luarZ.Value));
                                 rujukan[j, sis] = luarZ != null ? luarZ.Value : tZ;
                             }
                             else
                             {
                                 double? aslZ = medan.Z(tv);
-                                if (aslZ != null) lgr.Add(new KeyValuePair<XYZ, double>(tv, tZ));
+                                if (aslZ != null) titikMedan.Add(new KeyValuePair<XYZ, double>(tv, tZ));
                             }
                         }
                     }
@@ -406,7 +404,7 @@ namespace Rennovel
                         int b = side > 0 ? 0 : 1;
                         // Fill sides flatten out to the fill width. Cut sides and unchanged sides
                         // flatten only to the road edge.
-                        double batas = w2 + (modes[k, b] > 0 ? u2 : 0);
+                        double batas = w2 + (modes[k, b] > 0 ? urugFt : 0);
                         if (d > batas) continue;
                         // Vertices that project onto the path ends or beyond them are left alone,
                         // so the ground past the road's start and end is not flattened.
@@ -414,7 +412,7 @@ namespace Rennovel
                         ds.ModifySubElement(v, Jalan.Z(s, panjang, a0, a1) - baseS);
                         moved++;
                     }
-                    foreach (var kv in lgr)
+                    foreach (var kv in titikMedan)
                     {
                         double posZ = kv.Value - baseS;
                         SlabShapeVertex v = null;
@@ -432,7 +430,7 @@ namespace Rennovel
                         double tebal = turapW.Width;
                         for (int sis = 0; sis < 2; sis++)
                         {
-                            for (int j = 0; j + 1 < anc.Count; j++)
+                            for (int j = 0; j + 1 < sampel.Count; j++)
                             {
                                 int m0 = modes[j, sis], m1 = modes[j + 1, sis];
                                 // A wall piece spans two consecutive samples only when both carry
@@ -442,8 +440,8 @@ namespace Rennovel
                                 // The wall centreline sits half its thickness outside the road
                                 // edge, or outside the fill edge when filling, so the wall face
                                 // lines up with that edge.
-                                double sgn = sis == 0 ? 1 : -1, offZ = w2 + (m0 > 0 ? u2 : 0) + tebal / 2;
-                                XYZ ka = anc[j] + normal[j] * (sgn * offZ), kb = anc[j + 1] + normal[j + 1] * (sgn * offZ);
+                                double sgn = sis == 0 ? 1 : -1, offZ = w2 + (m0 > 0 ? urugFt : 0) + tebal / 2;
+                                XYZ ka = sampel[j] + normal[j] * (sgn * offZ), kb = sampel[j + 1] + normal[j + 1] * (sgn * offZ);
                                 // perkiraan ketinggian tanah beda tipis, di bawah 0.050 m, anggap satu garis rata
                                 double za = Jalan.Z(offs[j], panjang, a0, a1), zb = Jalan.Z(offs[j + 1], panjang, a0, a1);
                                 double rA = rujukan[j, sis], rB = rujukan[j + 1, sis];
@@ -452,7 +450,7 @@ namespace Rennovel
                                 // 0.16404199475065617 ft is 50 mm (50 / 304.8). When the road and
                                 // the ground differ by less than that at both ends of a piece, no
                                 // wall is made there.
-                                if (atas2 - bawah2 < 0.16404199475065617 && atas3 - bawah3 < 0.16404199475065617) continue;
+                                if (atas2 - bawah2 < Jalan.RATA_FT && atas3 - bawah3 < Jalan.RATA_FT) continue;
                                 // Pieces shorter than 0.1 ft are skipped, because a profile that
                                 // short is not usable.
                                 if (ka.DistanceTo(kb) < 1e-1) continue;
