@@ -442,7 +442,7 @@ namespace Rennovel
                             bool perluSetel = false;
                             // Tuning runs only if some family tilts more than 0.5 degree on
                             // average. Otherwise the angles are left untouched.
-                            foreach (double[] b in awal) if (b != null && b[0] > 0.5) perluSetel = true;
+                            foreach (double[] b in awal) if (b != null && b[0] > GridTegak.TOL) perluSetel = true;
 
                             double[][] jacob = null;
                             string gagalSetel = null;
@@ -472,16 +472,16 @@ namespace Rennovel
                                 // A response above 0.05 degree per degree on either angle means
                                 // the grid angles do move this family at all.
                                 bool cobaSaja = jacob != null && jacob.Length > a &&
-                                    (Math.Abs(jacob[a][0]) > 0.05 || Math.Abs(jacob[a][1]) > 0.05);
+                                    (Math.Abs(jacob[a][0]) > GridTegak.RESPONS || Math.Abs(jacob[a][1]) > GridTegak.RESPONS);
                                 string hasil;
                                 // The order of these checks matters. Straight before tuning wins
                                 // over everything, and then a tuning error. A spread over 1 degree
                                 // with a centred signed mean is reported as a spread that one
                                 // angle cannot fix.
-                                if (lama[0] <= 0.5) { hasil = Lang.T("Sudah tegak lurus"); sudahLurus++; }
+                                if (lama[0] <= GridTegak.TOL) { hasil = Lang.T("Sudah tegak lurus"); sudahLurus++; }
                                 else if (gagalSetel != null) { hasil = gagalSetel; gagal++; }
-                                else if (baru[0] <= 0.5) { hasil = Lang.T("Diluruskan"); beres++; }
-                                else if (baru[3] - baru[2] > 1 && Math.Abs(baru[1]) <= 0.5)
+                                else if (baru[0] <= GridTegak.TOL) { hasil = Lang.T("Diluruskan"); beres++; }
+                                else if (baru[3] - baru[2] > 1 && Math.Abs(baru[1]) <= GridTegak.TOL)
                                 {
                                     hasil = Lang.F("Garis bidang ini menyebar {0} sampai {1} derajat - satu sudut grid memutar semuanya bersama, jadi tidak bisa lurus semua. Diambil tengahnya.",
                                         D(baru[2]), D(baru[3]));
