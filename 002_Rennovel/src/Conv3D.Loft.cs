@@ -422,21 +422,21 @@ namespace Rennovel
         double tepi = diag * 0.015;
         // cacat sudut tiap titik: 2π dikurangi jumlah sudut muka di sekitarnya
         var sudut = new double[V.Count];
-        var liling = new List<int>();
+        var calonSudut = new List<int>();
         for (int i = 0; i < V.Count; i++)
         {
             sudut[i] = 2 * Math.PI - luas[i];
-            if (Math.Abs(sudut[i]) > .01) liling.Add(i);
+            if (Math.Abs(sudut[i]) > .01) calonSudut.Add(i);
         }
-        if (liling.Count > SILUET_MAKS) return null;
+        if (calonSudut.Count > SILUET_MAKS) return null;
         var sil = new List<int>();
         var kv = new double[V.Count];
-        foreach (int a in liling)
+        foreach (int a in calonSudut)
         {
             double s = 0;
             // Summing defects within tepi lets a rounded corner spread over many vertices still
             // add up to one strong corner. A sharp box corner has a defect of π/2.
-            foreach (int c in liling) if (Panjang(Kurang(V[a], V[c])) <= tepi) s += sudut[c];
+            foreach (int c in calonSudut) if (Panjang(Kurang(V[a], V[c])) <= tepi) s += sudut[c];
             kv[a] = s;
             if (Math.Abs(s) >= .05) sil.Add(a);
         }
@@ -523,7 +523,7 @@ namespace Rennovel
         for (int i = 0; i < V.Count; i++) { pasanganVol[i*3]=V[i][0]; pasanganVol[i*3+1]=V[i][1]; pasanganVol[i*3+2]=V[i][2]; }
         if (Simpangan(pasanganVol, mentah.ToArray(), LEKUK_SEGITIGA) > selangUji) return null;
         // pasangan muka berhadapan dengan jumlah panjang tepi penghubung terpendek
-        int[] muka6bmna = null, muka6tas = null;
+        int[] mukaBawah = null, mukaAtas = null;
         double terbaik = double.MaxValue;
         for (int u1 = 0; u1 < 6; u1++)
             for (int u2 = u1 + 1; u2 < 6; u2++)
@@ -543,12 +543,12 @@ namespace Rennovel
                     jumlah += Panjang(Kurang(titik[a], titik[par]));
                 }
                 // The pair joined by the shortest total edge length becomes bottom and top.
-                if (ok && jumlah < terbaik) { terbaik = jumlah; muka6bmna = muka6[u1]; muka6tas = ket; }
+                if (ok && jumlah < terbaik) { terbaik = jumlah; mukaBawah = muka6[u1]; mukaAtas = ket; }
             }
-        if (muka6bmna == null) return null;
+        if (mukaBawah == null) return null;
         var h = new Kotak();
-        h.Bawah = new[] { titik[muka6bmna[0]], titik[muka6bmna[1]], titik[muka6bmna[2]], titik[muka6bmna[3]] };
-        h.Atas = new[] { titik[muka6tas[0]], titik[muka6tas[1]], titik[muka6tas[2]], titik[muka6tas[3]] };
+        h.Bawah = new[] { titik[mukaBawah[0]], titik[mukaBawah[1]], titik[mukaBawah[2]], titik[mukaBawah[3]] };
+        h.Atas = new[] { titik[mukaAtas[0]], titik[mukaAtas[1]], titik[mukaAtas[2]], titik[mukaAtas[3]] };
         h.Volume = Math.Abs(VolumeMuka(muka));
         h.Jari = diag * RUNTUH_LUAS;
         return h;

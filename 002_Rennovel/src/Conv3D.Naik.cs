@@ -100,13 +100,13 @@ namespace Rennovel
             };
             double[] A1 = Satuan(Silang(n, tA)), A2 = Satuan(Silang(n, tB));
             double[][] Da = dd(A, cA, A1), Db = dd(B, cB, A2);
-            List<double[]> tokoB = new List<double[]>(B);
+            List<double[]> urutanB = new List<double[]>(B);
             // If the two end profiles wind opposite ways in their own planes, B is reversed. Both
             // the list and its 2D copy are flipped so the angle search and the returned order stay
             // in step.
             if (Math.Sign(Luas2(Da)) != Math.Sign(Luas2(Db)))
             {
-                tokoB.Reverse();
+                urutanB.Reverse();
                 Array.Reverse(Db);
             }
             // mulai dari titik ujung yang sudutnya paling dekat dengan sudut proyeksi pertama
@@ -121,8 +121,8 @@ namespace Rennovel
                 double c = Math.Abs(Math.IEEERemainder(Math.Atan2(Db[i][1], Db[i][0]) - sudut, 2 * Math.PI));
                 if (c < kecil) { kecil = c; mula = i; }
             }
-            double[][] Dp = new double[tokoB.Count][];
-            for (int i = 0; i < tokoB.Count; i++) Dp[i] = tokoB[(mula + i) % tokoB.Count];
+            double[][] Dp = new double[urutanB.Count][];
+            for (int i = 0; i < urutanB.Count; i++) Dp[i] = urutanB[(mula + i) % urutanB.Count];
             return Dp;
         }
 

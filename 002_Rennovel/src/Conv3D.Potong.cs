@@ -241,7 +241,7 @@ namespace Rennovel
             double tolB, Func<double[], double[], bool> keras)
         {
             int mP = P.Count;
-            var pepinggir = new Dictionary<long, List<int>>();
+            var perTepi = new Dictionary<long, List<int>>();
             for (int t = 0; t < T.Count; t++)
                 for (int d = 0; d < 3; d++)
                 {
@@ -250,7 +250,7 @@ namespace Rennovel
                     // indices.
                     long kunci = Ek(T[t][d], T[t][(d + 1) % 3], mP);
                     List<int> daf;
-                    if (!pepinggir.TryGetValue(kunci, out daf)) pepinggir[kunci] = daf = new List<int>();
+                    if (!perTepi.TryGetValue(kunci, out daf)) perTepi[kunci] = daf = new List<int>();
                     daf.Add(t);
                 }
             var kawasan = new int[T.Count];
@@ -264,15 +264,15 @@ namespace Rennovel
                 // plane. This stops slow drift along gently curved surfaces.
                 double jj = Dot(nj, P[T[mula][0]]);
                 var rang = new List<int>();
-                var timb = new Stack<int>();
+                var tumpukan = new Stack<int>();
                 kawasan[mula] = kelompok.Count;
-                timb.Push(mula);
-                while (timb.Count > 0)
+                tumpukan.Push(mula);
+                while (tumpukan.Count > 0)
                 {
-                    int sdini = timb.Pop();
-                    rang.Add(sdini);
+                    int t = tumpukan.Pop();
+                    rang.Add(t);
                     for (int d = 0; d < 3; d++)
-                        foreach (int w in pepinggir[Ek(T[sdini][d], T[sdini][(d + 1) % 3], mP)])
+                        foreach (int w in perTepi[Ek(T[t][d], T[t][(d + 1) % 3], mP)])
                         {
                             if (kawasan[w] >= 0 || N[w] == null || Dot(N[w], nj) < 0.99999) continue;
                             if (Math.Abs(Dot(nj, P[T[w][0]]) - jj) > tolB
@@ -280,9 +280,9 @@ namespace Rennovel
                                 || Math.Abs(Dot(nj, P[T[w][2]]) - jj) > tolB) continue;
                             // keras lets the caller mark an edge as a hard boundary that the fill
                             // must not cross, even between coplanar triangles.
-                            if (keras != null && keras(P[T[sdini][d]], P[T[sdini][(d + 1) % 3]])) continue;
+                            if (keras != null && keras(P[T[t][d]], P[T[t][(d + 1) % 3]])) continue;
                             kawasan[w] = kelompok.Count;
-                            timb.Push(w);
+                            tumpukan.Push(w);
                         }
                 }
                 kelompok.Add(rang);
@@ -325,7 +325,7 @@ namespace Rennovel
             var lihat = new HashSet<string>();
             // Endpoints are snapped to a grid of minLen/5 for de-duplication. The 1e-9 floor
             // avoids dividing by zero when minLen is 0.
-            double subin = Math.Max(minLen / 5.0, 1e-9);
+            double sel = Math.Max(minLen / 5.0, 1e-9);
             foreach (double[][][] bang in mk)
                 foreach (double[][] gelung in bang)
                 {
@@ -335,8 +335,8 @@ namespace Rennovel
                         double[] a = g[h], b = g[(h + 1) % g.Length];
                         double ex = b[0] - a[0], ey = b[1] - a[1];
                         if (Math.Sqrt(ex * ex + ey * ey) < minLen) continue;
-                        string ca = Math.Round(a[0] / subin) + "," + Math.Round(a[1] / subin);
-                        string cb = Math.Round(b[0] / subin) + "," + Math.Round(b[1] / subin);
+                        string ca = Math.Round(a[0] / sel) + "," + Math.Round(a[1] / sel);
+                        string cb = Math.Round(b[0] / sel) + "," + Math.Round(b[1] / sel);
                         // The key is ordered so that an edge shared by two faces, even when
                         // traversed in opposite directions, is emitted only once.
                         if (lihat.Add(string.CompareOrdinal(ca, cb) < 0 ? ca + "|" + cb : cb + "|" + ca))

@@ -109,16 +109,16 @@ namespace Rennovel
 
             var diguna = new bool[m];
             var hasil = new List<double>();
-            var tandaan = new List<int>();
+            var simpulAwal = new List<int>();
             // Chain ends and branch points (degree other than two) are used as starts first, so
             // open chains are walked from an end rather than split in the middle. Degree-two
             // vertices come after so closed loops are still reached.
             for (int i = 0; i < titik.Count; i++)
-                if (simpulSeg[i].Count != 2 && simpulSeg[i].Count > 0) tandaan.Add(i);
+                if (simpulSeg[i].Count != 2 && simpulSeg[i].Count > 0) simpulAwal.Add(i);
             for (int i = 0; i < titik.Count; i++)
-                if (simpulSeg[i].Count == 2) tandaan.Add(i);
+                if (simpulSeg[i].Count == 2) simpulAwal.Add(i);
 
-            foreach (int mula in tandaan)
+            foreach (int mula in simpulAwal)
                 foreach (int segAwal in simpulSeg[mula])
                 {
                     if (diguna[segAwal]) continue;

@@ -533,11 +533,11 @@ namespace Rennovel
             double cosKaku = Math.Cos(30 * Math.PI / 180.0);
             // The offset is given in millimetres and converted to mesh units.
             double geser = geserMm / mmPerUnit;
-            int oriMarak = Orientasi(tri);
+            int orientasi = Orientasi(tri);
             foreach (var t in PetaTepi(tri, mmPerUnit))
             {
                 if (t.Cos >= cosKaku) continue;                             // lipatan <30°
-                GeserKeluar(tri, t.A, t.B, t.N, pusat, geser, daftar, oriMarak);
+                GeserKeluar(tri, t.A, t.B, t.N, pusat, geser, daftar, orientasi);
             }
             return daftar.ToArray();
         }

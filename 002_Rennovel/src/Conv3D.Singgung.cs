@@ -11,12 +11,12 @@ namespace Rennovel
     {
         // Arah geser = jumlah normal kedua segitiga, masing-masing dibalik supaya menghadap keluar
         // dari pusat; kalau normalnya nyaris tegak lurus arah ke pusat, tanda Z normal yang dipakai.
-        static void GeserKeluar(double[] tri, int a, int b, List<double[]> segmk, double[] pust, double g, List<double> mus, int arah)
+        static void GeserKeluar(double[] tri, int a, int b, List<double[]> normal, double[] pusat, double g, List<double> keluaran, int arah)
         {
-            double[] pus = { (tri[a] + tri[b]) / 2 - pust[0], (tri[a + 1] + tri[b + 1]) / 2 - pust[1], (tri[a + 2] + tri[b + 2]) / 2 - pust[2] };
+            double[] pus = { (tri[a] + tri[b]) / 2 - pusat[0], (tri[a + 1] + tri[b + 1]) / 2 - pusat[1], (tri[a + 2] + tri[b + 2]) / 2 - pusat[2] };
             double pl = Math.Sqrt(pus[0] * pus[0] + pus[1] * pus[1] + pus[2] * pus[2]);
             double[] jumlah = new double[3];
-            foreach (double[] m in segmk)
+            foreach (double[] m in normal)
             {
                 double pt = m[0] * pus[0] + m[1] * pus[1] + m[2] * pus[2];
                 // Each normal is flipped so it points away from the centre; when it is within 0.1%
@@ -30,8 +30,8 @@ namespace Rennovel
             // straight up along +Z.
             if (pjg > 1e-9) { for (int k = 0; k < 3; k++) jumlah[k] /= pjg; }
             else { jumlah[0] = 0; jumlah[1] = 0; jumlah[2] = 1; }
-            for (int k = 0; k < 3; k++) mus.Add(tri[a + k] + jumlah[k] * g);
-            for (int k = 0; k < 3; k++) mus.Add(tri[b + k] + jumlah[k] * g);
+            for (int k = 0; k < 3; k++) keluaran.Add(tri[a + k] + jumlah[k] * g);
+            for (int k = 0; k < 3; k++) keluaran.Add(tri[b + k] + jumlah[k] * g);
         }
 
         /// <summary>
@@ -172,8 +172,8 @@ namespace Rennovel
                 // At least one side must be a region with area at least SINGGUNG_LUAS of the total
                 // and thickness at least 1% of the diagonal, so slivers and tiny facets give no
                 // lines.
-                bool o21 = luasKomp[komp[x]] >= luasMin && tebalKomp[komp[x]] >= 0.010 * bl, o2 = luasKomp[komp[y]] >= luasMin && tebalKomp[komp[y]] >= 0.010 * bl;
-                if (!(o21 || o2)) continue;
+                bool o1 = luasKomp[komp[x]] >= luasMin && tebalKomp[komp[x]] >= 0.010 * bl, o2 = luasKomp[komp[y]] >= luasMin && tebalKomp[komp[y]] >= 0.010 * bl;
+                if (!(o1 || o2)) continue;
                 // The vertex offsets come back out of the edge key; orientasi, when nonzero, fixes
                 // the offset sign for every edge instead of testing against the centre.
                 GeserKeluar(tri, (int)(p.Key / tri.Length), (int)(p.Key % tri.Length), new List<double[]> { triNormal[x], triNormal[y] }, pusat, geser, keluaran, orientasi);

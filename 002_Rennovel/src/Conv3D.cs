@@ -394,8 +394,8 @@ namespace Rennovel
                     double ax = q[j - 1][0] - q[j - 2][0], ay = q[j - 1][1] - q[j - 2][1];
                     double bx = q[j][0] - q[j - 1][0], by = q[j][1] - q[j - 1][1];
                     double d = Math.Atan2(ax * by - ay * bx, ax * bx + ay * by);
-                    double sikuBaju = Math.Abs(d);
-                    if (sikuBaju < turunMin || sikuBaju > sikuMin) break;
+                    double belok = Math.Abs(d);
+                    if (belok < turunMin || belok > sikuMin) break;
                     // semua belokan dalam satu busur harus searah
                     if (turun == 0) turun = Math.Sign(d);
                     else if (Math.Sign(d) != turun) break;
