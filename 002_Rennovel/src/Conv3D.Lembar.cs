@@ -701,7 +701,7 @@ namespace Rennovel
             hasil.Keluar = keluar;
             // A plane is only reported when everything stays within a tenth of the smaller radius,
             // ten grid steps, or 5 mm, whichever is largest.
-            hasil.Bidang = keluar <= Math.Max(Math.Max(r * 0.1, tolB * 10), 0.016404199475065617)
+            hasil.Bidang = keluar <= Math.Max(Math.Max(r * 0.1, tolB * 10), SAPU_KELUAR_MM / KAKI_KE_MM)
                 ? ax : null;                   // 5 mm dalam kaki
             // Samples are about one per half of the larger radius, held between 6 and 160.
             int seruas = (int)Math.Max(6,

@@ -397,7 +397,7 @@ namespace Rennovel
     public static Kotak KotakMassa(double[] tri, double tol)
     {
         // The input is capped at 540,000 doubles, which is 60,000 triangles.
-        if (tri == null || tri.Length < 36 || tri.Length > 540 * 1000 || !(tol > 0)) return null;
+        if (tri == null || tri.Length < 36 || tri.Length > 9 * KOTAK_SEGITIGA_MAKS || !(tol > 0)) return null;
         double[][][] muka = SambungT(tri, tol);
         if (muka == null) return null;
         double diag = Diag(tri);

@@ -156,7 +156,7 @@ namespace Rennovel
             int na = S.ProfilA.Length, nb = S.ProfilB.Length;
             // Profiles are capped at 16 corners because the pairing below runs nb shifts of an
             // (na+1)×(nb+1) table, with m slices in each step.
-            if (na < 3 || nb < 3 || na > 16 || nb > 16) return null;
+            if (na < 3 || nb < 3 || na > PETA_SUDUT_MAKS || nb > PETA_SUDUT_MAKS) return null;
             List<double[]> titik;
             List<int[]> segitiga;
             double[][] normal;

@@ -492,7 +492,7 @@ internal static partial class Conv3D {
     // Example: a 100×100×2 box has ratio 0.02. Its box surface is 2·(200+10000+200) = 20800. A
     // closed plate of area about 20400 gives 0.98 and passes, while a single sheet of 10000 gives
     // 0.48 and fails.
-    if (ukuran[0] / ukuran[2] > 0.05) {
+    if (ukuran[0] / ukuran[2] > PELAT_PIPIH) {
       return false;
     }
     double luas = 0;
@@ -503,7 +503,7 @@ internal static partial class Conv3D {
       luas += Panjang(Silang(Kurang(b, a), Kurang(c, a))) / 2;
     }
     double kotak = 2 * (ukuran[0] * ukuran[1] + ukuran[1] * ukuran[2] + ukuran[0] * ukuran[2]);
-    return kotak > 0 && luas / kotak >= 0.9;
+    return kotak > 0 && luas / kotak >= PELAT_ISI;
   }
 
   /// <summary>

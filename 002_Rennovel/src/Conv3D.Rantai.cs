@@ -520,7 +520,7 @@ namespace Rennovel
         public static double BatasFamily(int nBenda)
         {
             return Math.Max(SINGGUNG_MAKS_DERAJAT,
-                Math.Min(110.0, 180.0 - CadanganFamily(nBenda)));
+                Math.Min(CmdConvert3D.BATAS_FAMILY, CmdConvert3D.BATAS_TOTAL - CadanganFamily(nBenda)));
         }
 
         public static double CadanganFamily(int nBenda)

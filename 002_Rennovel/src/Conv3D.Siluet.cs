@@ -470,27 +470,27 @@ namespace Rennovel
         public static int UkurBerisik(double[] tri, double mmPerUnit, out double landai, out double tajam)
         {
             landai = 0; tajam = 0;
-            if (tri == null || tri.Length < 18 || !(mmPerUnit > 0)) return 0;
+            if (tri == null || tri.Length < 18 || !(mmPerUnit > 0)) return BERISIK_TIDAK;
             double sisi = SisiKhas(tri) * mmPerUnit;
             double[] x0 = { double.MaxValue, double.MaxValue, double.MaxValue }, x1 = { double.MinValue, double.MinValue, double.MinValue };
             for (int i = 0; i + 2 < tri.Length; i += 3)
                 for (int s = 0; s < 3; s++) { x0[s] = Math.Min(x0[s], tri[i + s]); x1[s] = Math.Max(x1[s], tri[i + s]); }
             double kaki = Math.Max(x1[0] - x0[0], Math.Max(x1[1] - x0[1], x1[2] - x0[2])) * mmPerUnit;
-            if (sisi > 0 && sisi <= BERISIK_RAPAT_MM && kaki <= BERISIK_KECIL_MM) return 2;
+            if (sisi > 0 && sisi <= BERISIK_RAPAT_MM && kaki <= BERISIK_KECIL_MM) return BERISIK_RAPAT;
             // cos 2° is about 0.9994 and cos 30° about 0.866; a higher cosine means a flatter
             // fold.
-            double cosKecil = Math.Cos(2 * Math.PI / 180.0), cosBesar = Math.Cos(30 * Math.PI / 180.0);
+            double cosKecil = Math.Cos(BERISIK_DATAR_DERAJAT * Math.PI / 180.0), cosBesar = Math.Cos(BERISIK_TAJAM_DERAJAT * Math.PI / 180.0);
             foreach (var t in PetaTepi(tri, mmPerUnit))
             {
                 if (t.Cos < 0 || t.Cos >= cosKecil) continue;               // <2°: rata
                 if (t.Cos >= cosBesar) landai += t.Panjang * mmPerUnit;     // ≤30°: landai
                 else tajam += t.Panjang * mmPerUnit;                        // sudut lipat tajam
             }
-            if (!(landai > 0) || !(landai > tajam)) return 0;
+            if (!(landai > 0) || !(landai > tajam)) return BERISIK_TIDAK;
             // Gentle folds count only when the typical side is at least 100 mm, or the gentle
             // length reaches 1000 mm.
-            if (!(sisi >= 100) && !(landai >= 1000)) return 0;
-            return 1;
+            if (!(sisi >= BERISIK_KASAR_MM) && !(landai >= BERISIK_LANDAI_MIN_MM)) return BERISIK_TIDAK;
+            return BERISIK_KASAR;
         }
 
         // Orientasi jala: jumlah volume bertanda ÷ jumlah volume mutlak terhadap pusat kotak

@@ -153,7 +153,7 @@ namespace Rennovel
             double[] pusat = { (minB[0] + maxB[0]) / 2, (minB[1] + maxB[1]) / 2, (minB[2] + maxB[2]) / 2 };
             // cos(3°) and cos(45°): a crease is kept only when the angle between the faces lies in
             // (3°, 45°]. The absolute value makes flipped normals count the same.
-            double cosBangun = Math.Cos(Math.PI / 60), cosBatas = Math.Cos(Math.PI / 4);
+            double cosBangun = Math.Cos(SINGGUNG_MIN_DERAJAT * Math.PI / 180.0), cosBatas = Math.Cos(SINGGUNG_MAKS_DERAJAT * Math.PI / 180.0);
             double luasMin = SINGGUNG_LUAS * luasBangunan;
             double geser = geserMm / mmPerUnit;
 
@@ -172,7 +172,7 @@ namespace Rennovel
                 // At least one side must be a region with area at least SINGGUNG_LUAS of the total
                 // and thickness at least 1% of the diagonal, so slivers and tiny facets give no
                 // lines.
-                bool o1 = luasKomp[komp[x]] >= luasMin && tebalKomp[komp[x]] >= 0.010 * bl, o2 = luasKomp[komp[y]] >= luasMin && tebalKomp[komp[y]] >= 0.010 * bl;
+                bool o1 = luasKomp[komp[x]] >= luasMin && tebalKomp[komp[x]] >= SINGGUNG_LEBAR * bl, o2 = luasKomp[komp[y]] >= luasMin && tebalKomp[komp[y]] >= SINGGUNG_LEBAR * bl;
                 if (!(o1 || o2)) continue;
                 // The vertex offsets come back out of the edge key; orientasi, when nonzero, fixes
                 // the offset sign for every edge instead of testing against the centre.

@@ -364,8 +364,8 @@ namespace Rennovel
             // index n so a run can close the loop.
             var q = new double[n + 1][];
             for (int i = 0; i <= n; i++) q[i] = ring[(mulai + i) % n];
-            const double sikuMin = 0.5235987755982988; // 30 derajat
-            const double turunMin = 0.008726646259971648; // 0.5 derajat
+            const double sikuMin = BUSUR_BELOK_MAKS * Math.PI / 180.0; // 30 derajat
+            const double turunMin = BUSUR_BELOK_MIN * Math.PI / 180.0; // 0.5 derajat
             int gigi = 0, condong = 0;
             for (int i = 0; i < n; i++)
             {
