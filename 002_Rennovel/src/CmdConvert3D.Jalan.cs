@@ -236,8 +236,8 @@ namespace Rennovel
 
             // The cleaned name is the base for every item and family name. An empty result after
             // cleaning is rejected, not replaced.
-            string namaKuPangkal = Conv3D.Bersih(opt["nama"]);
-            if (namaKuPangkal.Length == 0)
+            string namaDasar = Conv3D.Bersih(opt["nama"]);
+            if (namaDasar.Length == 0)
             { Ui.Error("Nama item belum diisi. Nama itu yang muncul di schedule dan di "
                 + "Project Browser, jadi tanpa nama hasilnya sulit dicari lagi."); return Result.Cancelled; }
             // Revit's internal unit is the foot, so 20 mm is 20 / 304.8 = 0.0656 ft.
@@ -295,20 +295,20 @@ namespace Rennovel
             // Mode entourage: kategori tujuannya Entourage atau Planting, atau SEMUA
             // benda asalnya berkategori itu - barangnya dibawa sebagai jala, persis aslinya.
             // ------------------------------------------------------------
-            bool entouraged = KatEnt(kategori);
+            bool tujuanEntourage = KatEnt(kategori);
             // The source-based switch applies only when the target is not already Entourage or
             // Planting, and only when every source element is in those categories. The list is
             // non-empty here because it was checked just above.
-            bool entouraga = !entouraged
+            bool asalEntourage = !tujuanEntourage
                 && asal.All(x => KatEnt(x.Category));
 
             _katAsal = asal.Count > 0 ? asal[0].Category : null;
-            _entourage = entouraged || entouraga;
+            _entourage = tujuanEntourage || asalEntourage;
 
             if (_entourage)
             {
                 catatan.Add("[INFO] "
-                    + (entouraga
+                    + (asalEntourage
                         ? Lang.F("Mode entourage menyala sendiri karena barangnya berkategori {0}, walau tujuannya {1}.",
                             string.Join(", ", asal.Select(x => x.Category.Name).Distinct().ToArray()),
                             kategori.Name)
@@ -317,7 +317,7 @@ namespace Rennovel
 
             // Barang entourage yang kategori tujuannya dipotong bidang potong denah
             // dimasukkan ke kategori barang aslinya.
-            if (entouraga && KatPotong(kategori))
+            if (asalEntourage && KatPotong(kategori))
             {
                 Category kAsal = asal[0].Category;
                 catatan.Add("[INFO] " + Lang.F("Kategori {0} dipotong bidang potong denah, jadi di denah cuma irisan di bawah bidang itu yang tergambar - bagian di atasnya, seperti mobil di atas bak, hilang. Item-nya dimasukkan ke {1}, kategori barang aslinya, supaya tampil utuh dari atas seperti aslinya.", kategori.Name, kAsal.Name));
@@ -415,20 +415,20 @@ namespace Rennovel
                         else
                         {
                             benda++;
-                            tugas.Add(new Tugas(item, new List<GeometryObject> { k }, Conv3D.Nama(namaKuPangkal, benda, true)));
+                            tugas.Add(new Tugas(item, new List<GeometryObject> { k }, Conv3D.Nama(namaDasar, benda, true)));
                         }
                     if (kecilan != null)
                     {
                         // The shared task for small bodies is only made when at least one small
                         // body was found.
                         benda++;
-                        tugas.Add(new Tugas(item, kecilan, Conv3D.Nama(namaKuPangkal, benda, true)));
+                        tugas.Add(new Tugas(item, kecilan, Conv3D.Nama(namaDasar, benda, true)));
                     }
                 }
                 else
                 {
                     benda++;
-                    tugas.Add(new Tugas(item, keping, Conv3D.Nama(namaKuPangkal, benda, bernomor)));
+                    tugas.Add(new Tugas(item, keping, Conv3D.Nama(namaDasar, benda, bernomor)));
                 }
             }
 
