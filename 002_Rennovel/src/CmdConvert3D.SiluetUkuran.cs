@@ -143,8 +143,8 @@ namespace Rennovel
                     // Entries are sorted by key in ascending order, and Tipiskan removes from the
                     // end of the list.
                     besar = Tipiskan(fd, rfa, besar,
-                        t.AcuanTampak.OrderBy(x => x.Key).Select(x => x.Value).ToList(), out int huhus);
-                    if (huhus > 0)
+                        t.AcuanTampak.OrderBy(x => x.Key).Select(x => x.Value).ToList(), out int dibuang);
+                    if (dibuang > 0)
                     {
                         int masih = 0;
                         // Every removed line lowers the counter chosen by the lowest bit of its
@@ -153,8 +153,8 @@ namespace Rennovel
                             if (fd.GetElement(k.Value) == null) _tampakGaris[k.Key & 1]--;
                             else masih++;
                         if (masih == 0) _tampakItem--;       // tidak ada lagi garis acuan tampak yang tersisa
-                        t.AcuanBuang += huhus; bukuAcuan = true;
-                        langkah.Add(Lang.F("{0} garis acuan tampak milik benda-benda terkecil dibuang ({1})", huhus, MB(besar)));
+                        t.AcuanBuang += dibuang; bukuAcuan = true;
+                        langkah.Add(Lang.F("{0} garis acuan tampak milik benda-benda terkecil dibuang ({1})", dibuang, MB(besar)));
                     }
                 }
                 // 3) Garis acuan lekuk denah dibuang
@@ -162,12 +162,12 @@ namespace Rennovel
                 {
                     // Tipiskan shortens t.AcuanLekuk in place, so an empty list afterwards means
                     // every planar-bend line of the item was queued for removal.
-                    besar = Tipiskan(fd, rfa, besar, t.AcuanLekuk, out int huhus);
-                    if (huhus > 0)
+                    besar = Tipiskan(fd, rfa, besar, t.AcuanLekuk, out int dibuang);
+                    if (dibuang > 0)
                     {
-                        _lekukGaris -= huhus; if (t.AcuanLekuk.Count == 0) _lekukItem--;
-                        t.AcuanBuang += huhus; bukuAcuan = true;
-                        langkah.Add(Lang.F("{0} garis acuan lekuk denah milik benda-benda terkecil dibuang ({1})", huhus, MB(besar)));
+                        _lekukGaris -= dibuang; if (t.AcuanLekuk.Count == 0) _lekukItem--;
+                        t.AcuanBuang += dibuang; bukuAcuan = true;
+                        langkah.Add(Lang.F("{0} garis acuan lekuk denah milik benda-benda terkecil dibuang ({1})", dibuang, MB(besar)));
                     }
                 }
             }
