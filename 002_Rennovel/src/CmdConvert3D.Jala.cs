@@ -429,11 +429,11 @@ namespace Rennovel
             ref string sebab)
         {
             string gagal = "";
-            var romba = Conv3D.LoftSumbu(tri, out gagal);
+            var loft = Conv3D.LoftSumbu(tri, out gagal);
             // The reason is extended only when the loft failed and a reason was given.
-            if (romba == null && !string.IsNullOrEmpty(gagal))
+            if (loft == null && !string.IsNullOrEmpty(gagal))
                 sebab = Conv3D.TambahSebab(sebab, gagal);
-            return romba;
+            return loft;
         }
 
         private static void GarisNyata(Document fd, GeometryObject p, ElementId gaya,
@@ -557,9 +557,9 @@ namespace Rennovel
             {
                 // Any curved face rules the object out.
                 foreach (Face muka in s.Faces) if (!(muka is PlanarFace)) return false;
-                // Despite the name, the threshold is cos 30 degrees, about 0.866; Abs treats
+                // The threshold is cos 30 degrees, about 0.866; Abs treats
                 // opposite normals as parallel.
-                double landai45 = Math.Cos(Math.PI / 6.0);      // normal berselisih kurang dari 30 derajat
+                double batasTegak = Math.Cos(Math.PI / 6.0);      // normal berselisih kurang dari 30 derajat
                 foreach (Edge tepi in s.Edges)
                 {
                     var f1 = tepi.GetFace(0) as PlanarFace;
@@ -568,7 +568,7 @@ namespace Rennovel
                     if (f1 == null || f2 == null) continue;
                     double dot = Math.Abs(f1.FaceNormal.DotProduct(f2.FaceNormal));
                     double panj = tepi.ApproximateLength;
-                    if (dot > landai45) tegak += panj; else landai += panj;
+                    if (dot > batasTegak) tegak += panj; else landai += panj;
                 }
             }
             catch { return false; }
