@@ -12,8 +12,8 @@ namespace Rennovel {
         // masuk DirectShape kedua.
         static void BlokFamily(Document fd, Document doc, Tugas t, Transform ke0, List<string> log) {
             var olah = new List<GeometryObject>();
-            var matBatu = new List<ElementId>();
-            var matSigit = new List<ElementId>();
+            var matBlok = new List<ElementId>();
+            var gayaSub = new List<ElementId>();
             var mataPolos = new List<GeometryObject>();
             var matHalus = new List<ElementId>();
             var dulu = new List<GeometryObject>();
@@ -61,18 +61,18 @@ namespace Rennovel {
                 var rp = RupaDari(g);
                 ElementId bmat = MatFam(fd, doc, rp, log);
                 double[] m1 = Mentah(g) ?? TriGeom(g);
-                int belel;
+                int berisik;
                 double miringDrj, serabutDrj;
                 // UkurBerisik returns 1 or 2 for noisy smooth meshes, which are counted
                 // separately, and 0 for a normal one. The value 304.8 is the number of millimetres
                 // in one foot, Revit's internal length unit.
-                belel = Conv3D.UkurBerisik(m1, 304.8, out miringDrj, out serabutDrj);
-                if (belel == 1) _halusKasar++; else if (belel == 2) _halusRapat++;
-                CatatBerisik(g, belel, miringDrj, serabutDrj, m1);
+                berisik = Conv3D.UkurBerisik(m1, 304.8, out miringDrj, out serabutDrj);
+                if (berisik == 1) _halusKasar++; else if (berisik == 2) _halusRapat++;
+                CatatBerisik(g, berisik, miringDrj, serabutDrj, m1);
                 // Both noisy grades are treated the same way here: the shape gets the edge style
                 // picked with grade 1, and its real edges go to sisa with the plain edge style.
-                bool halusLebur = belel == 1 || belel == 2;
-                ElementId bsub = GayaDari(SubTepi(fd, rp, bmat, halusLebur ? 1 : belel));
+                bool halusLebur = berisik == 1 || berisik == 2;
+                ElementId bsub = GayaDari(SubTepi(fd, rp, bmat, halusLebur ? 1 : berisik));
                 // _triAsal is cleared before the call so that dxy only ever holds what this one
                 // Pindahkan call produced, never a value left from an earlier object.
                 _triAsal = null;
@@ -81,16 +81,16 @@ namespace Rennovel {
                 Akhir(g, "blok-family"); Hasil(g, moved);
                 if (moved == null) continue;
                 if (halusLebur) {
-                    ElementId stepi = GayaDari(SubTepi(fd, rp, bmat));
-                    GarisNyata(fd, moved, stepi, sisa, dxy);
-                    singgung += Singgung(fd, moved, stepi, sisa, dxy);
-                } else if (belel == 0) {
+                    ElementId gayaTepi = GayaDari(SubTepi(fd, rp, bmat));
+                    GarisNyata(fd, moved, gayaTepi, sisa, dxy);
+                    singgung += Singgung(fd, moved, gayaTepi, sisa, dxy);
+                } else if (berisik == 0) {
                     singgung += Singgung(fd, moved, bsub, sisa, dxy);
                 }
-                olah.Add(moved); mataPolos.Add(g); matBatu.Add(bmat); matSigit.Add(bsub);
+                olah.Add(moved); mataPolos.Add(g); matBlok.Add(bmat); gayaSub.Add(bsub);
                 // matHalus keeps the plain edge style for each noisy item, so that if the separate
                 // edge shape fails, the main block can be rebuilt with that style. The lists olah,
-                // mataPolos, matBatu, matSigit and matHalus are always filled together, so the
+                // mataPolos, matBlok, gayaSub and matHalus are always filled together, so the
                 // same index means the same item in each.
                 matHalus.Add(halusLebur ? GayaDari(SubTepi(fd, rp, bmat)) : ElementId.InvalidElementId);
             }
@@ -111,7 +111,7 @@ namespace Rennovel {
                     // does not count the same defects twice.
                     int cBelel = _blokCacat, cCacat = _blokCacatTri;
                     for (int i = 0; i < mataPolos.Count; i++) {
-                        var p = Pindahkan(mataPolos[i], t.Geser, ke0, matBatu[i]);
+                        var p = Pindahkan(mataPolos[i], t.Geser, ke0, matBlok[i]);
                         if (p != null) olehMentah.Add(p);
                     }
                     _blokCacat = cBelel; _blokCacatTri = cCacat;
@@ -122,9 +122,9 @@ namespace Rennovel {
                 foreach (GeometryObject g in mataPolos) { t.Sisa.Remove(g); t.SisaFam.Add(g); t.Biasa.Add(g); }
                 t.Blok += mataPolos.Count;
                 // The edge-style list is stored only when the first SetShape worked; after the
-                // fallback the shapes carry no edge styles, so passing matSigit would describe
+                // fallback the shapes carry no edge styles, so passing gayaSub would describe
                 // styles that are not on the element.
-                t.Rekam.Add(new BlokRekam(ds.Id, mataPolos, matBatu, lolos ? matSigit : null));
+                t.Rekam.Add(new BlokRekam(ds.Id, mataPolos, matBlok, lolos ? gayaSub : null));
                 // The separate edge-line DirectShape is tried only when the main shape kept its
                 // edge styles, so lines are never added on top of the fallback shape.
                 if (lolos && sisa.Count > 0) {
@@ -153,8 +153,8 @@ namespace Rennovel {
                             for (int i = 0; i < mataPolos.Count; i++) {
                                 GeometryObject bentuk = olah[i];
                                 if (matHalus[i] != ElementId.InvalidElementId) {
-                                    var p = Pindahkan(mataPolos[i], t.Geser, ke0, matBatu[i], matHalus[i]);
-                                    if (p != null) { bentuk = p; matSigit[i] = matHalus[i]; nGanti++; }
+                                    var p = Pindahkan(mataPolos[i], t.Geser, ke0, matBlok[i], matHalus[i]);
+                                    if (p != null) { bentuk = p; gayaSub[i] = matHalus[i]; nGanti++; }
                                 }
                                 olehMentah.Add(bentuk);
                             }
