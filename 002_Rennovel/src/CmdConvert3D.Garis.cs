@@ -417,7 +417,7 @@ namespace Rennovel
             var perRona = new List<Rona>();
             foreach (GeometryObject g in bentuk)
             {
-                var ona = RupaDari(g);
+                var rupa = RupaDari(g);
                 // Solids added for this source object start here, so the finally block copies the
                 // source's appearance only onto those.
                 int awalSolid = hasil.Count;
@@ -426,12 +426,12 @@ namespace Rennovel
                     var mesh = g as Mesh;
                     if (mesh != null)
                     {
-                        int pawal0 = per.Count;
+                        int awal = per.Count;
                         PulauJala(mesh, per, perRona);
                         // Only islands added from this mesh whose own appearance is null get the
                         // source mesh's appearance.
-                        for (int i = pawal0; i < perRona.Count; i++)
-                            if (perRona[i] == null) perRona[i] = ona;   // sisi mesh asal apa adanya
+                        for (int i = awal; i < perRona.Count; i++)
+                            if (perRona[i] == null) perRona[i] = rupa;   // sisi mesh asal apa adanya
                         continue;
                     }
                     var solid = g as Solid;
@@ -454,7 +454,7 @@ namespace Rennovel
                 finally
                 {
                     for (int k = awalSolid; k < hasil.Count; k++)
-                        if (RupaDari(hasil[k]) == null) Tandai(hasil[k], ona);
+                        if (RupaDari(hasil[k]) == null) Tandai(hasil[k], rupa);
                 }
             }
             // A merge failure leaves the islands as they were, so each is processed on its own.
