@@ -93,12 +93,12 @@ namespace Rennovel
                 Solid pad = Padat(seg, log);
                 if (pad != null) { gs.Add(pad); Tandai(pad, baris); _mentah.Add(new System.Collections.Generic.KeyValuePair<GeometryObject, double[]>(pad, TriDari(seg))); bool kecil = !CukupBesar(pad); if (kecil) _kecilN++; Catat(pad, seg, kecil ? JALUR_KECIL : "padat"); continue; }
                 bool pBocor = false, pTipis = false; Solid tb = null;
-                string bik = "jalanya organik - tiap segitiganya berbidang sendiri, jadi menebalkannya cuma melahirkan gumpalan padat seberat jalanya sendiri";
+                string sebab = "jalanya organik - tiap segitiganya berbidang sendiri, jadi menebalkannya cuma melahirkan gumpalan padat seberat jalanya sendiri";
                 // Meshes that Conv3D.JalaSaja flags are not thickened and keep the default reason
-                // text in bik.
-                if (!Conv3D.JalaSaja(TriDari(seg))) tb = Tebalkan(seg, tebal, pendek, out bik, out pBocor, out pTipis);
+                // text in sebab.
+                if (!Conv3D.JalaSaja(TriDari(seg))) tb = Tebalkan(seg, tebal, pendek, out sebab, out pBocor, out pTipis);
                 if (tb != null) { gs.Add(tb); Tandai(tb, baris); _mentah.Add(new System.Collections.Generic.KeyValuePair<GeometryObject, double[]>(tb, TriDari(seg))); if (pBocor) prisma++; else if (pTipis) kulitCount++; else ditebalkan++; Catat(tb, seg, pBocor ? "prisma-bocor" : pTipis ? "kulit" : "tipis"); }
-                else { bik = SchedIO.OneLine(bik); GeometryObject j = JalaBaca(seg); if (j != null) { gs.Add(j); Tandai(j, baris); _mentah.Add(new System.Collections.Generic.KeyValuePair<GeometryObject, double[]>(j, TriDari(seg))); Catat(j, seg, "jala").Sebab = bik; thickSebab[bik] = thickSebab.TryGetValue(bik, out int c0) ? c0 + 1 : 1; if (!thickCh.ContainsKey(bik)) thickCh[bik] = Ukuran(seg); } else { Hilang(seg, bik); } }
+                else { sebab = SchedIO.OneLine(sebab); GeometryObject j = JalaBaca(seg); if (j != null) { gs.Add(j); Tandai(j, baris); _mentah.Add(new System.Collections.Generic.KeyValuePair<GeometryObject, double[]>(j, TriDari(seg))); Catat(j, seg, "jala").Sebab = sebab; thickSebab[sebab] = thickSebab.TryGetValue(sebab, out int c0) ? c0 + 1 : 1; if (!thickCh.ContainsKey(sebab)) thickCh[sebab] = Ukuran(seg); } else { Hilang(seg, sebab); } }
             }
             if (prisma > 0) log.Add("[INFO] " + prisma + " benda berbentuk prisma yang jalanya bocor atau tanpa tutup ujung dibangun ulang dari sketsa alasnya.");
             if (kulitCount > 0) log.Add("[INFO] " + kulitCount + " benda berupa cangkang terbuka yang melengkung (panel bodi, kulit tipis) diberi tebal dari permukaannya sendiri, lalu dibuat ulang seperti benda padat lainnya. Tanpa ini bentuknya hilang dan bendanya cuma jadi kotak seukuran benda.");
