@@ -459,7 +459,7 @@ namespace Rennovel
                 try
                 {
                     var l = Line.CreateBound(a, b);
-                    if (gaya != ElementId.InvalidElementId) ((Curve)l).SetGraphicsStyleId(gaya);
+                    if (gaya != ElementId.InvalidElementId) l.SetGraphicsStyleId(gaya);
                     garis.Add(l);
                 }
                 catch { }
@@ -486,7 +486,7 @@ namespace Rennovel
                 try
                 {
                     var l = Line.CreateBound(a, b);
-                    if (gaya != ElementId.InvalidElementId) ((Curve)l).SetGraphicsStyleId(gaya);
+                    if (gaya != ElementId.InvalidElementId) l.SetGraphicsStyleId(gaya);
                     garis.Add(l);
                     jumlah++;
                 }
