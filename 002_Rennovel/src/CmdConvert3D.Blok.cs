@@ -66,7 +66,7 @@ namespace Rennovel {
                 // UkurBerisik returns 1 or 2 for noisy smooth meshes, which are counted
                 // separately, and 0 for a normal one. The value 304.8 is the number of millimetres
                 // in one foot, Revit's internal length unit.
-                berisik = Conv3D.UkurBerisik(m1, 304.8, out miringDrj, out serabutDrj);
+                berisik = Conv3D.UkurBerisik(m1, Conv3D.KAKI_KE_MM, out miringDrj, out serabutDrj);
                 if (berisik == 1) _halusKasar++; else if (berisik == 2) _halusRapat++;
                 CatatBerisik(g, berisik, miringDrj, serabutDrj, m1);
                 // Both noisy grades are treated the same way here: the shape gets the edge style
@@ -372,7 +372,7 @@ namespace Rennovel {
             if (_keras == null) {
                 // The spatial index is built once from the collected lines and reused on later
                 // calls. Its sizes are 30 mm and 0.5 mm, converted to feet.
-                _keras = new TepiKeras(30 / 304.8, 0.5 / 304.8);
+                _keras = new TepiKeras(KERAS_SEL_MM / Conv3D.KAKI_KE_MM, KERAS_TOL_MM / Conv3D.KAKI_KE_MM);
                 foreach (var l in _garisImpor) _keras.Tambah(l);
             }
             // The offset is read once here, so the returned function keeps the offset from the

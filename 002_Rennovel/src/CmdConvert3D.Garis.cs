@@ -53,7 +53,7 @@ namespace Rennovel
             int titik;
             // Tolerances are 5 mm expressed in feet (5 / 304.8 ≈ 0.0164 ft); 400 is passed through
             // as a limit to the silhouette routine.
-            var cin = Conv3D.Siluet(tri, 5.0 / 304.8, 5.0 / 304.8, 400, out gisFt, out tolFt, out titik);
+            var cin = Conv3D.Siluet(tri, Conv3D.SILUET_SEL_MM / Conv3D.KAKI_KE_MM, Conv3D.SILUET_TOL_MM / Conv3D.KAKI_KE_MM, Conv3D.SILUET_MAKS, out gisFt, out tolFt, out titik);
             // Entourage families get no contour lines from the other geometry, only the top
             // silhouette.
             var lekuk = _entourage ? new List<double[]>() : Lekuk(t);
@@ -257,8 +257,8 @@ namespace Rennovel
                 if (tri == null || tri.Length < 9) continue;
                 // Meshes over 3000 triangles are skipped to bound the time spent on edge
                 // extraction.
-                if (tri.Length / 9 > 3000) continue;
-                var cin = Conv3D.TepiDenah(tri, 5.0 / 304.8, 150);
+                if (tri.Length / 9 > Conv3D.LEKUK_SEGITIGA) continue;
+                var cin = Conv3D.TepiDenah(tri, Conv3D.LEKUK_MIN_MM / Conv3D.KAKI_KE_MM, Conv3D.LEKUK_MUKA);
                 if (cin.Count > 0) daftar.Add(new KeyValuePair<double, List<double[]>>(
                     Conv3D.LuasJala(tri), cin));
             }
@@ -267,7 +267,7 @@ namespace Rennovel
             {
                 // Pieces are taken largest area first; a piece that would push the total past 1500
                 // lines is skipped whole, but smaller ones after it may still fit.
-                if (hasil.Count + it.Value.Count > 1500) continue;
+                if (hasil.Count + it.Value.Count > Conv3D.LEKUK_MAKS) continue;
                 hasil.AddRange(it.Value);
             }
             return hasil;
@@ -476,7 +476,7 @@ namespace Rennovel
             var jawab = Akun.Hitung("converter-lengkap",
                 new Dictionary<string, object> {
                     { "jala", tri.Select(KirimJala).ToArray() },
-                    { "las", 3.280839895013123e-05 } },   // 0,01 mm
+                    { "las", LENGKAP_LAS_MM / Conv3D.KAKI_KE_MM } },   // 0,01 mm
                 120000) as List<object>;
             // ind[i] is the server's body index for island i; BacaPulau throws unless there is one
             // valid index per island.

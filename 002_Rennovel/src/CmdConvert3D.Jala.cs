@@ -444,7 +444,7 @@ namespace Rennovel
             // Lines from modes 0 and 1 are merged: the difference between each pair of segments
             // becomes a direction used to join collinear pieces.
             var grs = Ramping(Conv3D.GarisNyata(tri, Conv3D.KAKI_KE_MM, 0),
-                Conv3D.GarisNyata(tri, Conv3D.KAKI_KE_MM, 1), tri);
+                Conv3D.GarisNyata(tri, Conv3D.KAKI_KE_MM, GARIS_NYATA_GESER_MM), tri);
             double tol = fd.Application.ShortCurveTolerance;
             for (int c = 0; c + 5 < grs.Length; c += 6)
             {
@@ -506,7 +506,7 @@ namespace Rennovel
                     arah[3 * s + c] = geser[6 * s + c] - polos[6 * s + c];
             // The join tolerance is 0.5 mm or a fraction of the object diagonal, whichever is
             // smaller, so tiny objects are not flattened; joins use a 0.01 mm step.
-            double batas = Math.Min(0.5 / Conv3D.KAKI_KE_MM, GARIS_RAMPING_REL * Conv3D.Diagonal(tri));
+            double batas = Math.Min(GARIS_RAMPING_MM / Conv3D.KAKI_KE_MM, GARIS_RAMPING_REL * Conv3D.Diagonal(tri));
             return Conv3D.RantaiRuas(polos, arah, 0.01 / Conv3D.KAKI_KE_MM, batas);
         }
 

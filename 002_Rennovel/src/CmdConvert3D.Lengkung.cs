@@ -544,7 +544,7 @@ namespace Rennovel
             int lubang, bolong;
             // T-junctions and small holes are closed with a 1 mm tolerance, since 0.0032808... ft
             // equals 1 mm.
-            double[][][] rapat = Conv3D.SambungT(TriDari(seg), 0.0032808398950131233, out lubang, out bolong);
+            double[][][] rapat = Conv3D.SambungT(TriDari(seg), Conv3D.SAMBUNG_T_MM / Conv3D.KAKI_KE_MM, out lubang, out bolong);
             if (rapat == null)
             {
                 // A failure is recorded only for meshes of at least 200 triangles where some edges

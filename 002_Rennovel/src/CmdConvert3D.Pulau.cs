@@ -93,7 +93,7 @@ namespace Rennovel
                 Solid pad = Padat(seg, log);
                 if (pad != null) { gs.Add(pad); Tandai(pad, baris); _mentah.Add(new System.Collections.Generic.KeyValuePair<GeometryObject, double[]>(pad, TriDari(seg))); bool kecil = !CukupBesar(pad); if (kecil) _kecilN++; Catat(pad, seg, kecil ? JALUR_KECIL : "padat"); continue; }
                 bool pBocor = false, pTipis = false; Solid tb = null;
-                string sebab = "jalanya organik - tiap segitiganya berbidang sendiri, jadi menebalkannya cuma melahirkan gumpalan padat seberat jalanya sendiri";
+                string sebab = Conv3D.SEBAB_ORGANIK;
                 // Meshes that Conv3D.JalaSaja flags are not thickened and keep the default reason
                 // text in sebab.
                 if (!Conv3D.JalaSaja(TriDari(seg))) tb = Tebalkan(seg, tebal, pendek, out sebab, out pBocor, out pTipis);
@@ -438,7 +438,7 @@ namespace Rennovel
         private static GeometryObject JalaRakit(double[] tri, ElementId mat, ElementId gaya, bool muka0)
         {
             // 0.00016404199475065617 ft is 0.05 mm; vertices closer together than that are merged.
-            int rbk; tri = Conv3D.RapatT(tri, 0.00016404199475065617, out rbk);
+            int rbk; tri = Conv3D.RapatT(tri, Conv3D.RAPAT_T_MM / Conv3D.KAKI_KE_MM, out rbk);
             if (rbk > 0) { _rapatT += rbk; _rapatBenda++; }
             Func<double[], double[], bool> keras = Keras();
             double[][][][] muka = muka0 ? Conv3D.MukaPoligon(tri, keras) : new double[0][][][];

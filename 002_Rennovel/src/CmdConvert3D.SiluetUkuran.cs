@@ -57,7 +57,7 @@ namespace Rennovel
                     {
                         Layer0.Awal(sw);
                         foreach (double[] f in silhouette)
-                            foreach (double[] pk in Conv3D.SiluetKeluar(f, pandang, 3.280839895013123e-05, 0.0016404199475065617, 0.0032808398950131233))
+                            foreach (double[] pk in Conv3D.SiluetKeluar(f, pandang, SIL_LAS_MM / Conv3D.KAKI_KE_MM, SIL_RATA_MM / Conv3D.KAKI_KE_MM, 0.0032808398950131233))
                             { Layer0.Garis(sw, pk[0], pk[1], pk[2], pk[3], pk[4], pk[5]); isi++; }
                         Layer0.Akhir(sw);
                     }
@@ -196,7 +196,7 @@ namespace Rennovel
         {
             // per is a first guess of bytes saved per removed line; after each save it is replaced
             // by the measured saving per line.
-            dibuang = 0; double per = 320;
+            dibuang = 0; double per = Conv3D.BIAYA_ACUAN_B;
             // At most six rounds, since each round costs a full compacted save.
             for (int tahan = 0; tahan < 6 && besar > BATAS_RFA && urut.Count > 0; tahan++)
             {
