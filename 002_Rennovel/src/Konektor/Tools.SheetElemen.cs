@@ -229,14 +229,14 @@ namespace Rennovel.Konektor
         {
             // Refleksi versi: permukaan (projection fill) dan potongan (cut fill).
             var tipe = typeof(Autodesk.Revit.DB.OverrideGraphicSettings);
-            var grupMetreurot = new[] { 
+            var namaSetter = new[] { 
                 // permukaan: nama baru dulu, lalu nama lama
                 new[] { "SetSurfaceForegroundPatternColor", "SetSurfaceForegroundPatternId",
                         "SetProjectionFillColor", "SetProjectionFillPatternId" },
                 // potongan: nama baru dulu, lalu nama lama
                 new[] { "SetCutForegroundPatternColor",   "SetCutForegroundPatternId",
                         "SetCutFillColor",   "SetCutFillPatternId" } };
-            foreach (var grup in grupMetreurot)
+            foreach (var grup in namaSetter)
             {
                 var warnanya = tipe.GetMethod(grup[0], new Type[] { typeof(Autodesk.Revit.DB.Color) })
                                ?? tipe.GetMethod(grup[2], new Type[] { typeof(Autodesk.Revit.DB.Color) });
