@@ -82,7 +82,7 @@ namespace Rennovel
             }
 
             List<string> Log = new List<string>();
-            List<string> robohaI = new List<string>();
+            List<string> peringatanDijawab = new List<string>();
             List<Element> jadi = new List<Element>();
 
             string temp = Path.GetTempPath();
@@ -100,8 +100,8 @@ namespace Rennovel
                 {
                     t.Start();
                     // Revit warnings are answered during the transaction, and their texts are
-                    // collected in robohaI for the log.
-                    CmdDoorLegend.Hush(t, robohaI);
+                    // collected in peringatanDijawab for the log.
+                    CmdDoorLegend.Hush(t, peringatanDijawab);
 
                     for (int i = 0; i < sudah.Count; i++)
                     {
@@ -186,8 +186,8 @@ namespace Rennovel
                         CmdConvert3D.Sembunyi(doc, jadi, Log, out int _);
                         if (doc.IsFamilyDocument)
                             Log.Add("[PERIKSA] " + Lang.T("Di family, gambar PDF tidak bisa dimatikan permanen - Revit tidak membuka Visibility Settings untuk gambar - jadi saat family dimuat ke proyek ia ikut tampil di bawah kembaran DWG-nya. Kalau hasil DWG-nya sudah benar, hapus sendiri gambar PDF-nya di family ini."));
-                        if (robohaI.Count > 0)
-                            Log.Add("[INFO] " + Lang.F("{0} peringatan Revit dijawab sendiri supaya tidak menyela: {1}", robohaI.Count, string.Join(" ", robohaI.ToArray())));
+                        if (peringatanDijawab.Count > 0)
+                            Log.Add("[INFO] " + Lang.F("{0} peringatan Revit dijawab sendiri supaya tidak menyela: {1}", peringatanDijawab.Count, string.Join(" ", peringatanDijawab.ToArray())));
 
                         if (t.Commit() != TransactionStatus.Committed)
                         { Log.Add("[PERIKSA] " + Lang.T("Revit membatalkan pekerjaan ini, jadi model tidak berubah.")); jadi.Clear(); }
