@@ -112,12 +112,12 @@ namespace Rennovel
             double arah = bx >= ax ? 1 : -1;
             // The angle is measured against the horizontal with |dx|, so it lies in 0..π/2; "arah"
             // records whether the line leans right or left.
-            double angk = Math.Atan2(by - ay, Math.Abs(bx - ax));
+            double sudut = Math.Atan2(by - ay, Math.Abs(bx - ax));
             DetailCurve mendatar = _doc.Create.NewDetailCurve(v, Line.CreateBound(P(ax, ay), P(ax + arah * r * 1.3, ay)));
             // detail arc pada bidang gambar (XY): pusat (ax,ay), dari horizontal sampai miring
             Arc busur = arah > 0
-                ? Arc.Create(P(ax, ay), r / FT, 0, angk, XYZ.BasisX, XYZ.BasisY)
-                : Arc.Create(P(ax, ay), r / FT, Math.PI - angk, Math.PI, XYZ.BasisX, XYZ.BasisY);
+                ? Arc.Create(P(ax, ay), r / FT, 0, sudut, XYZ.BasisX, XYZ.BasisY)
+                : Arc.Create(P(ax, ay), r / FT, Math.PI - sudut, Math.PI, XYZ.BasisX, XYZ.BasisY);
             try
             {
                 // With no angular dimension type in the document, the code goes straight to the
@@ -128,9 +128,9 @@ namespace Rennovel
             catch
             {
                 _doc.Create.NewDetailCurve(v, busur);
-                double mid = angk / 2;
+                double mid = sudut / 2;
                 Tulis(v, ax + arah * r * 1.15 * Math.Cos(mid), ay + r * 1.15 * Math.Sin(mid),
-                      (angk * 180 / Math.PI).ToString("0.#", _c) + "°");
+                      (sudut * 180 / Math.PI).ToString("0.#", _c) + "°");
             }
         }
 
@@ -152,12 +152,12 @@ namespace Rennovel
             for (int i = 0; i < pj.Count; i++)
             {
                 Garis2 q = pj[i];
-                DetailCurve katapj = _doc.Create.NewDetailCurve(v, Line.CreateBound(P(q.X1, q.Y1), P(q.X2, q.Y2)));
+                DetailCurve garis = _doc.Create.NewDetailCurve(v, Line.CreateBound(P(q.X1, q.Y1), P(q.X2, q.Y2)));
                 if (i < 8)
                 {
                     // 8 garis terpanjang diberi dimensi; garis pendek memakai jarak negatif
                     Sejajar(v, q, cx, cy, Pj(q) < 2 * gap ? -0.6 * gap : gap, tik);
-                    Sudut(v, katapj, q, Math.Min(0.8 * gap, 0.5 * Pj(q)));
+                    Sudut(v, garis, q, Math.Min(0.8 * gap, 0.5 * Pj(q)));
                 }
             }
             List<double> rant;
@@ -253,13 +253,13 @@ namespace Rennovel
 
             // lubang untuk gambar adalah ragam tampak ATAS (tampak[0])
             var x = new List<double> { 0.0, w.Panjang };
-            List<double[]> lubgam = w.Lubang;
+            List<double[]> lubang = w.Lubang;
             double px0, px1, ymin, ymax;
             Batas(w.Tampak[0], out px0, out ymin, out px1, out ymax);
             // The top view is shifted so its lowest Y is 0; hole Y values are shifted by the same
             // −ymin further down.
             List<Garis2> g = Geser(w.Tampak[0], 0, -ymin);
-            List<Garis2> miring = BajaHitung.Miring(g, lubgam, 10);
+            List<Garis2> miring = BajaHitung.Miring(g, lubang, 10);
             // garis miring digambar tersendiri di Potong (rujukan dimensi sudut); sisanya
             // digambar di sini
             var haram = new HashSet<Garis2>(miring);
@@ -274,12 +274,12 @@ namespace Rennovel
                 // lebar plat: rantai di sisi kiri
                 Dimensi(v, new List<double> { 0, w.Lebar }, -y, false, tik);
                 // lubang ragam tampak atas: rantai arah X di atas, rantai arah Y di sisi kanan
-                var lx = lubgam.Select(h => h[0]).ToList();
-                var ly = lubgam.Select(h => h[1] - ymin).ToList();
+                var lx = lubang.Select(h => h[0]).ToList();
+                var ly = lubang.Select(h => h[1] - ymin).ToList();
                 if (lx.Count > 0) { lx.Add(0); lx.Add(w.Panjang); Dimensi(v, lx, yT1 + y, true, tik); yAtas = yT1 + y; }
                 if (ly.Count > 0) { ly.Add(0); ly.Add(yT1); Dimensi(v, ly, w.Panjang + y, false, tik); }
                 // dimensi garis miring dan fitur tampak atas
-                if (Potong(v, g, miring, lubgam, w.Panjang, 0, yT1, -y, -2 * y, w.Panjang + 2 * y, y, tik))
+                if (Potong(v, g, miring, lubang, w.Panjang, 0, yT1, -y, -2 * y, w.Panjang + 2 * y, y, tik))
                     yRantai = -2 * y;
             }
             else
@@ -291,7 +291,7 @@ namespace Rennovel
                 // top view's Y = 0.
                 double yH0 = -y - (fy1 - fy0);
                 var gH = Geser(w.Tampak[1], 0, yH0 - fy0); // geser agar y mulai yH0 (x apa adanya)
-                List<Garis2> miringH = BajaHitung.Miring(gH, lubgam, 10);
+                List<Garis2> miringH = BajaHitung.Miring(gH, lubang, 10);
                 var haramH = new HashSet<Garis2>(miringH);
                 foreach (Garis2 q in gH)
                     if (!haramH.Contains(q)) Garis(v, ca, q.X1, q.Y1, q.X2, q.Y2);
@@ -315,12 +315,12 @@ namespace Rennovel
                 if (t.Count > 0) { t.Add(0); t.Add(yT1); Dimensi(v, t, -y, false, tik); }
                 // dimensi garis miring dan fitur: tampak atas di atas, tampak depan di bawah
                 double yBatas = yAtas + y;
-                if (Potong(v, g, miring, lubgam, w.Panjang, 0, yT1, yBatas, -2 * y, w.Panjang + 1.8 * y, y, tik))
+                if (Potong(v, g, miring, lubang, w.Panjang, 0, yT1, yBatas, -2 * y, w.Panjang + 1.8 * y, y, tik))
                     yAtas = yBatas;
                 // The front view's feature chain goes one step below the lowest chain so far. If
                 // it is drawn, yRantai drops again, so the overall length chain at line 292 stays
                 // outermost.
-                if (Potong(v, gH, miringH, lubgam, w.Panjang, yH0, -y, yRantai - y, -1.8 * y, w.Panjang + 1.8 * y, y, tik))
+                if (Potong(v, gH, miringH, lubang, w.Panjang, yH0, -y, yRantai - y, -1.8 * y, w.Panjang + 1.8 * y, y, tik))
                     yRantai -= y;
             }
             // The overall length chain is always drawn last, one step below every other horizontal
