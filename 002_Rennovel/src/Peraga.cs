@@ -1127,23 +1127,23 @@ namespace Rennovel
         {
             // Garis impor dikonversi menjadi elemen solid.
             p.S = 11; p.CX = 150; p.CY = 58;
-            double izgara = F(t, 0.35, 0.6);
+            double rangka = F(t, 0.35, 0.6);
             // The wireframe fades to a light color once conversion starts and disappears when
-            // izgara reaches 1.
-            if (izgara < 1) // rangka garis impor
+            // rangka reaches 1.
+            if (rangka < 1) // rangka garis impor
             {
-                Color dua = izgara > 0 ? GARIS_MUDA : ABU;
+                Color dua = rangka > 0 ? GARIS_MUDA : ABU;
                 Jala(p, dua, 0, 0, 0, 8, 3, 1);
                 Jala(p, dua, 0, 0, 1, 1, 3, 3);
             }
-            if (izgara > 0)
+            if (rangka > 0)
             {
                 bool pilih = t > 0.75;
                 p.Balok(0, 0, 0, 8, 3, 1, pilih);
                 p.Balok(0, 0, 1, 1, 3, 3, pilih);
             }
             // Label status di bawah benda.
-            p.Teks(izgara >= 1 ? "Furniture" : "Import", 150, 132, 8, izgara >= 1 ? AKSEN : ABU, false, true);
+            p.Teks(rangka >= 1 ? "Furniture" : "Import", 150, 132, 8, rangka >= 1 ? AKSEN : ABU, false, true);
         }
 
         /// Kuboid kisi: rusuk tipis, tanpa muka (garis impor).
