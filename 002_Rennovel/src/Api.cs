@@ -257,9 +257,9 @@ namespace Rennovel
                 { typeof(Document), typeof(ElementId), typeof(Reference), typeof(bool),
                   tm, typeof(TagOrientation), typeof(XYZ) });
                 if (m2 == null) return null;
-                object modee = Enum.Parse(tm, "TM_ADDBY_CATEGORY");
+                object tagMode = Enum.Parse(tm, "TM_ADDBY_CATEGORY");
                 IndependentTag t = m2.Invoke(null,
-                    new object[] { doc, viewId, host, leader, modee, orient, at }) as IndependentTag;
+                    new object[] { doc, viewId, host, leader, tagMode, orient, at }) as IndependentTag;
                 // The form without a tag type always places by category, so the requested type is
                 // applied afterwards. A failed type change is ignored and the category-default tag
                 // is still returned.
