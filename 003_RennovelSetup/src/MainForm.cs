@@ -74,7 +74,7 @@ namespace RennovelSetup
 
       // This counts the versions whose Revit is detected. A count above zero picks the "close
       // Revit" status; zero picks the "no Revit detected" text.
-      int tidakAda = versions.Count(Program.RevitAda);
+      int jumlahAda = versions.Count(Program.RevitAda);
 
       // Penjelasan baris yang redup.
       {
@@ -90,7 +90,7 @@ namespace RennovelSetup
       status.Location = new Point(20, 354);
       status.Size = new Size(400, 22);
       status.ForeColor = Color.FromArgb(160, 160, 165);
-      status.Text = tidakAda > 0 ? "Tutup Revit dulu sebelum memasang."
+      status.Text = jumlahAda > 0 ? "Tutup Revit dulu sebelum memasang."
                                  : "Belum ada Revit yang terdeteksi di komputer ini.";
       Controls.Add(status);
 
