@@ -89,7 +89,7 @@ namespace Rennovel
             if (v == null) return Result.Cancelled;
 
             // An unknown language text gives an index of -1, which is clamped to 0.
-            int bpilih = Math.Max(0, System.Array.IndexOf(Lang.Daftar, v["bahasa"]));
+            int bahasa = Math.Max(0, System.Array.IndexOf(Lang.Daftar, v["bahasa"]));
             // If the chosen label no longer matches any title block, the first one is used.
             FamilySymbol kopDipakai = kop.FirstOrDefault(k => KopLabel(k) == v["kop"]) ?? kop[0];
 
@@ -100,7 +100,7 @@ namespace Rennovel
 
             List<string> log; string ringkas;
             bool tulis;
-            try { tulis = Jalankan(doc, kopDipakai, bpilih, kerf, timpa, null, out log, out ringkas); }
+            try { tulis = Jalankan(doc, kopDipakai, bahasa, kerf, timpa, null, out log, out ringkas); }
             catch (HitungGagal e) { Ui.Error(e); return Result.Cancelled; }   // pesan dari hitungan sendiri, bukan "Gagal" biasa
             if (!tulis) return Result.Cancelled;                              // tidak ada baja untuk digambar
             Ui.ShowLog(JUDUL, ringkas, log, null);
