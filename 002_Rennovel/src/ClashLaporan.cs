@@ -116,8 +116,8 @@ namespace Rennovel
             // Tingkat diurut dari tertinggi.
             var lvl = new List<string>(); var lz = new List<double>();
             foreach (var c in semua) if (!lvl.Contains(c.Level)) { lvl.Add(c.Level); lz.Add(c.LvZ); }
-            string[] nama = lvl.ToArray(); var zz = lz.ToArray();
-            Array.Sort(zz, nama); Array.Reverse(nama);  // tertinggi dulu
+            string[] nama = lvl.ToArray(); var elevasi = lz.ToArray();
+            Array.Sort(elevasi, nama); Array.Reverse(nama);  // tertinggi dulu
 
             for (int r = -1; r < ds.Length; r++)
             {
