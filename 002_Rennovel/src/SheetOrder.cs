@@ -317,14 +317,14 @@ namespace Rennovel
                 var tb = GetRowDisplayRectangle(i, true);
                 // Rows under the column header, or only partly visible, are cut to the visible
                 // client area.
-                var talon = System.Drawing.Rectangle.Intersect(tb, area);   // potong ke area di bawah header
-                if (talon.Width > 0 && talon.Height > 0) bagian.Add(talon);
+                var potongan = System.Drawing.Rectangle.Intersect(tb, area);   // potong ke area di bawah header
+                if (potongan.Width > 0 && potongan.Height > 0) bagian.Add(potongan);
             }
             if (bagian.Count == 0) return null;
             int lebar = 0, tinggi = 0;
             // The strips are stacked with no gaps, so rows that are not next to each other appear
             // joined in the image.
-            foreach (var talon in bagian) { lebar = Math.Max(lebar, talon.Right); tinggi += talon.Height; }
+            foreach (var potongan in bagian) { lebar = Math.Max(lebar, potongan.Right); tinggi += potongan.Height; }
             // yAtas is the top of the first strip in the order given, not the smallest y.
             yAtas = bagian[0].Top;
             try
@@ -336,11 +336,11 @@ namespace Rennovel
                     // The whole grid is drawn once, and each row strip is copied from that image.
                     DrawToBitmap(full, new System.Drawing.Rectangle(0, 0, Width, Height));
                     int y = 0;
-                    foreach (var talon in bagian)
+                    foreach (var potongan in bagian)
                     {
-                        g.DrawImage(full, new System.Drawing.Rectangle(talon.Left, y, talon.Width, talon.Height),
-                            talon, System.Drawing.GraphicsUnit.Pixel);
-                        y += talon.Height;
+                        g.DrawImage(full, new System.Drawing.Rectangle(potongan.Left, y, potongan.Width, potongan.Height),
+                            potongan, System.Drawing.GraphicsUnit.Pixel);
+                        y += potongan.Height;
                     }
                 }
                 return bmp;
