@@ -729,12 +729,12 @@ public class CmdSheetOrder : IExternalCommand {
     internal static string Folder(BrowserOrganization bo, ViewSheet s) {
         try { var item=bo.GetFolderItems(s.Id);
               if(item==null || item.Count==0) return "";
-              var ged=new List<string>();
+              var jalur=new List<string>();
               foreach(FolderItemInfo f in item) { string n="";
                   try { n=f.Name??"";} catch {}
                   // Blank folder levels are shown as "???", so the path keeps the same depth.
-                  ged.Add(n.Trim().Length==0 ? "???" : n.Trim()); }
-              return string.Join(" > ",ged.ToArray());
+                  jalur.Add(n.Trim().Length==0 ? "???" : n.Trim()); }
+              return string.Join(" > ",jalur.ToArray());
         } catch { return ""; }
     }
     internal static bool Lolos(BrowserOrganization bo, ViewSheet s) {
