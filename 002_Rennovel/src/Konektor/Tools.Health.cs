@@ -19,13 +19,13 @@ namespace Rennovel.Konektor
             if (!string.IsNullOrEmpty(doc.PathName) && File.Exists(doc.PathName))
                 r["file_size_mb"] = Math.Round(new FileInfo(doc.PathName).Length / 1048576.0, 1);
 
-            IList<FailureMessage> wajib = doc.GetWarnings();
-            r["warnings_total"] = wajib.Count;
+            IList<FailureMessage> peringatan = doc.GetWarnings();
+            r["warnings_total"] = peringatan.Count;
             var grup = new List<object>();
             // Warnings are grouped by description text, largest groups first, and only the top
             // batas groups are kept; severity is read from the first message, so mixed severities
             // in one group are not shown.
-            foreach (var g in wajib.GroupBy(x => x.GetDescriptionText()).OrderByDescending(x => x.Count()).Take(batas))
+            foreach (var g in peringatan.GroupBy(x => x.GetDescriptionText()).OrderByDescending(x => x.Count()).Take(batas))
             {
                 FailureSeverity sev = g.First().GetSeverity();
                 grup.Add(new Dictionary<string, object>
