@@ -44,11 +44,11 @@ namespace Rennovel {
             asli["hal"] = hal;
             asli["peta"] = peta;
             // Hanya nama font dan nama berkasnya yang dikirim, bukan berkasnya.
-            var der = new Dictionary<string, object>();
+            var font = new Dictionary<string, object>();
             // A caller-supplied map fully replaces the registry scan. Its entries are copied into
             // the request.
-            foreach (var kv in fontWin ?? FontWindows()) der[kv.Key] = kv.Value;
-            asli["font"] = der;
+            foreach (var kv in fontWin ?? FontWindows()) font[kv.Key] = kv.Value;
+            asli["font"] = font;
             object j = Akun.Hitung("pdf-dwg", asli, 300 * 1000);
             string galat = Json.Get(j, "galat") as string;
             // A server error is checked before "dxf" and "hasil" are read, so its message takes
