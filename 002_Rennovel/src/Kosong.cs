@@ -396,7 +396,7 @@ namespace Rennovel
                         }
                         foreach (var e in digali)
                         {
-                            var dengan = 0.0;
+                            var selisih = 0.0;
                             string hasil;
                             if (!InstanceVoidCutUtils.CanBeCutWithVoid(e))
                             {
@@ -419,16 +419,16 @@ namespace Rennovel
                                 var sebelum = Pad.Volume(e);
                                 InstanceVoidCutUtils.AddInstanceVoidCut(doc, e, inst);
                                 doc.Regenerate();
-                                dengan = sebelum - Pad.Volume(e);
-                                volume += dengan;
+                                selisih = sebelum - Pad.Volume(e);
+                                volume += selisih;
                                 // The 1e-6 ft³ tolerance stops floating-point noise from counting
                                 // as a real intersection.
-                                hasil = dengan > 1e-6
+                                hasil = selisih > 1e-6
                                     ? Lang.T("Digali")
                                     : Lang.T("Digali, tapi saat ini tidak bersinggungan dengan penggalinya");
                                 buat++;
                             }
-                            rows.Add(new[] { Pad.Label(e), Pad.Label(pg), M3(dengan), hasil });
+                            rows.Add(new[] { Pad.Label(e), Pad.Label(pg), M3(selisih), hasil });
                         }
                         // Family yang baru dibuat tapi tidak menggali apa pun dihapus lagi.
                         if (asal == null && Pad.Digali(doc, inst).Count == 0)
