@@ -191,9 +191,9 @@ namespace Rennovel
                 if (k.IndexOf('{') < 0) continue;
                 var m = RX_LUBANG.Matches(k);
                 if (m.Count == 0) continue;
-                string pasi = RX_LUBANG.Replace(k, NOL);
+                string tanpaLubang = RX_LUBANG.Replace(k, NOL);
                 int huruf = 0;
-                foreach (var ch in pasi) if (char.IsLetter(ch)) huruf++;
+                foreach (var ch in tanpaLubang) if (char.IsLetter(ch)) huruf++;
                 // Keys with fewer than 6 letters outside their slots are skipped, since a pattern
                 // that is mostly slots would match almost any text.
                 if (huruf < 6) continue;        // terlalu umum
@@ -212,7 +212,7 @@ namespace Rennovel
                 string tanda = "";
                 // Slots are replaced with a NUL character, so splitting on it gives the fixed
                 // pieces; the longest one is a cheap substring test before the regex runs.
-                foreach (var c in pasi.Split('\0')) if (c.Length > tanda.Length) tanda = c;
+                foreach (var c in tanpaLubang.Split('\0')) if (c.Length > tanda.Length) tanda = c;
                 _pola.Add(new Pola { Rx = new Regex(rx.ToString(),
                     RegexOptions.Singleline | RegexOptions.CultureInvariant),
                     Lubang = lb.ToArray(), En = kv.Value, Tanda = tanda });
