@@ -259,20 +259,18 @@ namespace Rennovel
 
                         if (useRoom)
                         {
-                            string rv = gkey;
-                            string val = numVal;
                             bool ok = false;
                             // Elements with no room are counted as empty and left unwritten. Their
                             // row still goes into the preview with the server value.
-                            if (rv.Length > 0)
+                            if (gkey.Length > 0)
                             {
-                                ok = Util.SetParamFromString(e.LookupParameter(pName), val);
+                                ok = Util.SetParamFromString(e.LookupParameter(pName), numVal);
                                 if (ok) done++; else failed++;
                             }
                             else empty++;
                             preview.Add(new[]{Util.EidText(e.Id), e.Category != null ? e.Category.Name : "",
-                                              e.Name, lvl, val,
-                                              rv.Length == 0 ? Lang.T("tanpa ruang") : (ok ? "OK" : "GAGAL")});
+                                              e.Name, lvl, numVal,
+                                              gkey.Length == 0 ? Lang.T("tanpa ruang") : (ok ? "OK" : "GAGAL")});
                         }
                         else
                         {
