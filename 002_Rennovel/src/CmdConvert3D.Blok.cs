@@ -109,12 +109,12 @@ namespace Rennovel {
                     // The fallback calls Pindahkan again, which can change _blokCacat and
                     // _blokCacatTri; they are saved here and restored after the loop so the retry
                     // does not count the same defects twice.
-                    int cBelel = _blokCacat, cCacat = _blokCacatTri;
+                    int cBlokCacat = _blokCacat, cCacat = _blokCacatTri;
                     for (int i = 0; i < mataPolos.Count; i++) {
                         var p = Pindahkan(mataPolos[i], t.Geser, ke0, matBlok[i]);
                         if (p != null) olehMentah.Add(p);
                     }
-                    _blokCacat = cBelel; _blokCacatTri = cCacat;
+                    _blokCacat = cBlokCacat; _blokCacatTri = cCacat;
                     try { ds.SetShape(olehMentah); }
                     catch { try { fd.Delete(ds.Id); } catch { } throw; }
                     log.Add("[INFO] " + Lang.F("Garis tepi blok kaku tidak bisa disamakan warnanya dengan bendanya ({0}), jadi tetap memakai warna garis kategorinya.", new object[] { SchedIO.OneLine(shapeEx.Message) }));
@@ -149,7 +149,7 @@ namespace Rennovel {
                             // the original pass only.
                             long triMasuknya = _triMasuk, triKeluarnya = _triKeluar;
                             int rkCadangan = _rakitCadangan, rkAsli = _rakitAsli, rkKurang = _rakitKurang;
-                            int belelSimpan = _blokCacat, cacatSimpan = _blokCacatTri;
+                            int blokCacatSimpan = _blokCacat, cacatSimpan = _blokCacatTri;
                             for (int i = 0; i < mataPolos.Count; i++) {
                                 GeometryObject bentuk = olah[i];
                                 if (matHalus[i] != ElementId.InvalidElementId) {
@@ -160,7 +160,7 @@ namespace Rennovel {
                             }
                             _triMasuk = triMasuknya; _triKeluar = triKeluarnya;
                             _rakitCadangan = rkCadangan; _rakitAsli = rkAsli; _rakitKurang = rkKurang;
-                            _blokCacat = belelSimpan; _blokCacatTri = cacatSimpan;
+                            _blokCacat = blokCacatSimpan; _blokCacatTri = cacatSimpan;
                             if (nGanti > 0) { ds.SetShape(olehMentah); _putihHitam += nGanti; }
                         } catch { }
                     }

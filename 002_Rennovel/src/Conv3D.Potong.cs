@@ -378,7 +378,7 @@ namespace Rennovel
         {
             List<double[]> T = new List<double[]>();
             var lihat = new HashSet<string>();
-            double subin = Math.Max(minLen / 5.0, 1e-9);
+            double sel = Math.Max(minLen / 5.0, 1e-9);
             // When sumbu is 1, the horizontal drawing axis is x; otherwise it is y. The vertical
             // axis is always z.
             int sd = (sumbu == 1) ? 0 : 1;
@@ -386,8 +386,8 @@ namespace Rennovel
             {
                 double x1 = s[sd], y1 = s[2], x2 = s[3 + sd], y2 = s[5];
                 if (Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1)) < minLen) continue;
-                string ca = Math.Round(x1 / subin) + "," + Math.Round(y1 / subin);
-                string cb = Math.Round(x2 / subin) + "," + Math.Round(y2 / subin);
+                string ca = Math.Round(x1 / sel) + "," + Math.Round(y1 / sel);
+                string cb = Math.Round(x2 / sel) + "," + Math.Round(y2 / sel);
                 if (lihat.Add(string.CompareOrdinal(ca, cb) < 0 ? ca + "|" + cb : cb + "|" + ca))
                     T.Add(new[] { x1, y1, x2, y2 });
             }

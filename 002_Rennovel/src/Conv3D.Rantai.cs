@@ -533,7 +533,7 @@ namespace Rennovel
         {
             // True when the limit in BatasFamily would have to be clamped up to
             // SINGGUNG_MAKS_DERAJAT.
-            return 180.0 - CadanganFamily(nBenda) < SINGGUNG_MAKS_DERAJAT;
+            return CmdConvert3D.BATAS_TOTAL - CadanganFamily(nBenda) < SINGGUNG_MAKS_DERAJAT;
         }
 
         /// <summary>

@@ -364,8 +364,8 @@ namespace Rennovel
             // index n so a run can close the loop.
             var q = new double[n + 1][];
             for (int i = 0; i <= n; i++) q[i] = ring[(mulai + i) % n];
-            const double sikuMin = BUSUR_BELOK_MAKS * Math.PI / 180.0; // 30 derajat
-            const double turunMin = BUSUR_BELOK_MIN * Math.PI / 180.0; // 0.5 derajat
+            const double belokMaks = BUSUR_BELOK_MAKS * Math.PI / 180.0; // 30 derajat
+            const double belokMin = BUSUR_BELOK_MIN * Math.PI / 180.0; // 0.5 derajat
             int gigi = 0, condong = 0;
             for (int i = 0; i < n; i++)
             {
@@ -374,7 +374,7 @@ namespace Rennovel
                 double[] D = ring[(i + n - 1) % n], B = ring[i], M = ring[(i + 1) % n];
                 double ajuDx = B[0] - D[0], ajuDy = B[1] - D[1], surutDx = M[0] - B[0], surutDy = M[1] - B[1];
                 double d = Math.Atan2(ajuDx * surutDy - ajuDy * surutDx, ajuDx * surutDx + ajuDy * surutDy);
-                if (Math.Abs(d) < turunMin || Math.Abs(d) > sikuMin) continue;
+                if (Math.Abs(d) < belokMin || Math.Abs(d) > belokMaks) continue;
                 gigi++;
                 if (d > 0) condong++;
             }
@@ -395,7 +395,7 @@ namespace Rennovel
                     double bx = q[j][0] - q[j - 1][0], by = q[j][1] - q[j - 1][1];
                     double d = Math.Atan2(ax * by - ay * bx, ax * bx + ay * by);
                     double belok = Math.Abs(d);
-                    if (belok < turunMin || belok > sikuMin) break;
+                    if (belok < belokMin || belok > belokMaks) break;
                     // semua belokan dalam satu busur harus searah
                     if (turun == 0) turun = Math.Sign(d);
                     else if (Math.Sign(d) != turun) break;
